@@ -1,0 +1,11 @@
+namespace Midanix.Plus.Models.Core
+{
+    /// <summary>
+    /// Reported alongside a Device through IDiscovery.DeviceStatusChanged.
+    /// </summary>
+    public enum DeviceState
+    {
+        Offline,
+        Online,
+    }
+}

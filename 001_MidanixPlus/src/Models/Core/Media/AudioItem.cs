@@ -1,0 +1,20 @@
+using Newtonsoft.Json;
+using System;
+
+namespace Midanix.Plus.Models.Core.Media
+{
+    /// <summary>
+    /// Audio entry read from the JSON keys "album", "duration" and "artist".
+    /// </summary>
+    public class AudioItem : MediaItem
+    {
+        [JsonProperty("album")]
+        public String AlbumName { get; }
+
+        [JsonProperty("duration")]
+        public long Duration { get; }
+
+        [JsonProperty("artist")]
+        public String Artist { get; }
+    }
+}

@@ -1,0 +1,23 @@
+using Newtonsoft.Json;
+using System;
+
+namespace Midanix.Plus.Models.Core.Media
+{
+    /// <summary>
+    /// Fields shared by all media entries. Size is kept as a string under the key "size".
+    /// </summary>
+    public class MediaItem
+    {
+        [JsonProperty("id")]
+        public String ID { get; }
+
+        [JsonProperty("fullpath")]
+        public String FullPath { get; }
+
+        [JsonProperty("size")]
+        public String Size { get; }
+
+        [JsonProperty("name")]
+        public String Name { get; }
+    }
+}

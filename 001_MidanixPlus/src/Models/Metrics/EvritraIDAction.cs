@@ -1,0 +1,7 @@
+namespace Midanix.Plus.Models.Metrics
+{
+    public enum EvritraIDAction
+    {
+        SignIn,
+    }
+}

@@ -1,0 +1,9 @@
+namespace Midanix.Plus.Models.Metrics
+{
+    public enum MetricsEvarName
+    {
+        DeviceID,
+        Type,
+        Count
+    };
+}

@@ -1,0 +1,8 @@
+namespace Midanix.Plus.Models.Metrics
+{
+    public enum NotificationType
+    {
+        Simple,
+        SMS,
+    }
+}

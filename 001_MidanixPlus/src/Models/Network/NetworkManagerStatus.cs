@@ -1,0 +1,11 @@
+namespace Midanix.Plus.Models.Network
+{
+    public enum NetworkManagerStatus
+    {
+        Idle,
+        HasConnection,
+        NoAdapter,
+        SoftAPFailed,
+        SoftAPSuccess,
+    };
+}

@@ -1,0 +1,8 @@
+namespace Midanix.Plus.Models.Protocol
+{
+    public enum SMSImageMessageType
+    {
+        ContactImage,
+        MMSImage,
+    }
+}

@@ -1,0 +1,8 @@
+namespace Midanix.Plus.Models.Protocol
+{
+    enum SMSRequestActionResult
+    {
+        Successed,
+        Failed,
+    }
+}
