@@ -1,0 +1,37 @@
+using System;
+
+namespace Midanix.Plus.Foundation.Notification
+{
+    /// <summary>
+    /// A notice of a new message, with a read button and a later (dismiss) button.
+    /// </summary>
+    public class SmsToastInfo : SimpleToastInfo
+    {
+        public SmsToastInfo(string title, string id, string text, string launchArgument, Action activated,
+            string readButtonText, string readArgument, Action readAction, string laterButtonText)
+            : base(null, title, text, activated)
+        {
+            Id = id;
+            LaunchArgument = launchArgument;
+            ReadButtonText = readButtonText;
+            ReadArgument = readArgument;
+            ReadAction = readAction ?? (() => { });
+            LaterButtonText = laterButtonText;
+        }
+
+        /// <summary>
+        /// The dialogue the message belongs to.
+        /// </summary>
+        public string Id { get; }
+
+        public string LaunchArgument { get; }
+
+        public string ReadButtonText { get; }
+
+        public string ReadArgument { get; }
+
+        public Action ReadAction { get; }
+
+        public string LaterButtonText { get; }
+    }
+}
