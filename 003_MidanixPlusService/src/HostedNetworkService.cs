@@ -9,6 +9,7 @@ using System.Diagnostics;
 using Midanix.Plus.Foundation;
 using Midanix.Plus.Foundation.HostedNetwork;
 using Midanix.Plus.Foundation.Native;
+using Midanix.Plus.Softap;
 
 namespace Midanix.Plus.Service
 {

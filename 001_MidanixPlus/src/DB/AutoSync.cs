@@ -6,7 +6,7 @@ using System.Text;
 
 using Midanix.Plus.Models.Core;
 using Midanix.Plus.Foundation.Util;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using Midanix.Plus.Security;
 
 

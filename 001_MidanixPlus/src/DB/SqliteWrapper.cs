@@ -2,7 +2,7 @@ using System;
 using System.Data.SQLite;
 using System.IO;
 
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using Midanix.Plus.Security;
 
 namespace Midanix.Plus.DB

@@ -7,7 +7,7 @@ using System.Windows;
 
 using Midanix.Plus.Models.Core;
 using Midanix.Plus.Models.Setting;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 
 using Application = System.Windows.Application;
 

@@ -2,7 +2,7 @@ using System;
 using System.IO;
 
 using Midanix.Plus.Models.Setting;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 
 namespace Midanix.Plus.Util
 {

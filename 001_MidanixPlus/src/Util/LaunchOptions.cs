@@ -8,8 +8,8 @@ namespace Midanix.Plus.Util
     /// </summary>
     public class LaunchOptions
     {
-        [OptionList("report", Separator = ',')]
-        public IList<string> ReportAction { get; set; }
+        [Option("report", Separator = ',')]
+        public IEnumerable<string> ReportAction { get; set; }
 
         [Option("noupdate")]
         public bool NoUpdate { get; set; }

@@ -2,14 +2,14 @@ using Midanix.Plus.Models.Core;
 using Midanix.Plus.Models.Interface;
 using Midanix.Plus.Models.Setting;
 using Midanix.Plus.Models.SMS;
-using Midanix.Plus.Resources;
+using Strings = Midanix.Plus.Resources.Strings;
 using Midanix.Plus.Security;
 using Midanix.Plus.Util;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
 using GalaSoft.MvvmLight.Messaging;
 using GalaSoft.MvvmLight.Threading;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -164,7 +164,7 @@ namespace Midanix.Plus.ViewModels
             get { return connectDevice; }
             set
             {
-                if (Set("connectDevice", ref connectDevice, value))
+                if (Set("ConnectDevice", ref connectDevice, value))
                 {
                     if (value != null)
                     {

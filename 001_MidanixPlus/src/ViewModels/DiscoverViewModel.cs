@@ -19,6 +19,7 @@ using Midanix.Plus.Models.Interface;
 using Midanix.Plus.Util;
 using Midanix.Plus.Security;
 using Midanix.Plus.Models.Metrics;
+using Midanix.Plus.Views;
 
 namespace Midanix.Plus.ViewModels
 {
@@ -167,9 +168,10 @@ namespace Midanix.Plus.ViewModels
             timer?.Start();
 
             // Null counts as not started. The hotspot is tried once, but the flag is set only when
-            // a wireless adapter exists, so without one each call reports the metric again.
+            // a wireless adapter exists, so without one each call reports the metric again. The
+            // --nohotspot switch skips it.
             bool? isHotstart = NetworkManager.Instance.IsHotspotStarted;
-            if (isHotstart != true && !alreadyDoStartHotspot)
+            if (isHotstart != true && !alreadyDoStartHotspot && !((Application.Current as App)?.Options.NoHotspot ?? false))
             {
                 StartSoftAP();
             }

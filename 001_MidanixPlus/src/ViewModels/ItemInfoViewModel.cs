@@ -5,11 +5,9 @@ using System.Windows;
 using Midanix.Plus.Models.Channel;
 using Midanix.Plus.Models.Core;
 using Midanix.Plus.Models.Protocol;
-using Midanix.Plus.UI.Command;
 using Midanix.Plus.Views;
 using GalaSoft.MvvmLight;
 using System.Windows.Controls;
-using Midanix.Plus.ViewModels.filetransfer;
 using Midanix.Plus.Util;
 
 namespace Midanix.Plus.ViewModels

@@ -29,7 +29,7 @@ namespace Midanix.Plus.ViewModels
                     // Makes Accept return to About instead of continuing the first-run flow.
                     // Nothing in this class resets it.
                     isSetting = true;
-                    NavigationHelper.Navigate(UriBase.GetPage(nameof(Midanix.Plus.Views.RecomfirmRecordMetrics)));
+                    NavigationHelper.Navigate(UriBase.GetPage(nameof(UriBase.RecomfirmRecordMetrics)));
                 }
             }
         }
@@ -61,16 +61,16 @@ namespace Midanix.Plus.ViewModels
            {
                if (!configuration.IsOpenWhatNewPage)
                {
-                   NavigationHelper.Navigate(UriBase.GetPage(nameof(Midanix.Plus.Views.WhatNew)));
+                   NavigationHelper.Navigate(UriBase.GetPage(nameof(UriBase.WhatNew)));
                }
                else
                {
-                   NavigationHelper.Navigate(UriBase.GetPage(nameof(Midanix.Plus.Views.ConfigureChannel)));
+                   NavigationHelper.Navigate(UriBase.GetPage(nameof(UriBase.ConfigureChannel)));
                }
            }
            else
            {     
-               NavigationHelper.Navigate(UriBase.GetPage(nameof(Midanix.Plus.Views.About)));               
+               NavigationHelper.Navigate(UriBase.GetPage(nameof(UriBase.About)));               
            }
        }));
    
@@ -83,7 +83,7 @@ namespace Midanix.Plus.ViewModels
        {
            if (isFirst)
            {
-               NavigationHelper.Navigate(UriBase.GetPage(nameof(Midanix.Plus.Views.RecomfirmRecordMetrics)));
+               NavigationHelper.Navigate(UriBase.GetPage(nameof(UriBase.RecomfirmRecordMetrics)));
            }
            else
            {

@@ -17,8 +17,8 @@ using Midanix.Plus.Models.EvritraID;
 using Midanix.Plus.Models.Metrics;
 using Midanix.Plus.Models.Setting;
 using Midanix.Plus.Util;
-using Midanix.Plus.Views.Context.Transfer;
-using Midanix.Plus.Resources;
+using Midanix.Plus.Views;
+using Strings = Midanix.Plus.Resources.Strings;
 using Midanix.Plus.Views.Dialogs;
 
 namespace Midanix.Plus.ViewModels
@@ -226,7 +226,7 @@ namespace Midanix.Plus.ViewModels
                     
                     if (string.IsNullOrEmpty(evritraIDManager.Token))
                     {
-                        MessengerInstance.Send(message, Tokens.OpenEvritraIDToken);
+                        MessengerInstance.Send(message, Tokens.OpenEvritraID);
                     }
                 }));
             }
@@ -245,7 +245,7 @@ namespace Midanix.Plus.ViewModels
                     }
                 });
 
-                MessengerInstance.Send(message, Tokens.OpenEvritraIDToken);
+                MessengerInstance.Send(message, Tokens.OpenEvritraID);
             }
             else
             {
@@ -456,7 +456,7 @@ namespace Midanix.Plus.ViewModels
 
                     EvritraIDSignIn = true;
                     //通知主类一切准备就绪，可以关闭登录界面了
-                    Messenger.Default.Send(true, Tokens.CloseEvritraIDToken);
+                    Messenger.Default.Send(true, Tokens.CloseEvritraID);
 
                     // The user name lookup runs on the thread pool with the token as state. Any
                     // exception is swallowed, and the tip and saved name keep their previous
@@ -493,7 +493,7 @@ namespace Midanix.Plus.ViewModels
                 case ContextState.Failed:
                     //还原菜单
                     transferOpeation = TransferOpeationType.None;
-                    MessengerInstance.Send<string>(null, Tokens.GoHomeToken);
+                    MessengerInstance.Send<string>(null, Tokens.GoHome);
                     break;
                 case ContextState.Connected:
                     Device device = connection.Current?.TargetDevice;

@@ -1,5 +1,5 @@
 using GalaSoft.MvvmLight.Ioc;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using Midanix.Plus.Models.Setting;
 using Midanix.Plus.Models.Interface;
 using Midanix.Plus.Models.Core;

@@ -103,7 +103,7 @@ namespace Midanix.Plus.Models.Channel
 
         /// <summary>
         /// Makes up to 3 connection attempts and waits 5 seconds for each. The result is null if
-        /// every attempt times out.
+        /// every attempt times out or fails.
         /// </summary>
         TcpClient CreateSocket(string ipAddr, int port)
         {
@@ -127,6 +127,8 @@ namespace Midanix.Plus.Models.Channel
 
                     if (result.AsyncWaitHandle.WaitOne(5000))
                     {
+                        // The handle is signalled by a refused connection too; EndConnect throws then.
+                        sockConnect.EndConnect(result);
                         Logger.Info("ConnectSocket: Connected!");
                         break;
                     }
@@ -171,6 +173,7 @@ namespace Midanix.Plus.Models.Channel
                     if (sockConnect != null)
                     {
                         sockConnect.Close();
+                        sockConnect = null;
                     }
                     Thread.Sleep(1);
                     continue;
@@ -290,11 +293,11 @@ namespace Midanix.Plus.Models.Channel
             context.SocketChannel.RegisterHandler(MessageType.Resume, context.ResumeMessageHandler);
             context.SocketChannel.RegisterHandler(MessageType.ResumeList, context.ResumeListMessageHandler);
             context.SocketChannel.RegisterHandler(MessageType.FolderData, context.FolderDataMessageHandler);
-            context.SocketChannel.RegisterHandler(MessageType.TransferCancel, context.CancelTransferMessageHandler);
+            context.SocketChannel.RegisterHandler(MessageType.CancelTransfer, context.CancelTransferMessageHandler);
             context.SocketChannel.RegisterHandler(MessageType.TransferError, context.TransferErrorMessageHandler);
             context.SocketChannel.RegisterHandler(MessageType.TransferComplete, context.TransferCompleteMessageHandler);
             context.SocketChannel.RegisterHandler(MessageType.BrowseCountResult, context.BrowseCountResultHandler);
-            context.SocketChannel.RegisterHandler(MessageType.BrowseItemsRequest, context.BrowseItemsResultHandler);
+            context.SocketChannel.RegisterHandler(MessageType.BrowseItemsResult, context.BrowseItemsResultHandler);
             context.SocketChannel.RegisterHandler(MessageType.Thumbnail, context.ThumbnailMessagetHandler);
             context.SocketChannel.RegisterHandler(MessageType.SMSImage,
                 context.SMSImageMessagetHandler);
@@ -304,7 +307,7 @@ namespace Midanix.Plus.Models.Channel
             context.SocketChannel.RegisterHandler(MessageType.Notification, context.NotificationMessageHandler);
             context.SocketChannel.RegisterHandler(MessageType.SMSResponse, context.SMSResponseMessageHandler);
             context.SocketChannel.RegisterHandler(MessageType.SMSRequest, context.SMSRequestMessageHandler);
-            context.SocketChannel.RegisterHandler(MessageType.ErrorOccur, context.ErrorMessageHandler);
+            context.SocketChannel.RegisterHandler(MessageType.Error, context.ErrorMessageHandler);
             // The password check messages are routed only for desktop peers.
             if (context.TargetDevice.Type == DeviceType.Desktop)
             {

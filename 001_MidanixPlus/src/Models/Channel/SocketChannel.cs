@@ -444,8 +444,10 @@ namespace Midanix.Plus.Models.Channel
                 try
                 {
                     SocketError status = SocketError.Success;
-                    receivedLen += _tcpClient.Client.Receive(buff, receivedLen, length - receivedLen, SocketFlags.None, out status);
-                    if (SocketError.Success != status)
+                    int count = _tcpClient.Client.Receive(buff, receivedLen, length - receivedLen, SocketFlags.None, out status);
+                    receivedLen += count;
+                    // Nothing received means the peer closed the connection.
+                    if (SocketError.Success != status || count == 0)
                     {
                         Logger.Trace("Receive({0}): error: {1}", receivedLen, status);
                         return null;
@@ -455,7 +457,7 @@ namespace Midanix.Plus.Models.Channel
                 {
                     if (!_tcpClient.Client.Connected)
                     {
-                        Logger.Error(err, string.Format("Recieve({0}): socket was disconnected."), receivedLen);
+                        Logger.Error(err, "Recieve({0}): socket was disconnected.", receivedLen);
                         return null;
                     }
                     else
@@ -478,9 +480,9 @@ namespace Midanix.Plus.Models.Channel
                 return;
             if (header.PacketType == PacketType.Data)
             {
-                var bodyData = new byte[8192 - PacketBase.HeaderLen];
-                Array.Copy(tmpBytes, PacketBase.HeaderLen,
-                    bodyData, 0, 8192 - PacketBase.HeaderLen);
+                var bodyData = new byte[8192 - PacketHeader.Length];
+                Array.Copy(tmpBytes, PacketHeader.Length,
+                    bodyData, 0, 8192 - PacketHeader.Length);
 
                 var dataPacket = DataPacket.FromBytes(header, bodyData);
                 while (!this._ReceivedQueue.Enqueue(dataPacket))
@@ -492,10 +494,10 @@ namespace Midanix.Plus.Models.Channel
             else
             {
                 if (header.BodyLength < 0 ||
-                    header.BodyLength > tmpBytes.Length - PacketBase.HeaderLen)
+                    header.BodyLength > tmpBytes.Length - PacketHeader.Length)
                     return;
                 byte[] body = new byte[header.BodyLength];
-                Array.Copy(tmpBytes, PacketBase.HeaderLen, body, 0, body.Length);
+                Array.Copy(tmpBytes, PacketHeader.Length, body, 0, body.Length);
                 var receivedGeneralPacket = GeneralPacket.FromBytes(header, body);
                 while (!this._ReceivedQueue.Enqueue(receivedGeneralPacket))
                 {
@@ -511,10 +513,10 @@ namespace Midanix.Plus.Models.Channel
             if(header != null && 
                     header.PacketType == PacketType.General &&
                     header.BodyLength >= 0 &&
-                    header.BodyLength <= bytes.Length - PacketBase.HeaderLen)
+                    header.BodyLength <= bytes.Length - PacketHeader.Length)
             {
                 byte[] body = new byte[header.BodyLength];
-                Array.Copy(bytes, PacketBase.HeaderLen, body, 0, body.Length);
+                Array.Copy(bytes, PacketHeader.Length, body, 0, body.Length);
                 var receivedGeneralPacket = GeneralPacket.FromBytes(header, body);
                 string json = System.Text.Encoding.UTF8.GetString(receivedGeneralPacket.Body);
                 if (messageHandlers.ContainsKey(receivedGeneralPacket.Header.MsgType))

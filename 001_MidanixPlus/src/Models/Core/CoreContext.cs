@@ -19,7 +19,7 @@ using Midanix.Plus.Models.Notification;
 using Midanix.Plus.Properties;
 using Midanix.Plus.Security;
 using Midanix.Plus.Util;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using NLog;
 
 namespace Midanix.Plus.Models.Core
@@ -157,6 +157,7 @@ namespace Midanix.Plus.Models.Core
 				_SocketChannel.RegisterItemTransferChanged(NotifyItemTransferChanged);
 				_SocketChannel.RegisterPreCheckItemState(PreCheckItemState);
 				sendManager = new SendFilesManager(this);
+				sendManager.ItemTransferErrorHappenned += HandleItemTransferError;
 				this.NetworkType = GetNetworkType();
 				this.RaisePropertyChanged("NetworkType");
 			}
@@ -1100,7 +1101,7 @@ namespace Midanix.Plus.Models.Core
 				case SMSResponseType.MessageTotalCount:
 					break;
 				case SMSResponseType.SMSStarted:
-					if (msg.ActionResult == ActionResult.Success)
+					if (msg.ActionResult == SMSRequestActionResult.Successed)
 					{
 						isSmsStarted = true;
 					}
@@ -1109,7 +1110,7 @@ namespace Midanix.Plus.Models.Core
 					if (sentNewMessageCacheDic.ContainsKey(msg.Token))
 					{
 						var sentMsg = sentNewMessageCacheDic[msg.Token];
-						if (msg.ActionResult == ActionResult.Success)
+						if (msg.ActionResult == SMSRequestActionResult.Successed)
 						{
 							var sentMsgInfo = msg.MessageList;
 							if(sentMsgInfo != null && sentMsgInfo.Count() == 1)
@@ -1160,7 +1161,7 @@ namespace Midanix.Plus.Models.Core
 								m.FromContact = FindContactInContactList(m.FromContactID);
 							}
 						}
-						if (msg.ActionResult == ActionResult.Success)
+						if (msg.ActionResult == SMSRequestActionResult.Successed)
 						{
 							SMSDialogInfoReceived?.Invoke(this, dataList.ToList());
 						}
@@ -1345,7 +1346,7 @@ namespace Midanix.Plus.Models.Core
 				}
 			}
 
-			var acceptMsg = new PhoneInfoMessage { ID = this.ContextID };
+			var acceptMsg = new PhoneInfoMessage { ID = this.LocalDevice.ID };
 			this.SocketChannel.SendCommand(acceptMsg);
 		}
 
@@ -1371,7 +1372,7 @@ namespace Midanix.Plus.Models.Core
 				}
 			}
 
-			var acceptMsg = new PhoneInfoMessage { ID = this.ContextID };
+			var acceptMsg = new PhoneInfoMessage { ID = this.LocalDevice.ID };
 			this.SocketChannel.SendCommand(acceptMsg);
 		}
 
@@ -1398,7 +1399,7 @@ namespace Midanix.Plus.Models.Core
 				this.UpdateTransferState();
 			}
 
-			var acceptMsg = new PhoneInfoMessage { ID = this.ContextID };
+			var acceptMsg = new PhoneInfoMessage { ID = this.LocalDevice.ID };
 			this.SocketChannel.SendCommand(acceptMsg);
 		}
 

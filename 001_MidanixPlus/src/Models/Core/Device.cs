@@ -3,7 +3,6 @@ using Midanix.Plus.Models.Protocol;
 using GalaSoft.MvvmLight;
 using System.Net;
 using GalaSoft.MvvmLight.Command;
-using Midanix.Plus.Services;
 
 namespace Midanix.Plus.Models.Core
 {

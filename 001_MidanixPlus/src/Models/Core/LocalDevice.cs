@@ -175,7 +175,7 @@ namespace Midanix.Plus.Models.Core
                     {
                         Name = desc,
                         IsWorking = true,
-                        Type = adapter.NetworkInterfaceType == NetworkInterfaceType.Wireless80211 ? NetworkType.Wlan : NetworkType.Lan,
+                        Type = adapter.NetworkInterfaceType == NetworkInterfaceType.Wireless80211 ? NetworkType.Wireless : NetworkType.Ethernet,
                         IpEndPoint = new IPEndPoint(ip, 0),
                         Gateway = gateway,
                         Mask = ipmask,

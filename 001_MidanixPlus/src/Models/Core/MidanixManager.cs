@@ -4,7 +4,7 @@ using Midanix.Plus.Models.Channel;
 using Midanix.Plus.Models.Protocol;
 using Midanix.Plus.Security;
 using GalaSoft.MvvmLight.Messaging;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using NLog;
 using Midanix.Plus.Models.Setting;
 using Midanix.Plus.Models.Metrics;
@@ -187,8 +187,8 @@ namespace Midanix.Plus.Models.Core
 
         public void Reject(CoreContext context)
         {
-            // An agreed or established pairing cannot be rejected from here.
-            if (context.State == ContextState.Connected || context.State == ContextState.SecuredConnected)
+            // An established pairing cannot be rejected from here.
+            if (context.State == ContextState.Connected)
             {
                 return;
             }

@@ -1,7 +1,7 @@
 using Midanix.Plus.Models.Protocol;
 using Midanix.Plus.Models.Setting;
 using GalaSoft.MvvmLight;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using System.IO;
 using Midanix.Plus.Util;
 

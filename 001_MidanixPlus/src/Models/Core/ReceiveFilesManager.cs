@@ -1,6 +1,6 @@
 using Midanix.Plus.Models.Protocol;
 using Midanix.Plus.Models.Setting;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using NLog;
 using System;
 using System.Collections.Generic;

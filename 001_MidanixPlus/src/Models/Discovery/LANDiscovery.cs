@@ -334,12 +334,12 @@ namespace Midanix.Plus.Models.Discovery {
                         var message = Convertor.FromJson<BroadcastMessage>(jsonText);
                         if (message != null && message.MsgType == MessageType.Broadcast) {
                             var device = Device.FromMessage(message, remoteEndPoint);
-                            if (this.pcAdvertising) {
+                            if (this.pcAdvertising && !message.IsBack) {
                                 // Replying straight to the sender happens only while advertising.
                                 // The sender then learns of this machine without waiting for its
                                 // next broadcast round.
-                                message = new BroadcastMessage(this.localDevice, DeviceState.Online, true);
-                                packetBytes = new GeneralPacket(message).ToBytes();
+                                var reply = new BroadcastMessage(this.localDevice, DeviceState.Online, true);
+                                packetBytes = new GeneralPacket(reply).ToBytes();
                                 this.pcListenerClient.Send(packetBytes, packetBytes.Length, remoteEndPoint);
                             }
 
@@ -412,7 +412,7 @@ namespace Midanix.Plus.Models.Discovery {
                         var message = Convertor.FromJson<BroadcastMessage>(jsonText);
                         if (message != null && message.MsgType == MessageType.Broadcast) {
                             Device.FromMessage(message, remoteEndPoint);
-                            if (this.mobileAdvertising) {
+                            if (this.mobileAdvertising && !message.IsBack) {
                                 message = new BroadcastMessage(this.localDevice, DeviceState.Online, true);
                                 packetBytes = new GeneralPacket(message).ToBytes();
                                 this.mobileListenerClient.Send(packetBytes, packetBytes.Length, remoteEndPoint);

@@ -7,5 +7,8 @@ namespace Midanix.Plus.Models.Network
         NoAdapter,
         SoftAPFailed,
         SoftAPSuccess,
+        Initial,
+        Success,
+        NoConnection,
     };
 }

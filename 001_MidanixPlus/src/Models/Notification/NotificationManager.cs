@@ -3,7 +3,7 @@ using Midanix.Plus.Foundation.Notification;
 using Midanix.Plus.Models.Metrics;
 using Midanix.Plus.Properties;
 using Midanix.Plus.Resources.Strings;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using System;
 using System.Reflection;
 using System.Windows.Forms;

@@ -9,7 +9,7 @@ namespace Midanix.Plus.Models.Protocol
     class AcceptMessage : Message
     {
         internal AcceptMessage()
-            : base(MessageType.ConnectAccept)
+            : base(MessageType.Accept)
         {
         }
 

@@ -9,7 +9,7 @@ namespace Midanix.Plus.Models.Protocol
     class CancelMessage : Message
     {
         public CancelMessage()
-            : base(MessageType.ConnectCancel)
+            : base(MessageType.Cancel)
         {
 
         }

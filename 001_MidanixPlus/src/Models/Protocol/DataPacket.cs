@@ -14,7 +14,7 @@ namespace Midanix.Plus.Models.Protocol
         }
 
         internal DataPacket()
-            : base(PacketType.Data, MessageType.FileData_TEMP)
+            : base(PacketType.Data, MessageType.FileData)
         {
 
         }

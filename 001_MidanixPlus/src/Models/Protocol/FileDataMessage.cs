@@ -69,39 +69,39 @@ namespace Midanix.Plus.Models.Protocol
 
             //TransferID Length
             byte[] idBytes = Encoding.Unicode.GetBytes(ID);
-            AppendBytes(BitConverter.GetBytes(idBytes.Length), buffer, ref startIndex);
+            PacketBase.AppendBytes(BitConverter.GetBytes(idBytes.Length), buffer, ref startIndex);
 
             //TransferID
-            AppendBytes(idBytes, buffer, ref startIndex);
+            PacketBase.AppendBytes(idBytes, buffer, ref startIndex);
 
             byte[] fileIdBytes = Encoding.Unicode.GetBytes(FileID);
-            AppendBytes(BitConverter.GetBytes(fileIdBytes.Length), buffer, ref startIndex);
-            AppendBytes(fileIdBytes, buffer, ref startIndex);
+            PacketBase.AppendBytes(BitConverter.GetBytes(fileIdBytes.Length), buffer, ref startIndex);
+            PacketBase.AppendBytes(fileIdBytes, buffer, ref startIndex);
 
             //relativePath Length
             byte[] relativePathBytes = Encoding.Unicode.GetBytes(RelativePath);
-            AppendBytes(BitConverter.GetBytes(relativePathBytes.Length), buffer, ref startIndex);
+            PacketBase.AppendBytes(BitConverter.GetBytes(relativePathBytes.Length), buffer, ref startIndex);
 
             // An empty path adds no bytes, so the zero prefix alone marks it.
             if (!string.IsNullOrEmpty(RelativePath))
             {
                 //relativePath
-                AppendBytes(relativePathBytes, buffer, ref startIndex);
+                PacketBase.AppendBytes(relativePathBytes, buffer, ref startIndex);
             }
 
             byte[] fileNameBytes = Encoding.Unicode.GetBytes(FileName);
-            AppendBytes(BitConverter.GetBytes(fileNameBytes.Length), buffer, ref startIndex);
+            PacketBase.AppendBytes(BitConverter.GetBytes(fileNameBytes.Length), buffer, ref startIndex);
             if (!string.IsNullOrEmpty(FileName))
             {
-                AppendBytes(fileNameBytes, buffer, ref startIndex);
+                PacketBase.AppendBytes(fileNameBytes, buffer, ref startIndex);
             }
 
-            AppendBytes(BitConverter.GetBytes(Offset), buffer, ref startIndex);
-            AppendBytes(BitConverter.GetBytes(BuffLength), buffer, ref startIndex);
-            AppendBytes(BitConverter.GetBytes(FileLength), buffer, ref startIndex);
+            PacketBase.AppendBytes(BitConverter.GetBytes(Offset), buffer, ref startIndex);
+            PacketBase.AppendBytes(BitConverter.GetBytes(BuffLength), buffer, ref startIndex);
+            PacketBase.AppendBytes(BitConverter.GetBytes(FileLength), buffer, ref startIndex);
             // Data is written whole, but FromBytes takes only BuffLength bytes. BuffLength must
             // therefore equal Data.Length.
-            AppendBytes(Data, buffer, ref startIndex);
+            PacketBase.AppendBytes(Data, buffer, ref startIndex);
             return buffer;
         }
 

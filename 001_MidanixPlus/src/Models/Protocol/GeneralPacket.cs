@@ -16,11 +16,11 @@ namespace Midanix.Plus.Models.Protocol
         }
 
         /// <summary>
-        /// The None types given to the base are replaced, because the parsed header is assigned
+        /// The types given to the base are placeholders, because the parsed header is assigned
         /// right after.
         /// </summary>
         internal GeneralPacket(PacketHeader header)
-            : base(PacketType.None, MessageType.None)
+            : base(PacketType.General, MessageType.Ignore)
         {
             this.Header = header;
         }

@@ -6,7 +6,7 @@ namespace Midanix.Plus.Models.Protocol
     class HeartbeatPacket : PacketBase
     {
         internal HeartbeatPacket()
-            : base(PacketType.None, MessageType.None)
+            : base(PacketType.HeartBeat, MessageType.Ignore)
         {
         }
 

@@ -6,18 +6,17 @@ namespace Midanix.Plus.Models.Protocol
     [JsonObject(MemberSerialization.OptIn)]
     public class NotificationMessage : Message
     {
-        /// <summary>
-        /// Under opt-in serialization these properties carry no JsonProperty, so Json.NET neither
-        /// writes nor reads them.
-        /// </summary>
         public NotificationMessage() : base(MessageType.Notification)
         {
         }
 
+        [JsonProperty("icon")]
         public byte[] Icon { get; set; }
 
+        [JsonProperty("title")]
         public string Title { get; set; }
 
+        [JsonProperty("text")]
         public string Text { get; set; }
     }
 }

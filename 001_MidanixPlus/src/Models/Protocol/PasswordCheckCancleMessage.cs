@@ -14,7 +14,7 @@ namespace Midanix.Plus.Models.Protocol
         /// </summary>
         [JsonConstructor]
         protected PasswordCheckCancleMessage()
-            : base(MessageType.PasswordCheckCancle)
+            : base(MessageType.PasswordCheckCancel)
         {
 
         }
@@ -23,7 +23,7 @@ namespace Midanix.Plus.Models.Protocol
         /// Name is sent as "name" and identifies the device that cancelled.
         /// </summary>
         public PasswordCheckCancleMessage(string userName)
-            : base(MessageType.PasswordCheckCancle)
+            : base(MessageType.PasswordCheckCancel)
         {
             this.Name = userName;
         }

@@ -14,7 +14,7 @@ namespace Midanix.Plus.Models.Protocol
         /// </summary>
         [JsonConstructor]
         protected PasswordCheckNeedMessage()
-            : base(MessageType.PasswordCheckNeed)
+            : base(MessageType.PasswordCheckRequire)
         {
 
         }
@@ -23,7 +23,7 @@ namespace Midanix.Plus.Models.Protocol
         /// Name is sent as "name" and identifies the device asking for PIN verification.
         /// </summary>
         public PasswordCheckNeedMessage(string userName)
-            : base(MessageType.PasswordCheckNeed)
+            : base(MessageType.PasswordCheckRequire)
         {
             this.Name = userName;
         }

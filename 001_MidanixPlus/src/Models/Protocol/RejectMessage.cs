@@ -9,7 +9,7 @@ namespace Midanix.Plus.Models.Protocol
     class RejectMessage : Message
     {
         internal RejectMessage()
-            : base(MessageType.ConnectReject)
+            : base(MessageType.Reject)
         {
         }
     }

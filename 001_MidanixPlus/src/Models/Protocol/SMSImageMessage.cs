@@ -83,24 +83,24 @@ namespace Midanix.Plus.Models.Protocol
         public override byte[] ToBytes()
         {
             // Order: int32 byte count of the UTF-16 id, then the id bytes, Token, PackageIndex,
-            // PackageTotalCount, Offset, Type as two bytes, TotalDataLength, Data.Length and Data.
+            // PackageTotalCount, Offset, Type as one byte, TotalDataLength, Data.Length and Data.
             // Integers use BitConverter's machine byte order. With a 36-char id, the header is 4 +
-            // 72 + 16 + 2 + 8 = 102 bytes, leaving 8082 for data.
+            // 72 + 16 + 1 + 8 = 101 bytes, leaving 8083 for data.
             byte[] buffer = new byte[8184];
             int startIndex = 0;
             //ContextId Length
             byte[] contextIdBytes = Encoding.Unicode.GetBytes(ID);
-            AppendBytes(BitConverter.GetBytes(contextIdBytes.Length), buffer, ref startIndex);
+            PacketBase.AppendBytes(BitConverter.GetBytes(contextIdBytes.Length), buffer, ref startIndex);
             //ContextId
-            AppendBytes(contextIdBytes, buffer, ref startIndex);
-            AppendBytes(BitConverter.GetBytes(Token), buffer, ref startIndex);
-            AppendBytes(BitConverter.GetBytes(PackageIndex), buffer, ref startIndex);
-            AppendBytes(BitConverter.GetBytes(PackageTotalCount), buffer, ref startIndex);
-            AppendBytes(BitConverter.GetBytes(Offset), buffer, ref startIndex);
-            AppendBytes(BitConverter.GetBytes((short)Type), buffer, ref startIndex);
-            AppendBytes(BitConverter.GetBytes(TotalDataLength), buffer, ref startIndex);
-            AppendBytes(BitConverter.GetBytes(Data.Length), buffer, ref startIndex);
-            AppendBytes(Data, buffer, ref startIndex);
+            PacketBase.AppendBytes(contextIdBytes, buffer, ref startIndex);
+            PacketBase.AppendBytes(BitConverter.GetBytes(Token), buffer, ref startIndex);
+            PacketBase.AppendBytes(BitConverter.GetBytes(PackageIndex), buffer, ref startIndex);
+            PacketBase.AppendBytes(BitConverter.GetBytes(PackageTotalCount), buffer, ref startIndex);
+            PacketBase.AppendBytes(BitConverter.GetBytes(Offset), buffer, ref startIndex);
+            PacketBase.AppendBytes(new[] { (byte)Type }, buffer, ref startIndex);
+            PacketBase.AppendBytes(BitConverter.GetBytes(TotalDataLength), buffer, ref startIndex);
+            PacketBase.AppendBytes(BitConverter.GetBytes(Data.Length), buffer, ref startIndex);
+            PacketBase.AppendBytes(Data, buffer, ref startIndex);
             return buffer;
         }
 

@@ -44,7 +44,7 @@ namespace Midanix.Plus.Models.Protocol
             PacketBase.AppendBytes(BitConverter.GetBytes(mediaId.Length), byteBuffer, ref curIndex);
             PacketBase.AppendBytes(mediaId, byteBuffer, ref curIndex);
 
-            PacketBase.AppendBytes(BitConverter.GetBytes((short)Response), byteBuffer, ref curIndex);
+            PacketBase.AppendBytes(new[] { (byte)Response }, byteBuffer, ref curIndex);
             PacketBase.AppendBytes(BitConverter.GetBytes(Thumbnail.Length), byteBuffer, ref curIndex);
             PacketBase.AppendBytes(Thumbnail, byteBuffer, ref curIndex);
 

@@ -2,7 +2,7 @@ namespace Midanix.Plus.Models.SMS
 {
     public enum SMS_Protocol
     {
-        SMS_RPOTO,
+        SMS_PROTO,
         MMS_PROTO,
     }
 }

@@ -4,7 +4,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Threading;
 using Midanix.Plus.Models.SMS;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using System.Windows.Interactivity;
 
 namespace Midanix.Plus.Views.Behaviors

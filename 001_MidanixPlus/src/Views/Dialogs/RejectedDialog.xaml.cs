@@ -1,6 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
-using Midanix.Plus.Resources;
+using Strings = Midanix.Plus.Resources.Strings;
 
 namespace Midanix.Plus.Views.Dialogs
 {

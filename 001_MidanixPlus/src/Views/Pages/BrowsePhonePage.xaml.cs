@@ -1,4 +1,4 @@
-using Midanix.Plus.Resources.Strings;
+using Strings = Midanix.Plus.Resources.Strings;
 using Midanix.Plus.Views.Dialogs;
 using GalaSoft.MvvmLight.Messaging;
 using GalaSoft.MvvmLight.Threading;
@@ -36,11 +36,9 @@ namespace Midanix.Plus.Views.Pages
                 // The message can arrive on any thread, so the dialog is built on the UI thread.
                 DispatcherHelper.CheckBeginInvokeOnUI(() =>
                 {
-                    // Owner is null when the parent is not a Window, and the dialog then opens
-                    // unowned.
                     var notification = new CommonMessageDialog(string.Format(Strings.Dialog.NoEnoughSpace, diskName), null)
                     {
-                        Owner = this.Parent as Window
+                        Owner = Window.GetWindow(this)
                     };
                     notification.ShowDialog();
                 });

@@ -1,11 +1,11 @@
 using Midanix.Plus.Models.Metrics;
-using Midanix.Plus.Resources.Strings;
+using Strings = Midanix.Plus.Resources.Strings;
 using Midanix.Plus.Util;
 using Midanix.Plus.ViewModels;
 using Midanix.Plus.Views.Dialogs;
 using GalaSoft.MvvmLight.Messaging;
 using GalaSoft.MvvmLight.Threading;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using System.Windows;
 using System.Windows.Controls;
 
@@ -87,7 +87,7 @@ namespace Midanix.Plus.Views.Pages
 
                 tryagaindialog = new CommunicationDialog(Strings.Dialog.CheckChannel, Strings.Dialog.CheckChannelDescription, false)
                 {
-                    Owner = this.Parent as Window
+                    Owner = Window.GetWindow(this)
                 };
                 var result = tryagaindialog.ShowDialog();
                 // A null dialog result counts as false.
@@ -110,7 +110,7 @@ namespace Midanix.Plus.Views.Pages
                 
                 tryagaindialog = new CommunicationDialog(Strings.Dialog.SomethingWrong, "", true)
                 {
-                    Owner = this.Parent as Window
+                    Owner = Window.GetWindow(this)
                 };
                 var result = tryagaindialog.ShowDialog();
                 message.Execute(result.HasValue ? result.Value : false);

@@ -39,8 +39,7 @@ namespace Midanix.Plus.Views.Pages
         {
             DispatcherHelper.CheckBeginInvokeOnUI(() =>
             {
-                var parentWindow = this.Parent as Window;
-                // If the parent is not a Window, nothing is closed.
+                var parentWindow = Window.GetWindow(this);
                 if (parentWindow?.OwnedWindows != null)
                     foreach (Window window in parentWindow?.OwnedWindows)
                     {
@@ -52,7 +51,7 @@ namespace Midanix.Plus.Views.Pages
 
                 var notification = new RejectedDialog(message.Notification)
                 {
-                    Owner = this.Parent as Window
+                    Owner = Window.GetWindow(this)
                 };
                 notification.ShowDialog();
                 message.Execute(true);
@@ -65,7 +64,7 @@ namespace Midanix.Plus.Views.Pages
             {
                 var result = new ConnectingDialog()
                 {
-                    Owner = this.Parent as Window
+                    Owner = Window.GetWindow(this)
                 }.ShowDialog();
                 // A null result counts as false.
                 message.Execute(result.HasValue ? result.Value : false);

@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using Midanix.Plus.Models.Domain;
 using Midanix.Plus.ViewModels;
 using Midanix.Plus.Views.CustomControls.EmojiTextBox;
 

@@ -4,7 +4,6 @@ using System.Windows.Controls;
 using Midanix.Plus.Util;
 using Midanix.Plus.ViewModels;
 using Midanix.Plus.Views.CustomControls.MidanixWindow;
-using Midanix.Plus.Views.Messages;
 using Midanix.Plus.Views.Dialogs;
 using GalaSoft.MvvmLight.Messaging;
 using System.ComponentModel;
@@ -12,8 +11,7 @@ using Midanix.Plus.Models.Setting;
 using GalaSoft.MvvmLight.Threading;
 using Midanix.Plus.Resources.Strings;
 using Midanix.Plus.Models.Core;
-using Microsoft.Practices.ServiceLocation;
-using Midanix.Plus.Services;
+using CommonServiceLocator;
 
 namespace Midanix.Plus.Views.Windows
 {

@@ -3,7 +3,6 @@ using System.Windows.Controls;
 
 using GalaSoft.MvvmLight.Threading;
 
-using Midanix.Plus.Messaging;
 using Midanix.Plus.Resources.Strings;
 using Midanix.Plus.ViewModels;
 using Microsoft.Win32;

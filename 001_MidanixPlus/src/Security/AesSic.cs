@@ -1,0 +1,76 @@
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Crypto.Modes;
+using Org.BouncyCastle.Crypto.Parameters;
+using System;
+using System.Security.Cryptography;
+
+namespace Midanix.Plus.Security
+{
+    /// <summary>
+    /// AES in SIC (counter) mode, with one counter for what is sent and one for what is received.
+    /// No IV goes over the wire: both ends take it from the first 16 bytes of SHA-256(key).
+    /// </summary>
+    public class AesSic
+    {
+        private readonly SicBlockCipher encryptor;
+        private readonly SicBlockCipher decryptor;
+
+        public AesSic(byte[] key)
+        {
+            Key = key;
+            encryptor = CreateCipher(key);
+            decryptor = CreateCipher(key);
+        }
+
+        public byte[] Key { get; private set; }
+
+        public byte[] Encrypt(byte[] data)
+        {
+            return Process(encryptor, data);
+        }
+
+        public byte[] Decrypt(byte[] data)
+        {
+            return Process(decryptor, data);
+        }
+
+        /// <summary>
+        /// Rewinds decryption to the first block, so bytes decrypted on trial can be decrypted
+        /// again. Encryption goes on where it was.
+        /// </summary>
+        public void Reset()
+        {
+            decryptor.Reset();
+        }
+
+        private static SicBlockCipher CreateCipher(byte[] key)
+        {
+            byte[] iv;
+            using (var sha = SHA256.Create())
+            {
+                iv = sha.ComputeHash(key);
+            }
+            var cipher = new SicBlockCipher(AesUtilities.CreateEngine());
+            cipher.Init(true, new ParametersWithIV(new KeyParameter(key), iv, 0, 16));
+            return cipher;
+        }
+
+        /// <summary>
+        /// Output is as long as input. A last partial block uses up a whole counter block.
+        /// </summary>
+        private static byte[] Process(SicBlockCipher cipher, byte[] data)
+        {
+            var output = new byte[data.Length];
+            var block = new byte[16];
+            for (int offset = 0; offset < data.Length; offset += 16)
+            {
+                int length = Math.Min(16, data.Length - offset);
+                Array.Clear(block, 0, 16);
+                Array.Copy(data, offset, block, 0, length);
+                cipher.ProcessBlock(block, 0, block, 0);
+                Array.Copy(block, 0, output, offset, length);
+            }
+            return output;
+        }
+    }
+}

@@ -1,0 +1,98 @@
+// Stand-in for the CredentialManagement NuGet library (Windows Credential Manager wrapper): keeps each
+// credential in a file under the folder named by MIDANIX_CREDENTIAL_STORE.
+using System;
+using System.IO;
+
+namespace CredentialManagement
+{
+    /// <summary>
+    /// A generic credential kept by target name.
+    /// </summary>
+    public class Credential : IDisposable
+    {
+        public Credential()
+        {
+        }
+
+        public Credential(string username, string password, string target)
+        {
+            Username = username;
+            Password = password;
+            Target = target;
+        }
+
+        public string Target { get; set; }
+
+        public string Username { get; set; }
+
+        public string Password { get; set; }
+
+        /// <summary>
+        /// The folder credentials are kept in: MIDANIX_CREDENTIAL_STORE, else one under LocalApplicationData.
+        /// </summary>
+        internal static string StoreFolder
+        {
+            get
+            {
+                string folder = Environment.GetEnvironmentVariable("MIDANIX_CREDENTIAL_STORE");
+                return String.IsNullOrEmpty(folder)
+                    ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "CredentialStore")
+                    : folder;
+            }
+        }
+
+        internal static string FileOf(string target)
+        {
+            return Path.Combine(StoreFolder, Uri.EscapeDataString(target) + ".cred");
+        }
+
+        public bool Save()
+        {
+            if (String.IsNullOrEmpty(Target))
+            {
+                return false;
+            }
+            Directory.CreateDirectory(StoreFolder);
+            using (var writer = new BinaryWriter(File.Create(FileOf(Target))))
+            {
+                writer.Write(Username ?? String.Empty);
+                writer.Write(Password ?? String.Empty);
+            }
+            return true;
+        }
+
+        public bool Load()
+        {
+            if (!Exists())
+            {
+                return false;
+            }
+            using (var reader = new BinaryReader(File.OpenRead(FileOf(Target))))
+            {
+                Username = reader.ReadString();
+                Password = reader.ReadString();
+            }
+            return true;
+        }
+
+        public bool Delete()
+        {
+            if (!Exists())
+            {
+                return false;
+            }
+            File.Delete(FileOf(Target));
+            return true;
+        }
+
+        public bool Exists()
+        {
+            return !String.IsNullOrEmpty(Target) && File.Exists(FileOf(Target));
+        }
+
+        public void Dispose()
+        {
+            Password = null;
+        }
+    }
+}

@@ -1,0 +1,68 @@
+using Midanix.Plus.Models.Channel;
+using Midanix.Plus.Models.Protocol;
+using Midanix.Plus.Security;
+using System;
+using System.Collections.Concurrent;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using Xunit;
+
+namespace Midanix.Plus.App.Tests
+{
+    public class ChannelTests
+    {
+        /// <summary>
+        /// The PC side gets its cipher as ChannelManager gives it to a phone link: the first
+        /// packet is decrypted on trial, then again after Reset.
+        /// </summary>
+        [Fact]
+        public void AesSicChannelsCarryGeneralAndFileDataBothWays()
+        {
+            byte[] key = Enumerable.Range(0, 32).Select(i => (byte)i).ToArray();
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var phoneClient = new TcpClient();
+            phoneClient.Connect(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port);
+            var pcClient = listener.AcceptTcpClient();
+            listener.Stop();
+
+            var phone = new SocketChannel(phoneClient, true) { AesSic = new AesSic(key) };
+            var pc = new SocketChannel(pcClient, false);
+            pc.FirstPacketArrived += bytes =>
+            {
+                var aes = new AesSic(key);
+                PacketHeader.Parse(aes.Decrypt(bytes));
+                return aes;
+            };
+            var received = new BlockingCollection<string>();
+            foreach (var channel in new[] { phone, pc })
+            {
+                channel.RegisterHandler(MessageType.Accept, json => received.Add(json));
+                channel.RegisterHandler(MessageType.FileData, (Action<DataMessage>)(m =>
+                    received.Add(((FileDataMessage)m).FileName + ":" + string.Join(",", ((FileDataMessage)m).Data))));
+                channel.Start();
+            }
+            try
+            {
+                foreach (var (sender, name) in new[] { (phone, "phone"), (pc, "pc") })
+                {
+                    sender.SendCommand(new AcceptMessage { ID = name, RunToken = "token" });
+                    sender.SendData(new FileDataMessage("context", "file", "", name + ".txt")
+                    {
+                        Data = new byte[] { 1, 2, 3 }, BuffLength = 3, FileLength = 3
+                    });
+                    Assert.True(received.TryTake(out string json, 10000));
+                    Assert.Equal("{\"runToken\":\"token\",\"id\":\"" + name + "\"}", json);
+                    Assert.True(received.TryTake(out string data, 10000));
+                    Assert.Equal(name + ".txt:1,2,3", data);
+                }
+            }
+            finally
+            {
+                phone.Close();
+                pc.Close();
+            }
+        }
+    }
+}

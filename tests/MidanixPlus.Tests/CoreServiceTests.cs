@@ -1,0 +1,56 @@
+using System;
+using System.Reflection;
+using Microsoft.Win32;
+using Midanix.Plus.Foundation.Native;
+using Midanix.Plus.Service;
+using Xunit;
+
+namespace Midanix.Plus.Tests
+{
+    /// <summary>
+    /// Starts the Windows service class in process (OnStart opens the net.pipe host); Mono keeps the
+    /// registry under MONO_REGISTRY_PATH.
+    /// </summary>
+    public class CoreServiceTests
+    {
+        private const string Key = @"SOFTWARE\Evritra\Midanix";
+
+        [Theory]
+        // Mono cannot decode an enum of an assembly whose name has a '+' in an attribute, so the state is an int.
+        [InlineData("1", (int)NativeMethods.WlanHostedNetworkState.Active, null)]
+        [InlineData("0", -1, "0")]
+        [InlineData(null, -1, null)]
+        public void StartRestoresOnlyASavedRunningHotspot(string saved, int expected, string left)
+        {
+            string currentDirectory = Environment.CurrentDirectory;
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(Key))
+            {
+                if (saved != null)
+                {
+                    key.SetValue("ResumeHotspot", saved, RegistryValueKind.String);
+                }
+            }
+            Type type = typeof(HostedNetworkService).Assembly.GetType("Midanix.Plus.Service.CoreService");
+            var core = (IDisposable)Activator.CreateInstance(type, true);
+            try
+            {
+                type.GetMethod("OnStart", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(core, new object[] { new string[0] });
+
+                var service = (HostedNetworkService)type.GetField("service", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(core);
+                Assert.Equal(expected, (int)service.GetHostedNetworkStatus());
+                using (RegistryKey key = Registry.LocalMachine.OpenSubKey(Key))
+                {
+                    Assert.Equal(left, key.GetValue("ResumeHotspot"));
+                }
+            }
+            finally
+            {
+                // Closes the net.pipe host and disposes the hotspot service.
+                type.GetMethod("OnShutdown", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(core, null);
+                core.Dispose();
+                Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\Evritra", false);
+                Environment.CurrentDirectory = currentDirectory;
+            }
+        }
+    }
+}
