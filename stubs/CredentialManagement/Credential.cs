@@ -1,5 +1,6 @@
 // Stand-in for the CredentialManagement NuGet library (Windows Credential Manager wrapper): keeps each
-// credential in a file under the folder named by MIDANIX_CREDENTIAL_STORE.
+// credential in a file under the folder named by MIDANIX_CREDENTIAL_STORE (the escaped target + ".cred",
+// holding the user name, a newline and the password).
 using System;
 using System.IO;
 
@@ -53,11 +54,7 @@ namespace CredentialManagement
                 return false;
             }
             Directory.CreateDirectory(StoreFolder);
-            using (var writer = new BinaryWriter(File.Create(FileOf(Target))))
-            {
-                writer.Write(Username ?? String.Empty);
-                writer.Write(Password ?? String.Empty);
-            }
+            File.WriteAllText(FileOf(Target), Username + "\n" + Password);
             return true;
         }
 
@@ -67,11 +64,10 @@ namespace CredentialManagement
             {
                 return false;
             }
-            using (var reader = new BinaryReader(File.OpenRead(FileOf(Target))))
-            {
-                Username = reader.ReadString();
-                Password = reader.ReadString();
-            }
+            string text = File.ReadAllText(FileOf(Target));
+            int newLine = text.IndexOf('\n');
+            Username = newLine < 0 ? text : text.Substring(0, newLine);
+            Password = newLine < 0 ? String.Empty : text.Substring(newLine + 1);
             return true;
         }
 

@@ -1,4 +1,5 @@
 using System;
+using System.IO.Pipes;
 using System.Reflection;
 using Microsoft.Win32;
 using Midanix.Plus.Foundation.Native;
@@ -47,6 +48,14 @@ namespace Midanix.Plus.Tests
             {
                 // Closes the net.pipe host and disposes the hotspot service.
                 type.GetMethod("OnShutdown", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(core, null);
+                // Mono's net.pipe listener leaves its accept waiting after Close; one connection ends it.
+                foreach (string pipe in new[] { @"Midanix+\Service\HostedNetworkService", @"Midanix+\Service\HostedNetworkService\mex" })
+                {
+                    using (var client = new NamedPipeClientStream(pipe))
+                    {
+                        client.Connect(1000);
+                    }
+                }
                 core.Dispose();
                 Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\Evritra", false);
                 Environment.CurrentDirectory = currentDirectory;

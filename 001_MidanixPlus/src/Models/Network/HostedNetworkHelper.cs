@@ -20,7 +20,11 @@ namespace Midanix.Plus.Models.Network
         private static HostedNetworkProxy proxy;
 
         // 是否發現電腦支援此項技術
-        public static bool IsHostedNetworkAvailable { get; set; }
+        public static bool IsHostedNetworkAvailable
+        {
+            get { return ServiceProxy.IsEnabled; }
+            set { ServiceProxy.IsEnabled = value; }
+        }
 
         private static HostedNetworkProxy ServiceProxy
         {
@@ -47,7 +51,7 @@ namespace Midanix.Plus.Models.Network
                 proxy.Abort();
             }
 
-            proxy = new HostedNetworkProxy(Binding, Address);
+            proxy = new HostedNetworkProxy(Binding, Address) { IsEnabled = proxy?.IsEnabled ?? false };
             proxy.InnerChannel.Faulted += (sender, args) => InitializeClient();
         }
 

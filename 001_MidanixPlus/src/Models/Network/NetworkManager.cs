@@ -60,10 +60,13 @@ namespace Midanix.Plus.Models.Network
                 {
                     IsHotspotStarted = Task.Run(() =>
                     {
+                        // The calls reach the hotspot service only once it has answered.
+                        HostedNetworkHelper.IsHostedNetworkAvailable = true;
+                        HostedNetworkHelper.IsHostedNetworkAvailable = HostedNetworkHelper.HostedNetworkAuthentication != null;
                         HostedNetworkHelper.HostedNetworkSSID = ssid;
                         HostedNetworkHelper.HostedNetworkPresharedKey = key;
                         HostedNetworkHelper.StartHostedNetwork();
-                    }).Wait(timeoutMs);
+                    }).Wait(timeoutMs) && HostedNetworkHelper.IsHostedNetworkAvailable;
                 }
                 catch (Exception ex)
                 {
