@@ -1,11 +1,15 @@
 // Stand-in for the sign-in service's account lookup, which is not rebuilt here: a small HTTP
-// listener on 127.0.0.1 that answers every request carrying a token with the identity XML the
-// app reads (IdentityInfo/AccountID, Username, verified), built from that token.
+// server on 127.0.0.1 that answers every request carrying a token with the identity XML the
+// app reads (IdentityInfo/AccountID, Username, verified), built from that token. It reads the
+// request itself, since Mono's HttpListener refuses the app's empty POST (no Content-Length).
 using System;
+using System.IO;
 using System.Net;
+using System.Net.Sockets;
 using System.Security;
 using System.Security.Cryptography;
 using System.Text;
+using System.Web;
 
 namespace EvritraID
 {
@@ -15,34 +19,46 @@ namespace EvritraID
     /// </summary>
     public class SignInServer : IDisposable
     {
-        private readonly HttpListener listener = new HttpListener();
+        private readonly TcpListener listener;
 
         public SignInServer(string prefix)
         {
-            listener.Prefixes.Add(prefix);
+            var uri = new Uri(prefix);
+            listener = new TcpListener(IPAddress.Parse(uri.Host), uri.Port);
             listener.Start();
-            listener.BeginGetContext(OnRequest, null);
+            listener.BeginAcceptTcpClient(OnRequest, null);
         }
 
         private void OnRequest(IAsyncResult ar)
         {
-            HttpListenerContext context;
+            TcpClient client;
             try
             {
-                context = listener.EndGetContext(ar);
-                listener.BeginGetContext(OnRequest, null);
+                client = listener.EndAcceptTcpClient(ar);
+                listener.BeginAcceptTcpClient(OnRequest, null);
             }
             catch (Exception)
             {
                 return;
             }
 
-            string token = context.Request.QueryString["token"];
-            byte[] body = Encoding.UTF8.GetBytes(string.IsNullOrEmpty(token) ? "<IdentityInfo />" : IdentityOf(token));
-            context.Response.StatusCode = string.IsNullOrEmpty(token) ? 400 : 200;
-            context.Response.ContentType = "text/xml; charset=utf-8";
-            context.Response.OutputStream.Write(body, 0, body.Length);
-            context.Response.Close();
+            using (client)
+            using (var reader = new StreamReader(client.GetStream(), Encoding.ASCII))
+            {
+                string[] requestLine = (reader.ReadLine() ?? string.Empty).Split(' ');
+                while (!string.IsNullOrEmpty(reader.ReadLine()))
+                {
+                }
+
+                string token = requestLine.Length > 1
+                    ? HttpUtility.ParseQueryString(new Uri(new Uri("http://localhost"), requestLine[1]).Query)["token"]
+                    : null;
+                byte[] body = Encoding.UTF8.GetBytes(string.IsNullOrEmpty(token) ? "<IdentityInfo />" : IdentityOf(token));
+                byte[] head = Encoding.ASCII.GetBytes((string.IsNullOrEmpty(token) ? "HTTP/1.1 400 Bad Request" : "HTTP/1.1 200 OK") +
+                    "\r\nContent-Type: text/xml; charset=utf-8\r\nContent-Length: " + body.Length + "\r\nConnection: close\r\n\r\n");
+                client.GetStream().Write(head, 0, head.Length);
+                client.GetStream().Write(body, 0, body.Length);
+            }
         }
 
         /// <summary>
@@ -64,7 +80,7 @@ namespace EvritraID
 
         public void Dispose()
         {
-            listener.Close();
+            listener.Stop();
         }
 
         public static void Main(string[] args)

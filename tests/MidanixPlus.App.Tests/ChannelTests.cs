@@ -1,4 +1,5 @@
 using Midanix.Plus.Models.Channel;
+using Midanix.Plus.Models.Core;
 using Midanix.Plus.Models.Protocol;
 using Midanix.Plus.Security;
 using System;
@@ -6,6 +7,7 @@ using System.Collections.Concurrent;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using Xunit;
 
 namespace Midanix.Plus.App.Tests
@@ -63,6 +65,22 @@ namespace Midanix.Plus.App.Tests
                 phone.Close();
                 pc.Close();
             }
+        }
+
+        /// <summary>
+        /// Nobody listens on the desktop channel port of 127.0.0.1: each attempt is refused, the
+        /// channel gets no socket and faults as soon as it starts.
+        /// </summary>
+        [Fact]
+        public void RefusedConnectionGivesAChannelThatFaults()
+        {
+            var channel = new ChannelManager(null, null).CreateChannel(new Device { IPAddress = "127.0.0.1", Type = DeviceType.Desktop }, true);
+            var faulted = new ManualResetEventSlim();
+            channel.SocketFaulted += faulted.Set;
+            channel.Start();
+
+            Assert.Null(channel.RemoteEndPoint);
+            Assert.True(faulted.Wait(10000));
         }
     }
 }

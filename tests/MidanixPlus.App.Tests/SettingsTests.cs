@@ -1,0 +1,72 @@
+using Midanix.Plus.Models.Core;
+using Midanix.Plus.Models.Interface;
+using Midanix.Plus.Models.Setting;
+using Midanix.Plus.Properties;
+using System;
+using System.IO;
+using System.Linq;
+using Xunit;
+
+namespace System.Runtime.CompilerServices
+{
+    [AttributeUsage(AttributeTargets.Method)]
+    internal sealed class ModuleInitializerAttribute : Attribute { }
+}
+
+namespace Midanix.Plus.App.Tests
+{
+    /// <summary>
+    /// Mono keeps user settings below XDG_DATA_HOME, read once at the first use of the settings:
+    /// pointing it at a temporary folder before any test runs keeps every Save out of the home folder.
+    /// </summary>
+    internal static class TemporarySettingsFolder
+    {
+        [System.Runtime.CompilerServices.ModuleInitializer]
+        internal static void Set()
+        {
+            string before = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+            string folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", folder);
+            AppDomain.CurrentDomain.DomainUnload += (sender, args) =>
+            {
+                Environment.SetEnvironmentVariable("XDG_DATA_HOME", before);
+                if (Directory.Exists(folder))
+                    Directory.Delete(folder, true);
+            };
+        }
+    }
+
+    public class SettingsTests
+    {
+        /// <summary>
+        /// Adding a known device again renames it and a second sync setting for it replaces the
+        /// first; what was saved is what the managers read after the reload.
+        /// </summary>
+        [Fact]
+        public void TrustedDeviceAndItsSyncSettingAreKeptAcrossAReload()
+        {
+            Settings.Default.FirstRun = false;
+            string peers = Settings.Default.PeerMobileID, syncs = Settings.Default.AutoSyncSetting;
+            try
+            {
+                new PeerMobileIDManager(null).Add(new TrustDevice { ID = "phone-1", Name = "Phone" });
+                new PeerMobileIDManager(null).Add(new TrustDevice { ID = "phone-1", Name = "My phone" });
+                new AutoSyncSettingManager().AddOrUpdate(new AutoSyncProperty { ID = "phone-1", Action = AutoSyncActionType.Copy, Kinds = AutoSyncKindType.Photo });
+                new AutoSyncSettingManager().AddOrUpdate(new AutoSyncProperty { ID = "phone-1", Action = AutoSyncActionType.Move, Kinds = AutoSyncKindType.Photo | AutoSyncKindType.Video });
+
+                Settings.Default.Reload();
+
+                TrustDevice device = new PeerMobileIDManager(null).TrustDevices.Single();
+                AutoSyncProperty sync = new AutoSyncSettingManager().Get("phone-1");
+                Assert.Equal(new object[] { "phone-1", "My phone", AutoSyncActionType.Move, AutoSyncKindType.Photo | AutoSyncKindType.Video },
+                    new object[] { device.ID, device.Name, sync.Action, sync.Kinds });
+            }
+            finally
+            {
+                Settings.Default.PeerMobileID = peers;
+                Settings.Default.AutoSyncSetting = syncs;
+                Settings.Default.Save();
+            }
+        }
+    }
+}
