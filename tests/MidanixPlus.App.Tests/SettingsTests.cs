@@ -27,12 +27,15 @@ namespace Midanix.Plus.App.Tests
             string before = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
             string folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", folder);
-            AppDomain.CurrentDomain.DomainUnload += (sender, args) =>
+            EventHandler restore = (sender, args) =>
             {
                 Environment.SetEnvironmentVariable("XDG_DATA_HOME", before);
                 if (Directory.Exists(folder))
                     Directory.Delete(folder, true);
             };
+            // The runner's own domain is never unloaded: there the process exit cleans up.
+            AppDomain.CurrentDomain.DomainUnload += restore;
+            AppDomain.CurrentDomain.ProcessExit += restore;
         }
     }
 
