@@ -158,14 +158,33 @@ namespace Midanix.Plus
         /// </summary>
         private void ExitApp()
         {
-            ViewModelLocator locator = (ViewModelLocator)Resources["Locator"];
-            foreach (ViewModelBase viewModel in new ViewModelBase[] { locator.Connection, locator.Discover, locator.Navigation, locator.Setting, locator.Metrics })
-            {
-                viewModel.Cleanup();
-            }
+            Cleanup<ConnectionViewModel>();
+            Cleanup<DiscoverViewModel>();
+            Cleanup<NavigationViewModel>();
+            Cleanup<SettingViewModel>();
+            Cleanup<MetricsViewModel>();
             SimpleIoc.Default.GetInstance<MetricManager>().ReportRunTimeSinceLaunch(startTime);
-            notifyIcon.Dispose();
             Shutdown();
+        }
+
+        /// <summary>
+        /// Only a view model that exists is cleaned up; none is made for it.
+        /// </summary>
+        private static void Cleanup<T>() where T : ViewModelBase
+        {
+            if (SimpleIoc.Default.ContainsCreated<T>())
+            {
+                SimpleIoc.Default.GetInstance<T>().Cleanup();
+            }
+        }
+
+        /// <summary>
+        /// Every way out (tray, declined consent) takes the tray icon away.
+        /// </summary>
+        protected override void OnExit(ExitEventArgs e)
+        {
+            notifyIcon?.Dispose();
+            base.OnExit(e);
         }
     }
 }

@@ -81,7 +81,7 @@ namespace CredentialManagement
             return true;
         }
 
-        public bool Exists()
+        private bool Exists()
         {
             return !String.IsNullOrEmpty(Target) && File.Exists(FileOf(Target));
         }

@@ -16,7 +16,7 @@ namespace CredentialManagement
             Target = target;
         }
 
-        public string Target { get; set; }
+        private string Target { get; }
 
         public CredentialSet Load()
         {

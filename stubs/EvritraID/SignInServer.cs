@@ -15,7 +15,7 @@ namespace EvritraID
 {
     /// <summary>
     /// Answers account lookups; the setting EvritraIDGetAccountIDUrl points at it, e.g.
-    /// http://127.0.0.1:8765/accountid?token={0}.
+    /// http://127.0.0.1:8765/identity/account?token={0}.
     /// </summary>
     public class SignInServer : IDisposable
     {
@@ -89,7 +89,11 @@ namespace EvritraID
             using (new SignInServer(prefix))
             {
                 Console.WriteLine("Sign-in stand-in listening on " + prefix + " (Enter stops it)");
-                Console.ReadLine();
+                // Without a terminal (started in the background) it runs until it is killed.
+                if (Console.ReadLine() == null)
+                {
+                    System.Threading.Thread.Sleep(System.Threading.Timeout.Infinite);
+                }
             }
         }
     }

@@ -1,5 +1,6 @@
 // Stand-in for the maker's metrics client Evritra.QualityStats, which MetricManager loads by reflection:
-// instead of sending, it writes each event as one line to QualityStats.log in the install folder.
+// instead of sending, it writes each event as one line to QualityStats.log in the install folder
+// (or in the folder that QUALITYSTATS_FOLDER names, so a run can keep it in a temporary folder).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -26,7 +27,7 @@ namespace Evritra.QualityStats
             this.version = version;
             this.appId = appId;
             this.channel = channel;
-            logPath = Path.Combine(installFolder, "QualityStats.log");
+            logPath = Path.Combine(Environment.GetEnvironmentVariable("QUALITYSTATS_FOLDER") ?? installFolder, "QualityStats.log");
         }
 
         /// <summary>

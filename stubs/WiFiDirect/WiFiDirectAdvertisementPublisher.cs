@@ -18,8 +18,6 @@ namespace Windows.Devices.WiFiDirect
     public enum WiFiDirectError
     {
         Success,
-        RadioNotAvailable,
-        ResourceInUse,
     }
 
     /// <summary>

@@ -69,7 +69,7 @@ namespace Midanix.Plus.App.Tests
 
         /// <summary>
         /// Nobody listens on the desktop channel port of 127.0.0.1: each attempt is refused, the
-        /// channel gets no socket and faults as soon as it starts.
+        /// channel has no remote end and faults as soon as it starts.
         /// </summary>
         [Fact]
         public void RefusedConnectionGivesAChannelThatFaults()

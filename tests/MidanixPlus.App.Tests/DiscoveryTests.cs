@@ -29,7 +29,12 @@ namespace Midanix.Plus.App.Tests
             var local = new LocalDevice(new Configuration());
             local._IpEndPointExs = new[] { new EndPointEx("2001:db8::1") };
             discovery = new LANDiscovery(local, new PeerMobileIDManager(null));
-            discovery.DeviceStatusChanged += (device, state) => seen.Add(device.ID + ":" + state);
+            // Only the test's own peer counts; the listener is bound to every interface.
+            discovery.DeviceStatusChanged += (device, state) =>
+            {
+                if (device.IPAddress == "127.0.0.1")
+                    seen.Add(device.ID + ":" + state);
+            };
             discovery.StartPCListen();
             // Advertising, the listener answers each peer broadcast that is not itself a reply.
             discovery.StartPCBroadcast();

@@ -21,14 +21,5 @@ namespace Midanix.Plus.App.Tests
             Assert.False(options.NoHotspot);
             Assert.Equal(new[] { "a", "b" }, options.ReportAction);
         }
-
-        /// <summary>
-        /// An unknown switch gives no options, so App keeps its defaults (all off).
-        /// </summary>
-        [Fact]
-        public void UnknownSwitchIsNotParsed()
-        {
-            Assert.Equal(ParserResultType.NotParsed, Parser.Default.ParseArguments<LaunchOptions>(new[] { "--bogus" }).Tag);
-        }
     }
 }

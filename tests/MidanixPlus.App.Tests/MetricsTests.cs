@@ -11,16 +11,12 @@ namespace Midanix.Plus.App.Tests
 {
     /// <summary>
     /// MetricManager loads the QualityStats stand-in from beside the app; it appends each event to
-    /// QualityStats.log in the install folder, which under Mono is fixed below CommonApplicationData
-    /// (/usr/share). The test puts back that folder and log as it found them.
+    /// QualityStats.log, here in a temporary folder (QUALITYSTATS_FOLDER).
     /// </summary>
     public class MetricsTests : IDisposable
     {
         private const string NdpKey = @"SOFTWARE\Microsoft\NET Framework Setup\NDP\v4\Full";
-        private static readonly string Folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Evritra\\Midanix+\\");
-        private static readonly string Log = Path.Combine(Folder, "QualityStats.log");
-        private readonly bool folderExisted = Directory.Exists(Folder);
-        private readonly string logBefore = File.Exists(Log) ? File.ReadAllText(Log) : "";
+        private readonly string folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
         private readonly bool consent = Settings.Default.IsCollelctMetrics;
 
         public MetricsTests()
@@ -30,6 +26,7 @@ namespace Midanix.Plus.App.Tests
                 key.SetValue("Release", 461808);
             Settings.Default.FirstRun = false;
             Settings.Default.StickyMetricsData = "";
+            Environment.SetEnvironmentVariable("QUALITYSTATS_FOLDER", folder);
         }
 
         public void Dispose()
@@ -38,10 +35,9 @@ namespace Midanix.Plus.App.Tests
                 key.DeleteValue("Release");
             Settings.Default.IsCollelctMetrics = consent;
             Settings.Default.StickyMetricsData = "";
-            if (!folderExisted && Directory.Exists(Folder))
-                Directory.Delete(Folder, true);
-            else if (File.Exists(Log))
-                File.WriteAllText(Log, logBefore);
+            Environment.SetEnvironmentVariable("QUALITYSTATS_FOLDER", null);
+            if (Directory.Exists(folder))
+                Directory.Delete(folder, true);
         }
 
         /// <summary>
@@ -62,7 +58,8 @@ namespace Midanix.Plus.App.Tests
                 manager.IsEnabled = consentLater;
             }
 
-            string written = File.Exists(Log) ? File.ReadAllText(Log).Substring(logBefore.Length) : "";
+            string log = Path.Combine(folder, "QualityStats.log");
+            string written = File.Exists(log) ? File.ReadAllText(log) : "";
             var events = written.Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries).Select(line => line.Split('\t')[5]);
             Assert.Equal(expected, string.Join(",", events));
         }

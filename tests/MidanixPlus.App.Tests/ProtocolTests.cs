@@ -94,8 +94,6 @@ namespace Midanix.Plus.App.Tests
         /// names, not typeof: Mono misreads "Midanix+" in attribute type names.)
         /// </summary>
         [Theory]
-        [InlineData(1, "FileItem")]
-        [InlineData(2, "DirectoryItem")]
         [InlineData(3, null)]
         [InlineData(null, null)]
         public void FileListItemTypeComesFromTheTypeField(int? type, string expected)

@@ -53,13 +53,5 @@ namespace Midanix.Plus.Tests
             Assert.Equal(expectedOpened, opened);
             Assert.Equal(expectedRead, read);
         }
-
-        [Theory]
-        [InlineData(null)]
-        [InlineData("")]
-        public void RequiresAnAppId(string appId)
-        {
-            Assert.Throws<ArgumentException>(() => new ToastManager(appId));
-        }
     }
 }

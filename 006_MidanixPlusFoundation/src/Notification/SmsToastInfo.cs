@@ -3,7 +3,8 @@ using System;
 namespace Midanix.Plus.Foundation.Notification
 {
     /// <summary>
-    /// A notice of a new message, with a read button and a later (dismiss) button.
+    /// A notice of a new message, with a read button and a later (dismiss) button. The id of the
+    /// message's dialogue is not shown.
     /// </summary>
     public class SmsToastInfo : SimpleToastInfo
     {
@@ -11,18 +12,12 @@ namespace Midanix.Plus.Foundation.Notification
             string readButtonText, string readArgument, Action readAction, string laterButtonText)
             : base(null, title, text, activated)
         {
-            Id = id;
             LaunchArgument = launchArgument;
             ReadButtonText = readButtonText;
             ReadArgument = readArgument;
             ReadAction = readAction ?? (() => { });
             LaterButtonText = laterButtonText;
         }
-
-        /// <summary>
-        /// The dialogue the message belongs to.
-        /// </summary>
-        public string Id { get; }
 
         public string LaunchArgument { get; }
 

@@ -1,6 +1,6 @@
 using Midanix.Plus.DB;
 using Midanix.Plus.Models.Setting;
-using Midanix.Plus.Resources.Strings;
+using Strings = Midanix.Plus.Resources.Strings;
 using CommonServiceLocator;
 using System;
 using System.Collections.Generic;
@@ -34,7 +34,7 @@ namespace Midanix.Plus.Models.Core
             {
                 picturePath = Path.Combine(picturePath, targetDevice.ID);
             }
-            this.Photos = new SyncItem(picturePath, Browse.Pictures);
+            this.Photos = new SyncItem(picturePath, Strings.Browse.Pictures);
             this.Photos.State = ItemInfoState.Idle;
             this.Photos.Remote = targetDevice;
             var musicPath = configuration.DefaultMusicPath;
@@ -42,7 +42,7 @@ namespace Midanix.Plus.Models.Core
             {
                 musicPath = Path.Combine(musicPath, targetDevice.ID);
             }
-            this.Audios = new SyncItem(musicPath, Browse.Music);
+            this.Audios = new SyncItem(musicPath, Strings.Browse.Music);
             this.Audios.State = ItemInfoState.Idle;
             this.Audios.Remote = targetDevice;
             var videoPath = configuration.DefaultVideosPath;
@@ -50,7 +50,7 @@ namespace Midanix.Plus.Models.Core
             {
                 videoPath = Path.Combine(videoPath, targetDevice.ID);
             }
-            this.Videos = new SyncItem(videoPath, Browse.Video);
+            this.Videos = new SyncItem(videoPath, Strings.Browse.Video);
             this.Videos.State = ItemInfoState.Idle;
             this.Videos.Remote = targetDevice;
 

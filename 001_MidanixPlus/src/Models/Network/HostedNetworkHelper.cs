@@ -80,8 +80,7 @@ namespace Midanix.Plus.Models.Network
         /// </summary>
         public static void StartHostedNetwork()
         {            
-            ServiceProxy.StartHostedNetwork();
-            IsHostedNetworkStarted = true;
+            IsHostedNetworkStarted = ServiceProxy.StartHostedNetwork();
         }
 
         /// <summary>

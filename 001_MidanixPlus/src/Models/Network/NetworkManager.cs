@@ -66,7 +66,7 @@ namespace Midanix.Plus.Models.Network
                         HostedNetworkHelper.HostedNetworkSSID = ssid;
                         HostedNetworkHelper.HostedNetworkPresharedKey = key;
                         HostedNetworkHelper.StartHostedNetwork();
-                    }).Wait(timeoutMs) && HostedNetworkHelper.IsHostedNetworkAvailable;
+                    }).Wait(timeoutMs) && HostedNetworkHelper.IsHostedNetworkStarted;
                 }
                 catch (Exception ex)
                 {
