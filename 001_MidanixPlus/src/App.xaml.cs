@@ -44,6 +44,11 @@ namespace Midanix.Plus
         /// </summary>
         public LaunchOptions Options { get; private set; } = new LaunchOptions();
 
+        /// <summary>
+        /// Set by the tray icon's Exit, so the main window closes without the exit prompt.
+        /// </summary>
+        public bool IsExiting { get; private set; }
+
         protected override void OnStartup(StartupEventArgs e)
         {
             base.OnStartup(e);
@@ -164,6 +169,7 @@ namespace Midanix.Plus
             Cleanup<SettingViewModel>();
             Cleanup<MetricsViewModel>();
             SimpleIoc.Default.GetInstance<MetricManager>().ReportRunTimeSinceLaunch(startTime);
+            IsExiting = true;
             Shutdown();
         }
 

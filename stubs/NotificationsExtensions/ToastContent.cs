@@ -1,5 +1,6 @@
 // Stand-in for the NotificationsExtensions library (toast content builder): builds the toast XML
 // (the ToastGeneric schema) from the parts the app sets.
+using System;
 using System.Collections.Generic;
 using System.Xml.Linq;
 
@@ -95,7 +96,16 @@ namespace NotificationsExtensions.Toasts
 
     public sealed class ToastGenericAppLogo
     {
-        public string Source { get; set; }
+        private string source;
+
+        /// <summary>
+        /// Refuses null, as the library does.
+        /// </summary>
+        public string Source
+        {
+            get { return source; }
+            set { source = value ?? throw new ArgumentNullException(nameof(value)); }
+        }
 
         public ToastGenericAppLogoCrop HintCrop { get; set; }
 

@@ -82,5 +82,27 @@ namespace Midanix.Plus.App.Tests
             Assert.Null(channel.RemoteEndPoint);
             Assert.True(faulted.Wait(10000));
         }
+
+        /// <summary>
+        /// Cancel in the connecting dialog stops that connection only: the next one connects.
+        /// </summary>
+        [Fact]
+        public void CancelledConnectionDoesNotStopTheNextOne()
+        {
+            var manager = new ChannelManager(null, null);
+            manager.CancelConnect();
+            var listener = new TcpListener(IPAddress.Loopback, 51689);
+            listener.Start();
+            try
+            {
+                var channel = manager.CreateChannel(new Device { IPAddress = "127.0.0.1", Type = DeviceType.Desktop }, true);
+                Assert.NotNull(channel.RemoteEndPoint);
+                channel.Close();
+            }
+            finally
+            {
+                listener.Stop();
+            }
+        }
     }
 }

@@ -37,5 +37,25 @@ namespace Midanix.Plus.App.Tests
                 Directory.Delete(dir, true);
             }
         }
+
+        /// <summary>
+        /// The auto-sync store makes the folder of its file. (Its table is encrypted, and Linux's
+        /// SQLite interop has no sqlite3_key, so the store itself cannot open under Mono.)
+        /// </summary>
+        [Fact]
+        public void AutoSyncStoreMakesTheFolderOfItsFile()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            new AutoSyncDataBase(Path.Combine(dir, "Midanix+", "AutoSyncInfo.db")).Dispose();
+            try
+            {
+                Assert.True(Directory.Exists(Path.Combine(dir, "Midanix+")));
+            }
+            finally
+            {
+                if (Directory.Exists(dir))
+                    Directory.Delete(dir, true);
+            }
+        }
     }
 }

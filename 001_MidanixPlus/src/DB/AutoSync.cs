@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data.SQLite;
+using System.IO;
 using System.Linq;
 using System.Text;
 
@@ -85,8 +86,7 @@ namespace Midanix.Plus.DB
         {
             get
             {
-                // Only the file is created when missing, not the folders. If the folder is absent,
-                // the wrapper comes back null and every query here returns null or false.
+                // _Initialize creates the folders; SQLite creates only the file.
                 return Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + "\\Evritra\\Midanix+\\AutoSyncInfo.db";
             }
         }
@@ -407,6 +407,7 @@ namespace Midanix.Plus.DB
             try
             {
                 _DatabaseFileFullPath = databaseFileFullPath;
+                Directory.CreateDirectory(Path.GetDirectoryName(_DatabaseFileFullPath));
 
                 if (_SQLiteDatabase == null)
                 {

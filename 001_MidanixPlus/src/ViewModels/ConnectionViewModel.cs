@@ -6,7 +6,7 @@ using Strings = Midanix.Plus.Resources.Strings;
 using Midanix.Plus.Security;
 using Midanix.Plus.Util;
 using GalaSoft.MvvmLight;
-using GalaSoft.MvvmLight.Command;
+using GalaSoft.MvvmLight.CommandWpf;
 using GalaSoft.MvvmLight.Messaging;
 using GalaSoft.MvvmLight.Threading;
 using CommonServiceLocator;
@@ -133,6 +133,7 @@ namespace Midanix.Plus.ViewModels
                         current.ErrorHappened -= OnErrorHappened;
                         current.SMSUpdateDialogByMessage -= OnSMSUpdateDialogByMessage;
                         current.SMSMessageAlreadyRead -= OnSMSMessageAlreadyRead;
+                        current.SMSDeleteMessageByPhone -= OnSMSDeleteMessageByPhone;
                     }
 
                     current = value;
@@ -154,6 +155,7 @@ namespace Midanix.Plus.ViewModels
                         current.ErrorHappened += OnErrorHappened;
                         current.SMSUpdateDialogByMessage += OnSMSUpdateDialogByMessage;
                         current.SMSMessageAlreadyRead += OnSMSMessageAlreadyRead;
+                        current.SMSDeleteMessageByPhone += OnSMSDeleteMessageByPhone;
                     }
                 }
             }
@@ -1296,6 +1298,19 @@ namespace Midanix.Plus.ViewModels
                 {
                     dialog.LatestMessage.ReadStatus = SMS_ReadStatus.AlreadyRead; // update the status of message
                     RaisePropertyChanged("HasUnreadMessage");
+                }
+            });
+        }
+
+        private void OnSMSDeleteMessageByPhone(CoreContext context, int messageID)
+        {
+            // A message deleted on the phone leaves the shown conversation.
+            DispatcherHelper.CheckBeginInvokeOnUI(() =>
+            {
+                var message = MessagesSource.FirstOrDefault(m => m.ID == messageID);
+                if (message != null)
+                {
+                    MessagesSource.Remove(message);
                 }
             });
         }

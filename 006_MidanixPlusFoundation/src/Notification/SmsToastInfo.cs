@@ -1,16 +1,17 @@
 using System;
+using System.IO;
 
 namespace Midanix.Plus.Foundation.Notification
 {
     /// <summary>
     /// A notice of a new message, with a read button and a later (dismiss) button. The id of the
-    /// message's dialogue is not shown.
+    /// message's dialogue is not shown. Its logo is SmsLogo.png beside the app.
     /// </summary>
     public class SmsToastInfo : SimpleToastInfo
     {
         public SmsToastInfo(string title, string id, string text, string launchArgument, Action activated,
             string readButtonText, string readArgument, Action readAction, string laterButtonText)
-            : base(null, title, text, activated)
+            : base(new Uri(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SmsLogo.png")).AbsoluteUri, title, text, activated)
         {
             LaunchArgument = launchArgument;
             ReadButtonText = readButtonText;

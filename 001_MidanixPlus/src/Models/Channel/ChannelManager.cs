@@ -110,7 +110,9 @@ namespace Midanix.Plus.Models.Channel
             int counter = 0;
             TcpClient sockConnect = null;
             bool isBreak = false;
-            // A call to CancelConnect stops any further attempts.
+            // A call to CancelConnect stops any further attempts of this connection; a new one
+            // tries again.
+            isCancelConnect = false;
             while (counter < 3 && !isCancelConnect)
             {
                 IAsyncResult result = null;

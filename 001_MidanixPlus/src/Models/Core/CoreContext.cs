@@ -1381,6 +1381,8 @@ namespace Midanix.Plus.Models.Core
 			if(infoMsg == null || infoMsg.ID != this.ContextID) {
 				throw new ArgumentException();
 			}
+			this.TargetDevice.MemoryAvailableSize = infoMsg.AvailableSize;
+			this.TargetDevice.MemoryTotalSize = infoMsg.TotalSize;
 		}
 
 		internal void TransferCompleteMessageHandler(string json) {
@@ -1555,7 +1557,9 @@ namespace Midanix.Plus.Models.Core
 					}
 					if(complete) {
 
-						using(MemoryStream mem = new MemoryStream()) {
+						{
+							// Not disposed here: GDI+ reads the stream for the bitmap's life, up to the queued crop.
+							MemoryStream mem = new MemoryStream();
 							mem.Write(tracker.Content, 0, tracker.Content.Length);
 							var map = new System.Drawing.Bitmap(mem);
 							foreach(var contact in this.CurrentContactList) {

@@ -196,8 +196,13 @@ namespace Midanix.Plus.Models.Core
                 context.State == ContextState.Idle ||
                 context.State == ContextState.SecuredVerifyFailed)
             {
-                // PasswordCheck is null if Connect never ran, for example in the Idle state.
+                // PasswordCheck is null if Connect never ran, for example in the Idle state of a
+                // phone's request; the phone is then told, as a PC is.
                 context.PasswordCheck?.CancelCheck();
+                if (context.PasswordCheck == null)
+                {
+                    context.SocketChannel?.SendCommand(new RejectMessage { ID = localDevice.ID });
+                }
                 context.State = ContextState.Canceled;
                 return;
             }

@@ -117,5 +117,14 @@ namespace Midanix.Plus.Resources.Strings {
                 return ResourceManager.GetString("UpdateTitle", resourceCulture);
             }
         }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to The phone did not allow this: {0}.
+        /// </summary>
+        public static string PermissionDenied {
+            get {
+                return ResourceManager.GetString("PermissionDenied", resourceCulture);
+            }
+        }
     }
 }

@@ -63,5 +63,14 @@ namespace Midanix.Plus.Resources.Strings {
                 return ResourceManager.GetString("HeaderTitle", resourceCulture);
             }
         }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to License.
+        /// </summary>
+        public static string LicenseButtonText {
+            get {
+                return ResourceManager.GetString("LicenseButtonText", resourceCulture);
+            }
+        }
     }
 }

@@ -69,6 +69,17 @@ namespace Midanix.Plus.Views.Windows
                 DispatcherHelper.CheckBeginInvokeOnUI(() => { this.EvritraIDBtn.ToolTip = str; });
             });
 
+            messenger.Register<string>(this, "PermissionDenied", cause =>
+            {
+                DispatcherHelper.CheckBeginInvokeOnUI(() =>
+                {
+                    new CommonMessageDialog(string.Format(Dialog.PermissionDenied, cause), null)
+                    {
+                        Owner = this
+                    }.ShowDialog();
+                });
+            });
+
             messenger.Register<NotificationMessageAction<bool>>(this, "ConnectingRequestToken", message =>
             {
                 DispatcherHelper.CheckBeginInvokeOnUI(() =>
@@ -138,8 +149,9 @@ namespace Midanix.Plus.Views.Windows
 
         protected override void OnClosing(CancelEventArgs e)
         {
-            // The exit prompt shows unless the user opted out; its result is not read here.
-            if ((!configuration.IsNotPromptExitDialog))
+            // The exit prompt shows unless the user opted out or exits from the tray; its result is
+            // not read here.
+            if ((!configuration.IsNotPromptExitDialog) && !((Application.Current as App)?.IsExiting ?? false))
             {
                 ExitDialog exitDialog = new ExitDialog
                 {
