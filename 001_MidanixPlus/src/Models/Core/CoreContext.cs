@@ -1007,7 +1007,7 @@ namespace Midanix.Plus.Models.Core
 					}
 					break;
 				case SMSRequestType.DeleteMessage:
-					SMSDeleteMessageByPhone.Invoke(this, msg.MessageID);
+					SMSDeleteMessageByPhone?.Invoke(this, msg.MessageID);
 					break;
 				case SMSRequestType.MarkMsgAlreadyRead:
 					foreach (SMSMessage m in msg.MessageList)
