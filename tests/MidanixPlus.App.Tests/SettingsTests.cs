@@ -33,8 +33,7 @@ namespace Midanix.Plus.App.Tests
                 if (Directory.Exists(folder))
                     Directory.Delete(folder, true);
             };
-            // The runner's own domain is never unloaded: there the process exit cleans up.
-            AppDomain.CurrentDomain.DomainUnload += restore;
+            // The tests run in the runner's own domain, never unloaded: the process exit cleans up.
             AppDomain.CurrentDomain.ProcessExit += restore;
         }
     }

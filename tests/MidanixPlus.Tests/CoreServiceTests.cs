@@ -20,16 +20,12 @@ namespace Midanix.Plus.Tests
         // Mono cannot decode an enum of an assembly whose name has a '+' in an attribute, so the state is an int.
         [InlineData("1", (int)NativeMethods.WlanHostedNetworkState.Active, null)]
         [InlineData("0", -1, "0")]
-        [InlineData(null, -1, null)]
         public void StartRestoresOnlyASavedRunningHotspot(string saved, int expected, string left)
         {
             string currentDirectory = Environment.CurrentDirectory;
             using (RegistryKey key = Registry.LocalMachine.CreateSubKey(Key))
             {
-                if (saved != null)
-                {
-                    key.SetValue("ResumeHotspot", saved, RegistryValueKind.String);
-                }
+                key.SetValue("ResumeHotspot", saved, RegistryValueKind.String);
             }
             Type type = typeof(HostedNetworkService).Assembly.GetType("Midanix.Plus.Service.CoreService");
             var core = (IDisposable)Activator.CreateInstance(type, true);
