@@ -83,8 +83,12 @@ namespace Midanix.Plus
             SimpleIoc.Default.Register<ConnectionViewModel>();
 
             Configuration configuration = SimpleIoc.Default.GetInstance<Configuration>();
-            // The first-run setup in Configuration's static constructor is done by now.
-            Configuration.FirstRun = false;
+            // The first-run setup in Configuration's static constructor is done by now; the setter
+            // saves the settings, so only a first run writes.
+            if (Configuration.FirstRun)
+            {
+                Configuration.FirstRun = false;
+            }
             Report(SimpleIoc.Default.GetInstance<MetricManager>(), configuration);
 
             // Created before any other window, so it becomes the application's MainWindow. Its
