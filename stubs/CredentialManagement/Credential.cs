@@ -29,6 +29,11 @@ namespace CredentialManagement
         public string Password { get; set; }
 
         /// <summary>
+        /// How long Windows keeps the credential; the files here always outlive the session.
+        /// </summary>
+        public PersistanceType PersistanceType { get; set; }
+
+        /// <summary>
         /// The folder credentials are kept in: MIDANIX_CREDENTIAL_STORE, else one under LocalApplicationData.
         /// </summary>
         internal static string StoreFolder
@@ -90,5 +95,10 @@ namespace CredentialManagement
         {
             Password = null;
         }
+    }
+
+    public enum PersistanceType
+    {
+        LocalComputer
     }
 }

@@ -18,8 +18,13 @@ namespace Midanix.Plus.Security
         public AesSic(byte[] key)
         {
             Key = key;
-            encryptor = CreateCipher(key);
-            decryptor = CreateCipher(key);
+            byte[] iv;
+            using (var sha = SHA256.Create())
+            {
+                iv = sha.ComputeHash(key);
+            }
+            encryptor = CreateCipher(key, iv);
+            decryptor = CreateCipher(key, iv);
         }
 
         public byte[] Key { get; private set; }
@@ -43,13 +48,8 @@ namespace Midanix.Plus.Security
             decryptor.Reset();
         }
 
-        private static SicBlockCipher CreateCipher(byte[] key)
+        private static SicBlockCipher CreateCipher(byte[] key, byte[] iv)
         {
-            byte[] iv;
-            using (var sha = SHA256.Create())
-            {
-                iv = sha.ComputeHash(key);
-            }
             var cipher = new SicBlockCipher(AesUtilities.CreateEngine());
             cipher.Init(true, new ParametersWithIV(new KeyParameter(key), iv, 0, 16));
             return cipher;
@@ -61,14 +61,17 @@ namespace Midanix.Plus.Security
         private static byte[] Process(SicBlockCipher cipher, byte[] data)
         {
             var output = new byte[data.Length];
-            var block = new byte[16];
-            for (int offset = 0; offset < data.Length; offset += 16)
+            int offset = 0;
+            for (; offset + 16 <= data.Length; offset += 16)
             {
-                int length = Math.Min(16, data.Length - offset);
-                Array.Clear(block, 0, 16);
-                Array.Copy(data, offset, block, 0, length);
+                cipher.ProcessBlock(data, offset, output, offset);
+            }
+            if (offset < data.Length)
+            {
+                var block = new byte[16];
+                Array.Copy(data, offset, block, 0, data.Length - offset);
                 cipher.ProcessBlock(block, 0, block, 0);
-                Array.Copy(block, 0, output, offset, length);
+                Array.Copy(block, 0, output, offset, data.Length - offset);
             }
             return output;
         }

@@ -123,9 +123,12 @@ namespace Midanix.Plus.Security
             return bytes;
         }
 
+        /// <summary>
+        /// Kept on this computer, so keys and passphrases outlive the log-on session.
+        /// </summary>
         private static void SaveCredential(string prefix, string name, string value)
         {
-            new Credential(name, value, prefix + name).Save();
+            new Credential(name, value, prefix + name) { PersistanceType = PersistanceType.LocalComputer }.Save();
         }
 
         private static string LoadCredential(string prefix, string name)

@@ -1558,10 +1558,8 @@ namespace Midanix.Plus.Models.Core
 					if(complete) {
 
 						{
-							// Not disposed here: GDI+ reads the stream for the bitmap's life, up to the queued crop.
-							MemoryStream mem = new MemoryStream();
-							mem.Write(tracker.Content, 0, tracker.Content.Length);
-							var map = new System.Drawing.Bitmap(mem);
+							// The stream is not disposed: GDI+ reads it for the bitmap's life, up to the queued crop.
+							var map = new System.Drawing.Bitmap(new MemoryStream(tracker.Content));
 							foreach(var contact in this.CurrentContactList) {
 								if(contact.PhotoId == amsg.Token) {
 									DispatcherHelper.CheckBeginInvokeOnUI(() => {

@@ -21,12 +21,12 @@ namespace Midanix.Plus.Models.Network
         {
         }
 
-        public bool HasEthernetNetworkConnected => HasInterface(NetworkInterfaceType.Ethernet, true)
-            || HasInterface(NetworkInterfaceType.GigabitEthernet, true) || HasInterface(NetworkInterfaceType.FastEthernetT, true);
+        public bool HasEthernetNetworkConnected => HasInterface(true,
+            NetworkInterfaceType.Ethernet, NetworkInterfaceType.GigabitEthernet, NetworkInterfaceType.FastEthernetT);
 
-        public bool HasWirelessNetworkConnected => HasInterface(NetworkInterfaceType.Wireless80211, true);
+        public bool HasWirelessNetworkConnected => HasInterface(true, NetworkInterfaceType.Wireless80211);
 
-        public bool HasWirelessAdapter => HasInterface(NetworkInterfaceType.Wireless80211, false);
+        public bool HasWirelessAdapter => HasInterface(false, NetworkInterfaceType.Wireless80211);
 
         /// <summary>
         /// Null until a start of the hotspot has finished.
@@ -96,9 +96,12 @@ namespace Midanix.Plus.Models.Network
             HostedNetworkHelper.Close();
         }
 
-        private static bool HasInterface(NetworkInterfaceType type, bool connected)
+        /// <summary>
+        /// One look at the adapters for any of the types.
+        /// </summary>
+        private static bool HasInterface(bool connected, params NetworkInterfaceType[] types)
         {
-            return NetworkInterface.GetAllNetworkInterfaces().Any(n => n.NetworkInterfaceType == type
+            return NetworkInterface.GetAllNetworkInterfaces().Any(n => types.Contains(n.NetworkInterfaceType)
                 && (!connected || n.OperationalStatus == OperationalStatus.Up));
         }
     }
