@@ -127,7 +127,7 @@ namespace Midanix.Plus.Service
         private void SaveHotspotState()
         {
             var status = service.GetHostedNetworkStatus();
-            if (status == NativeMethods.WlanHostedNetworkState.Connected)
+            if (status == NativeMethods.WlanHostedNetworkState.Active)
             {
                 Logger.Trace($"SaveHotspotState: Saving the status to registry...");
                 using (RegistryKey regKey = Registry.LocalMachine.CreateSubKey(RegistryValueKeyMidanix))

@@ -1,6 +1,7 @@
 using System;
 using System.IO.Pipes;
 using System.Reflection;
+using System.ServiceProcess;
 using Microsoft.Win32;
 using Midanix.Plus.Foundation.Native;
 using Midanix.Plus.Service;
@@ -22,28 +23,71 @@ namespace Midanix.Plus.Tests
         [InlineData("0", -1, "0")]
         public void StartRestoresOnlyASavedRunningHotspot(string saved, int expected, string left)
         {
-            string currentDirectory = Environment.CurrentDirectory;
             using (RegistryKey key = Registry.LocalMachine.CreateSubKey(Key))
             {
                 key.SetValue("ResumeHotspot", saved, RegistryValueKind.String);
             }
+
+            RunService(call =>
+            {
+                Assert.Equal(expected, (int)Service(call).GetHostedNetworkStatus());
+                Assert.Equal(left, ResumeHotspot());
+            });
+        }
+
+        [Fact]
+        public void RunningHotspotIsSavedOnSuspendAndStartedOnResume()
+        {
+            RunService(call =>
+            {
+                HostedNetworkService service = Service(call);
+                service.SetHostedNetworkName("MyHotspot");
+                service.SetHostedNetworkKey("12345678");
+                Assert.True(service.StartHostedNetwork());
+
+                call("OnPowerEvent", PowerBroadcastStatus.Suspend);
+                Assert.Equal("1", ResumeHotspot());
+                // Sleep turns the radio off.
+                service.StopHostedNetwork();
+
+                call("OnPowerEvent", PowerBroadcastStatus.ResumeSuspend);
+                Assert.Equal((int)NativeMethods.WlanHostedNetworkState.Active, (int)service.GetHostedNetworkStatus());
+                Assert.Null(ResumeHotspot());
+            });
+        }
+
+        private static HostedNetworkService Service(Func<string, object, object> call) => (HostedNetworkService)call("service", null);
+
+        private static string ResumeHotspot()
+        {
+            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(Key))
+            {
+                return (string)key?.GetValue("ResumeHotspot");
+            }
+        }
+
+        /// <summary>
+        /// Starts the service as Windows does and hands the test a call to its non-public members: a method
+        /// with its argument, or a field when the argument is null.
+        /// </summary>
+        private static void RunService(Action<Func<string, object, object>> test)
+        {
+            string currentDirectory = Environment.CurrentDirectory;
             Type type = typeof(HostedNetworkService).Assembly.GetType("Midanix.Plus.Service.CoreService");
             var core = (IDisposable)Activator.CreateInstance(type, true);
+            const BindingFlags NonPublic = BindingFlags.Instance | BindingFlags.NonPublic;
+            Func<string, object, object> call = (name, argument) => argument == null
+                ? type.GetField(name, NonPublic).GetValue(core)
+                : type.GetMethod(name, NonPublic).Invoke(core, new[] { argument });
             try
             {
-                type.GetMethod("OnStart", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(core, new object[] { new string[0] });
-
-                var service = (HostedNetworkService)type.GetField("service", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(core);
-                Assert.Equal(expected, (int)service.GetHostedNetworkStatus());
-                using (RegistryKey key = Registry.LocalMachine.OpenSubKey(Key))
-                {
-                    Assert.Equal(left, key.GetValue("ResumeHotspot"));
-                }
+                call("OnStart", new string[0]);
+                test(call);
             }
             finally
             {
                 // Closes the net.pipe host and disposes the hotspot service.
-                type.GetMethod("OnShutdown", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(core, null);
+                type.GetMethod("OnShutdown", NonPublic).Invoke(core, null);
                 // Mono's net.pipe listener leaves its accept waiting after Close; one connection ends it.
                 foreach (string pipe in new[] { @"Midanix+\Service\HostedNetworkService", @"Midanix+\Service\HostedNetworkService\mex" })
                 {

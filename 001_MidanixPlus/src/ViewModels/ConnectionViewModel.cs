@@ -580,6 +580,9 @@ namespace Midanix.Plus.ViewModels
                                 phoneItemInfoList.Add(phoneItem);
                                 phoneItem.ItemInfo.SessionTime = now;
                                 phoneItem.ItemInfo.State = ItemInfoState.Pending;
+                                // An item copied before starts again from its first byte.
+                                phoneItem.ItemInfo.TransferBytes = 0;
+                                phoneItem.ItemInfo.Progress = 0;
                                 Source.Insert(0, phoneItem.ItemInfo);
                             }
 
@@ -894,8 +897,6 @@ namespace Midanix.Plus.ViewModels
                 item.Local = current.LocalDevice;
                 item.SessionTime = now;
                 item.State = ItemInfoState.Pending;
-
-                Source.Insert(0, item); // add here
                 files.Add(item);
             }
 
@@ -913,6 +914,8 @@ namespace Midanix.Plus.ViewModels
             }
 
 
+            // Queued only after the space check, so a refused send leaves the transfer list as it was.
+            files.ForEach(f => Source.Insert(0, f));
             Items.View?.Refresh(); // must here
             current.Send(files);
         }

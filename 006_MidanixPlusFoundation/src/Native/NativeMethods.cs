@@ -10,7 +10,6 @@ namespace Midanix.Plus.Foundation.Native
             Unavailable = 0,
             Idle = 1,
             Active = 2,
-            Connected = 3,
             Undefined = 4
         }
 
