@@ -28,9 +28,9 @@ namespace Midanix.Plus.Tests
                 key.SetValue("ResumeHotspot", saved, RegistryValueKind.String);
             }
 
-            RunService(call =>
+            RunService((service, powerEvent) =>
             {
-                Assert.Equal(expected, (int)Service(call).GetHostedNetworkStatus());
+                Assert.Equal(expected, (int)service.GetHostedNetworkStatus());
                 Assert.Equal(left, ResumeHotspot());
             });
         }
@@ -38,25 +38,22 @@ namespace Midanix.Plus.Tests
         [Fact]
         public void RunningHotspotIsSavedOnSuspendAndStartedOnResume()
         {
-            RunService(call =>
+            RunService((service, powerEvent) =>
             {
-                HostedNetworkService service = Service(call);
                 service.SetHostedNetworkName("MyHotspot");
                 service.SetHostedNetworkKey("12345678");
                 Assert.True(service.StartHostedNetwork());
 
-                call("OnPowerEvent", PowerBroadcastStatus.Suspend);
+                powerEvent(PowerBroadcastStatus.Suspend);
                 Assert.Equal("1", ResumeHotspot());
                 // Sleep turns the radio off.
                 service.StopHostedNetwork();
 
-                call("OnPowerEvent", PowerBroadcastStatus.ResumeSuspend);
+                powerEvent(PowerBroadcastStatus.ResumeSuspend);
                 Assert.Equal((int)NativeMethods.WlanHostedNetworkState.Active, (int)service.GetHostedNetworkStatus());
                 Assert.Null(ResumeHotspot());
             });
         }
-
-        private static HostedNetworkService Service(Func<string, object, object> call) => (HostedNetworkService)call("service", null);
 
         private static string ResumeHotspot()
         {
@@ -67,22 +64,19 @@ namespace Midanix.Plus.Tests
         }
 
         /// <summary>
-        /// Starts the service as Windows does and hands the test a call to its non-public members: a method
-        /// with its argument, or a field when the argument is null.
+        /// Starts the service as Windows does and hands the test its hotspot service and its power event handler.
         /// </summary>
-        private static void RunService(Action<Func<string, object, object>> test)
+        private static void RunService(Action<HostedNetworkService, Action<PowerBroadcastStatus>> test)
         {
             string currentDirectory = Environment.CurrentDirectory;
             Type type = typeof(HostedNetworkService).Assembly.GetType("Midanix.Plus.Service.CoreService");
             var core = (IDisposable)Activator.CreateInstance(type, true);
             const BindingFlags NonPublic = BindingFlags.Instance | BindingFlags.NonPublic;
-            Func<string, object, object> call = (name, argument) => argument == null
-                ? type.GetField(name, NonPublic).GetValue(core)
-                : type.GetMethod(name, NonPublic).Invoke(core, new[] { argument });
             try
             {
-                call("OnStart", new string[0]);
-                test(call);
+                type.GetMethod("OnStart", NonPublic).Invoke(core, new object[] { new string[0] });
+                test((HostedNetworkService)type.GetField("service", NonPublic).GetValue(core),
+                    status => type.GetMethod("OnPowerEvent", NonPublic).Invoke(core, new object[] { status }));
             }
             finally
             {
