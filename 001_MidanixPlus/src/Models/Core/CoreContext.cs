@@ -468,7 +468,6 @@ namespace Midanix.Plus.Models.Core
 							CancelTransferMessage cancelMessage = new CancelTransferMessage(info.FileId, LocalDevice.ID);
 							SocketChannel.SendCommand(cancelMessage);
 						}
-						_isAutoSyncOngoing = !_CurrentAutoSyncItem.Children.All(i => i.State != ItemInfoState.Idle && i.State != ItemInfoState.Pending && i.State != ItemInfoState.Transfering);
 						this.UpdateTransferState();
 						this.UpdateAutoSyncState();
 					} else {
@@ -695,8 +694,12 @@ namespace Midanix.Plus.Models.Core
 			}
 
 			if(this.ContextID == context.ContextID) {
-				this.ReceiveFileList.AddRange(context.ReceiveFileList);
-				this.SendFileList.AddRange(context.SendFileList);
+				lock(context.l) {
+					this.ReceiveFileList.AddRange(context.ReceiveFileList);
+					this.SendFileList.AddRange(context.SendFileList);
+					context.ReceiveFileList.Clear();
+					context.SendFileList.Clear();
+				}
 				receiveManager.MergeFromOther(context.receiveManager);
 
 				this.isSmsStarted = context.isSmsStarted;
@@ -996,6 +999,8 @@ namespace Midanix.Plus.Models.Core
 					// desktop sends the msg, send ACK to the msg sender
 					foreach (SMSMessage m in msg.MessageList)
 					{
+						m.FromContact = FindContactInContactList(m.FromContactID) ?? m.FromContact;
+						m.ToContact = FindContactInContactList(m.ToContactID) ?? m.ToContact;
 						SMSNewMessageReceived?.Invoke(this, m);
 						metricManager.ReportSMS(TargetDevice.ID, false);
 					}
@@ -1003,6 +1008,8 @@ namespace Midanix.Plus.Models.Core
 				case SMSRequestType.SendNewMessage: // Only Phone will send this command
 					foreach (SMSMessage m in msg.MessageList)
 					{
+						m.FromContact = FindContactInContactList(m.FromContactID) ?? m.FromContact;
+						m.ToContact = FindContactInContactList(m.ToContactID) ?? m.ToContact;
 						SMSNewMessageReceived?.Invoke(this, m);
 					}
 					break;
@@ -1327,14 +1334,12 @@ namespace Midanix.Plus.Models.Core
 			if(cancelMsg?.ID != this.ContextID) {
 				throw new ArgumentException();
 			}
-			ItemInfoBase item;
-			lock(l) {
-				item = ReceiveFileList.FirstOrDefault(o => o.FileId == cancelMsg.ItemId);
-			}
+			ItemInfoBase item = this.GetReceiveItems(cancelMsg.ItemId);
 			if(item != null) {
 				item.State = ItemInfoState.Cancel;
 				receiveManager.Cancel(item);
 				this.UpdateTransferState();
+				this.UpdateAutoSyncState();
 			} else {
 				lock(l) {
 					item = SendFileList.FirstOrDefault(o => o.FileId == cancelMsg.ItemId);
@@ -1355,13 +1360,11 @@ namespace Midanix.Plus.Models.Core
 			if(transferErrorMsg?.ID != this.ContextID) {
 				throw new ArgumentException();
 			}
-			ItemInfoBase item = null;
-			lock(l) {
-				item = ReceiveFileList.FirstOrDefault(o => o.FileId == transferErrorMsg.ItemId);
-			}
+			ItemInfoBase item = this.GetReceiveItems(transferErrorMsg.ItemId);
 			if(item != null) {
 				item.State = ItemInfoState.FileIOError;
 				this.UpdateTransferState();
+				this.UpdateAutoSyncState();
 			} else {
 				lock(l) {
 					item = SendFileList.FirstOrDefault(o => o.FileId == transferErrorMsg.ItemId);

@@ -117,7 +117,7 @@ namespace Midanix.Plus.Models.Core
                     }
                     item.FullName = FileNamingHelper.RebuildChildrenFullName(path, item.Name, null, item.RelativePath);
                     var key = item.FileId + m.RelativePath + m.FileName;
-                    if (_DictionaryChildren.Count == 0 || !_DictionaryChildren.ContainsKey(key))
+                    if (!_DictionaryChildren.TryGetValue(key, out f) || (f.State != ItemInfoState.Pending && f.State != ItemInfoState.Transfering))
                     {
                         f = new FileItem(new FileInfo(filename), key)
                         {
@@ -130,10 +130,9 @@ namespace Midanix.Plus.Models.Core
                             Remote = (item as DirectoryItem).Remote
                         };
 
-                        _DictionaryChildren.Add(key, f);
+                        _DictionaryChildren[key] = f;
                     }
 
-                    f = _DictionaryChildren[key];
                     var stream = OpenWrite(f);
                     if (stream != null)
                     {
