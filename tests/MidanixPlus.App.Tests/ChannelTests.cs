@@ -16,7 +16,8 @@ namespace Midanix.Plus.App.Tests
     {
         /// <summary>
         /// The PC side gets its cipher as ChannelManager gives it to a phone link: the first
-        /// packet is decrypted on trial, then again after Reset.
+        /// packet is decrypted on trial, then again after Reset. A phone that closes its end
+        /// faults the PC's channel.
         /// </summary>
         [Fact]
         public void AesSicChannelsCarryGeneralAndFileDataBothWays()
@@ -37,6 +38,8 @@ namespace Midanix.Plus.App.Tests
                 PacketHeader.Parse(aes.Decrypt(bytes));
                 return aes;
             };
+            var pcFaulted = new ManualResetEventSlim();
+            pc.SocketFaulted += pcFaulted.Set;
             var received = new BlockingCollection<string>();
             foreach (var channel in new[] { phone, pc })
             {
@@ -59,6 +62,8 @@ namespace Midanix.Plus.App.Tests
                     Assert.True(received.TryTake(out string data, 10000));
                     Assert.Equal(name + ".txt:1,2,3", data);
                 }
+                phone.Close();
+                Assert.True(pcFaulted.Wait(10000));
             }
             finally
             {

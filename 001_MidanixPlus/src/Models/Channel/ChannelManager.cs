@@ -84,6 +84,12 @@ namespace Midanix.Plus.Models.Channel
             }
         }
 
+        public void StopListen()
+        {
+            // Pending accepts then end without starting the next one.
+            State = ChannelManagerState.Closed;
+            OnFaulted();
+        }
 
         /// <summary>
         /// Stop errors are ignored here, because the failure may have happened before either
@@ -195,6 +201,8 @@ namespace Midanix.Plus.Models.Channel
 
         void HandleDesktopChannelRequest(IAsyncResult ar)
         {
+            if (State != ChannelManagerState.Running)
+                return;
             var client = desktopListener.EndAcceptTcpClient(ar);
             // The next accept is started before this client is handled, so later connections are
             // taken while this one is set up. Accepting stops once State is no longer Running.
@@ -221,6 +229,8 @@ namespace Midanix.Plus.Models.Channel
 
         void HandleMobileChannelRequest(IAsyncResult ar)
         {
+            if (State != ChannelManagerState.Running)
+                return;
             var client = mobileListener.EndAcceptTcpClient(ar);
             if (State == ChannelManagerState.Running)
             {

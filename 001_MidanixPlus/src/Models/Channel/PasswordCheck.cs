@@ -86,7 +86,7 @@ namespace Midanix.Plus.Models.Channel
                         _currentPayload = jpakeMger.GetFirstPayload();
 
                         byte[] nextPayload = jpakeMger.GetNextPayload(obj.Payload);
-                        if (_currentPayload == null)
+                        if (nextPayload == null)
                         {
                             ReportError();
                             return;

@@ -528,6 +528,9 @@ namespace Midanix.Plus.Models.Channel
 
         private void OnFault()
         {
+            // A channel closed on purpose or faulted already is not faulted again.
+            if (_state != State.Idle && _state != State.Running)
+                return;
             Close();
             _state = State.Faulted;
             SocketFaulted?.Invoke();
@@ -541,8 +544,9 @@ namespace Midanix.Plus.Models.Channel
                     return packet.ToBytes();
                 return AesSic.Encrypt(packet.ToBytes());
             }
-            catch (Exception)
+            catch (Exception err)
             {
+                Logger.Error(err, "EncryptoPacket: Caught expected exception");
                 return null;
             }
         }

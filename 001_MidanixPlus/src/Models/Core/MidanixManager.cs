@@ -277,6 +277,7 @@ namespace Midanix.Plus.Models.Core
             // Unregistering has to happen before the messenger is dropped.
             UnregisterMessages();
             _LocalMessenage = null;
+            channelManager.StopListen();
 
         }
 
