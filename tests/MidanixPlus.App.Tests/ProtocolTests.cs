@@ -1,5 +1,7 @@
 using Midanix.Plus.Models.Core;
+using Midanix.Plus.Models.Core.Media;
 using Midanix.Plus.Models.Protocol;
+using Midanix.Plus.Models.SMS;
 using Midanix.Plus.Util;
 using System.IO;
 using System.Linq;
@@ -61,6 +63,26 @@ namespace Midanix.Plus.App.Tests
 
             Assert.Equal(new object[] { MessageType.Notification, "ctx", "Mail", "Hello" }, new object[] { header.MsgType, read.ID, read.Title, read.Text });
             Assert.Equal(sent.Icon, read.Icon);
+        }
+
+        /// <summary>
+        /// The phone's delivery status values: 32 in transit, 64 failed. (Names: Mono misreads
+        /// enums of "Midanix+" in attributes.)
+        /// </summary>
+        [Theory]
+        [InlineData(32, "Pending")]
+        [InlineData(64, "Failed")]
+        public void SmsStatusReadsThePhoneValue(int status, string expected)
+        {
+            Assert.Equal(expected, ("{\"id\":1,\"status\":" + status + "}").FromJson<SMSMessage>().Status.ToString());
+        }
+
+        [Fact]
+        public void MediaItemReadsItsFields()
+        {
+            var read = "{\"id\":\"7\",\"fullpath\":\"/sdcard/a.jpg\",\"size\":\"3\",\"name\":\"a.jpg\"}".FromJson<MediaItem>();
+
+            Assert.Equal(new[] { "7", "/sdcard/a.jpg", "3", "a.jpg" }, new[] { read.ID, read.FullPath, read.Size, read.Name });
         }
 
         [Fact]

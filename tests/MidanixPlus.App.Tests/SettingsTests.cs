@@ -2,6 +2,7 @@ using Midanix.Plus.Models.Core;
 using Midanix.Plus.Models.Interface;
 using Midanix.Plus.Models.Setting;
 using Midanix.Plus.Properties;
+using Midanix.Plus.Security;
 using System;
 using System.IO;
 using System.Linq;
@@ -67,6 +68,37 @@ namespace Midanix.Plus.App.Tests
             {
                 Settings.Default.PeerMobileID = peers;
                 Settings.Default.AutoSyncSetting = syncs;
+                Settings.Default.Save();
+            }
+        }
+
+        /// <summary>
+        /// A new manager (as after a restart) loads the stored list before removing from it.
+        /// </summary>
+        [Fact]
+        public void RemovingFromANewManagerUsesTheStoredDevices()
+        {
+            Settings.Default.FirstRun = false;
+            Settings.Default.Name = "Test PC";
+            string peers = Settings.Default.PeerMobileID, store = Environment.GetEnvironmentVariable("MIDANIX_CREDENTIAL_STORE");
+            Environment.SetEnvironmentVariable("MIDANIX_CREDENTIAL_STORE", Path.Combine(Path.GetTempPath(), Path.GetRandomFileName()));
+            try
+            {
+                Settings.Default.PeerMobileID = string.Empty;
+                var secureManager = new SecureManager(new LocalDevice(new Configuration()));
+                new PeerMobileIDManager(secureManager).Add(new TrustDevice { ID = "phone-1", Name = "Phone" });
+                new PeerMobileIDManager(secureManager).Add(new TrustDevice { ID = "phone-2", Name = "Tablet" });
+
+                new PeerMobileIDManager(secureManager).RemoveLastOne();
+                var manager = new PeerMobileIDManager(secureManager);
+                Assert.Equal("phone-1", new PeerMobileIDManager(secureManager).TrustDevices.Single().ID);
+                manager.RemoveAll();
+                Assert.Empty(manager.TrustDevices);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("MIDANIX_CREDENTIAL_STORE", store);
+                Settings.Default.PeerMobileID = peers;
                 Settings.Default.Save();
             }
         }

@@ -163,8 +163,7 @@ namespace Midanix.Plus.DB
         }
 
         /// <summary>
-        /// A null or empty device ID gives an empty condition, which selects every row. With desc
-        /// set, the highest ID comes first.
+        /// A null or empty device ID selects every row. With desc set, the highest ID comes first.
         /// </summary>
         private static string _ConstructTableQueryCondition(string deviceID, bool desc = false)
         {
@@ -181,6 +180,10 @@ namespace Midanix.Plus.DB
                     {
                         condition = string.Format("WHERE DeviceID='{0}'", _EscapeSqlText(deviceID));
                     }
+                }
+                else if (desc)
+                {
+                    condition = "ORDER BY ID desc";
                 }
             }
             catch (Exception ex)

@@ -10,6 +10,7 @@ using System.IO;
 using System.Linq;
 using System.Management;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Timers;
 
 namespace Midanix.Plus.Models.Metrics
@@ -114,6 +115,8 @@ namespace Midanix.Plus.Models.Metrics
             }
         }
 
+        // Synchronized with ReportMetrics: both rewrite the stored statistical list.
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void SendStatisticMetrics()
         {
             if (IsReportMetircs)
@@ -296,6 +299,7 @@ namespace Midanix.Plus.Models.Metrics
                 });
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void ReportMetrics(MetricsEvent metricsEvent)
         {
             if (metricsEvent != null)

@@ -27,7 +27,8 @@ namespace Midanix.Plus.Models.Notification
                 }
                 catch { }
             }
-            else
+            // Balloons also stand in when the toast library fails to load on Windows 10.
+            if (this.notifier == null)
                 this.notifier = new BalloonNotificationManager(notifyIcon);
         }
 

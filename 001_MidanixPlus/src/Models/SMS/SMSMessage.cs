@@ -137,6 +137,7 @@ namespace Midanix.Plus.Models.SMS
             msgA.ToContactID = msgB.ToContactID;
             msgA.FromContact = msgB.FromContact;
             msgA.ToContact = msgB.ToContact;
+            msgA.LongDate = msgB.LongDate;
             msgA.StrDate = msgB.StrDate;
             msgA.Protocol = msgB.Protocol;
             msgA.ReadStatus = msgB.ReadStatus;

@@ -309,7 +309,7 @@ namespace Midanix.Plus.Models.Setting
                 {
                     foreach (ManagementObject obj in moc)
                     {
-                        model = obj["Version"].ToString();
+                        model = obj["Version"]?.ToString() ?? string.Empty;
                         break;
                     }
                 }

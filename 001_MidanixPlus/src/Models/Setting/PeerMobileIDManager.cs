@@ -91,7 +91,7 @@ namespace Midanix.Plus.Models.Setting
         /// </summary>
         public void RemoveLastOne()
         {
-            if (trustDevices.Count() > 0)
+            if (TrustDevices.Count() > 0)
             {
                 // Add appends, so this removes the most recently added device and also deletes its
                 // key.
@@ -106,7 +106,10 @@ namespace Midanix.Plus.Models.Setting
         {
             // Clears the in-memory list only. Settings are written at the next save from Add or
             // Remove, and no keys are deleted.
-            trustDevices.Clear();
+            if (TrustDevices.Any())
+            {
+                trustDevices.Clear();
+            }
         }
 
         /// <summary>

@@ -9,15 +9,15 @@ namespace Midanix.Plus.Models.Core.Media
     public class MediaItem
     {
         [JsonProperty("id")]
-        public String ID { get; }
+        public String ID { get; private set; }
 
         [JsonProperty("fullpath")]
-        public String FullPath { get; }
+        public String FullPath { get; private set; }
 
         [JsonProperty("size")]
-        public String Size { get; }
+        public String Size { get; private set; }
 
         [JsonProperty("name")]
-        public String Name { get; }
+        public String Name { get; private set; }
     }
 }
