@@ -1063,6 +1063,8 @@ namespace Midanix.Plus.ViewModels
         {
             if (messages == null || messages.Count == 0)
             {
+                // An empty or dropped reply still ends the fetch, so GetMoreMessages runs again.
+                DispatcherHelper.CheckBeginInvokeOnUI(() => IsGettingMessages = false);
                 return;
             }
 
@@ -1073,11 +1075,13 @@ namespace Midanix.Plus.ViewModels
             {
                 if (!IsNumberMatch(DisplayedDialog.Id, messages[0].Contact.PhoneNumber))
                 {
+                    DispatcherHelper.CheckBeginInvokeOnUI(() => IsGettingMessages = false);
                     return;
                 }
             }
             else
             {
+                DispatcherHelper.CheckBeginInvokeOnUI(() => IsGettingMessages = false);
                 return;
             }
 

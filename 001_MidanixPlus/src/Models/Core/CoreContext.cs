@@ -422,11 +422,13 @@ namespace Midanix.Plus.Models.Core
 
 		public void Pull(IEnumerable<ItemInfoBase> items, BrowseType type, string path) {
 			ThreadPool.QueueUserWorkItem(state => {
-				this.ReceiveFileList.AddRange(items.Select(o => {
-					o.IsReceived = true;
-					o.RemoteFullName = o.FullName;
-					return o;
-				}));
+				lock(l) {
+					this.ReceiveFileList.AddRange(items.Select(o => {
+						o.IsReceived = true;
+						o.RemoteFullName = o.FullName;
+						return o;
+					}));
+				}
 
 				int take = 20;
 				int total = items.Count();
@@ -1082,7 +1084,7 @@ namespace Midanix.Plus.Models.Core
 						CurrentContactList.AddRange(contactList);
 						foreach(var c in contactList)
 						{
-							CurrentContactDic.Add(c.ID, c);
+							CurrentContactDic[c.ID] = c;
 						}
 					}
 					
@@ -1346,7 +1348,7 @@ namespace Midanix.Plus.Models.Core
 				}
 				if(item != null) {
 					item.State = ItemInfoState.Cancel;
-					receiveManager.Cancel(item);
+					sendManager.Cancel(item);
 					this.UpdateTransferState();
 				}
 			}

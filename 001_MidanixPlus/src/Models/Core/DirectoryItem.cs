@@ -136,8 +136,17 @@ namespace Midanix.Plus.Models.Core
 
                 foreach (DirectoryItem item in directories)
                 {
-                    // Only the files and empty folders of the subtree are merged in.
-                    List<ItemInfoBase> subTreeInfos = GetChildren(item);
+                    // Only the files and empty folders of the subtree are merged in. An unreadable
+                    // subfolder (e.g. access denied) is left out instead of failing the whole listing.
+                    List<ItemInfoBase> subTreeInfos = null;
+                    try
+                    {
+                        subTreeInfos = GetChildren(item);
+                    }
+                    catch (Exception ex) when (ex is UnauthorizedAccessException || ex is IOException)
+                    {
+                        logger.Error("Get Children error: " + ex.Message);
+                    }
                     if (subTreeInfos != null)
                         treeInfos.AddRange(subTreeInfos);
                 }

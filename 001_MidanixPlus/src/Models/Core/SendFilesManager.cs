@@ -34,6 +34,7 @@ namespace Midanix.Plus.Models.Core
         internal void StopSendFiles()
         {
             this.worker.CancelAsync();
+            this.sendSignal.Set();
             this.context.SendFileList.Clear();
         }
 
@@ -115,7 +116,7 @@ namespace Midanix.Plus.Models.Core
                         this.ItemTransferErrorHappenned?.Invoke(target);
                     }
 
-                    if (!this.context.SocketChannel.IsAvailable)
+                    if (!this.context.SocketChannel.IsAvailable || this.context.State != ContextState.Connected)
                     {
                         break;
                     }
