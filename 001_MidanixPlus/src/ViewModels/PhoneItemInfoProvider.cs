@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Collections.Concurrent;
 using Midanix.Plus.Models.Core;
 using Midanix.Plus.Models.Protocol;
 using System;
@@ -29,11 +30,11 @@ namespace Midanix.Plus.ViewModels
             public int Index { get; set; }
             
         }
-        private IDictionary<PhoneItemsCountKey, Action<BrowseType, string, int>> PhoneItemsCountDic =
-            new Dictionary<PhoneItemsCountKey, Action<BrowseType, string, int>>();
+        private ConcurrentDictionary<PhoneItemsCountKey, Action<BrowseType, string, int>> PhoneItemsCountDic =
+            new ConcurrentDictionary<PhoneItemsCountKey, Action<BrowseType, string, int>>();
 
-        private IDictionary<PhoneItemsKey, Action<BrowseType, string, int,IList<PhoneItemInfo>>> PhoneItemsDic =
-            new Dictionary<PhoneItemsKey, Action<BrowseType, string, int, IList<PhoneItemInfo>>>();
+        private ConcurrentDictionary<PhoneItemsKey, Action<BrowseType, string, int,IList<PhoneItemInfo>>> PhoneItemsDic =
+            new ConcurrentDictionary<PhoneItemsKey, Action<BrowseType, string, int, IList<PhoneItemInfo>>>();
 
         
         private CoreContext context;
@@ -87,7 +88,7 @@ namespace Midanix.Plus.ViewModels
             else
             {
                 ThreadPool.QueueUserWorkItem(o => {
-                    callback?.Invoke(type, relativePath, startIndex * Size,new List<PhoneItemInfo>());
+                    callback?.Invoke(type, relativePath, startIndex,new List<PhoneItemInfo>());
                 });
             }
         }
@@ -95,8 +96,8 @@ namespace Midanix.Plus.ViewModels
         private void CoreContext_PhoneItemsReceived(BrowseType type, string path, int index, List<PhoneItemInfo> phoneItems)
         {
             Action<BrowseType, string, int, IList<PhoneItemInfo>> callback;
-            // Replies with no matching key are ignored. Entries stay after a reply.
-            if (PhoneItemsDic.TryGetValue(new PhoneItemsKey()
+            // Replies with no matching key are ignored. An entry is taken out by its reply.
+            if (PhoneItemsDic.TryRemove(new PhoneItemsKey()
                 {Type = type, Path = path, Index = index},out callback))
             {
                 // Turns the offset back into a page number: offset 50 becomes page 2.
@@ -107,7 +108,7 @@ namespace Midanix.Plus.ViewModels
         private void CoreContext_PhoneItemsCountReceived(BrowseType type, string path, int count)
         {
             Action<BrowseType, string, int> callback;
-            if (PhoneItemsCountDic.TryGetValue(new PhoneItemsCountKey()
+            if (PhoneItemsCountDic.TryRemove(new PhoneItemsCountKey()
                 {Type = type, Path = path }, out callback))
             {
                 callback(type, path, count);

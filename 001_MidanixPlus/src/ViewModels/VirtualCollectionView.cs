@@ -306,12 +306,13 @@ namespace Midanix.Plus.ViewModels
                                            synchronizationContext.Send(state =>
                                                    {
                                                        // Index of the page's first item. Page 2 with a Size
-                                                       // of 50 starts at 100.
+                                                       // of 50 starts at 100. These items are already in
+                                                       // Count, so each replaces the null shown until now.
                                                        int itemIndex = pageIndex * provider.Size;
                                                        for (int i = 0; i < items.Count; i++)
                                                        {
                                                            OnCollectionChanged(new NotifyCollectionChangedEventArgs(
-                                                               NotifyCollectionChangedAction.Add, items[i],
+                                                               NotifyCollectionChangedAction.Replace, items[i], null,
                                                                itemIndex + i));
                                                        }
 

@@ -33,21 +33,27 @@ namespace Midanix.Plus.Views.Behaviors
             var element = inDependencyObject as UIElement;
             if (element == null) { return; }
 
-            element.Drop += (sender, args) =>
+            // Taken off first, so a command set again leaves one handler on the element.
+            element.Drop -= OnDrop;
+            element.Drop += OnDrop;
+        }
+
+        private static readonly DragEventHandler OnDrop = (sender, args) =>
             {
+                var element = (UIElement)sender;
                 // FileDrop data is a string array of paths. Drops of other data, such as plain
                 // text, give null here and run no command.
                 var filePaths =
                     args.Data.GetData(DataFormats.FileDrop) as IEnumerable<string>;
                 if (filePaths != null && filePaths.Any())
                 {
-                    // The command receives the path sequence itself as its parameter.
-                    GetDropFileCommand(element).Execute(filePaths);
+                    // The command receives the path sequence itself as its parameter. A null
+                    // command runs nothing.
+                    GetDropFileCommand(element)?.Execute(filePaths);
                 }
                 // Every drop is marked handled, even one with no files, so it does not bubble
                 // further.
                 args.Handled = true;
             };
-        }
     }
 }

@@ -46,9 +46,9 @@ namespace Midanix.Plus.Views.UserControls
                 var tb = sender as TextBox;
                 if (tb != null)
                 {
-                    // Focus moves from whatever element has keyboard focus, which need not be the
-                    // box that changed.
-                    if (!string.IsNullOrEmpty(tb.Text) && sender!=Fourth)
+                    // Focus moves on only from the box being typed in; Text set from outside
+                    // leaves focus where it is.
+                    if (!string.IsNullOrEmpty(tb.Text) && sender!=Fourth && tb.IsKeyboardFocused)
                     {
                         (Keyboard.FocusedElement as UIElement)
                             ?.MoveFocus(new TraversalRequest(FocusNavigationDirection.Next));

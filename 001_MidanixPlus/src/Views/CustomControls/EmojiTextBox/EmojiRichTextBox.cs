@@ -94,7 +94,12 @@ namespace Midanix.Plus.Views.CustomControls.EmojiTextBox
         }
         private void EmojiRichTextBox_Loaded(object sender, RoutedEventArgs e)
         {
+            // Runs on the first Loaded only; a reload would subscribe everything again. Text set
+            // before Loaded is put back into the new document.
+            this.Loaded -= EmojiRichTextBox_Loaded;
+            string text = this.Text;
             this.Document = new FlowDocument();
+            this.Insert(text);
             this.PreviewKeyDown += new KeyEventHandler(EmojiRichTextBox_KeyDown);
             this.RegisterAutoConvertEvent(this.IsAutoConvert);
 
