@@ -48,11 +48,17 @@ namespace Midanix.Plus.RuntimeFilesCleaner
 				{
 					int num = 0;
 					// Each pass waits 100 ms, so a folder that keeps reappearing is retried for at
-					// most 600 passes, about 60 seconds. An exception from RemoveDirectory ends
-					// the loop through the outer catch.
+					// most 600 passes, about 60 seconds. A failed RemoveDirectory is retried on
+					// the next pass.
 					while (Directory.Exists(path) && num++ < 600)
 					{
-						RemoveDirectory(path);
+						try
+						{
+							RemoveDirectory(path);
+						}
+						catch (Exception)
+						{
+						}
                         // Add waiting time for deleting same folder by multi-threads.
                         Thread.Sleep(100);
 					}

@@ -136,6 +136,14 @@ namespace Midanix.Plus.Service
                     Logger.Trace($"SaveHotspotState: Status saved");
                 }
             }
+            else
+            {
+                // A flag left by an earlier failed restore must not restart a hotspot the user stopped.
+                using (RegistryKey regKey = Registry.LocalMachine.OpenSubKey(RegistryValueKeyMidanix, true))
+                {
+                    regKey?.DeleteValue(RegistryValueNameResumeHotspot, false);
+                }
+            }
         }
 
         private void RecoverHotspotState()
@@ -174,9 +182,10 @@ namespace Midanix.Plus.Service
                             break;
                     }
                 }
-                catch
+                catch (Exception e)
                 {
-                    // ignored
+                    Console.Error.WriteLine(e.Message);
+                    Environment.ExitCode = 1;
                 }
             }
             else

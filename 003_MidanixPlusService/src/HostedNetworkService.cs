@@ -39,7 +39,8 @@ namespace Midanix.Plus.Service
             }
             catch
             {
-                // ignored
+                // Without a manager every call would quietly do nothing, so the service fails to start.
+                throw;
             }
         }
 

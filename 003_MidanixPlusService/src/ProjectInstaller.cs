@@ -92,7 +92,7 @@ namespace Midanix.Plus.Service
                     if (!success)
                     {
                         // Turns the Win32 error into an exception, which fails the install step.
-                        Marshal.ThrowExceptionForHR(errorCode);
+                        throw new Win32Exception(errorCode);
                     }
                 }
             }

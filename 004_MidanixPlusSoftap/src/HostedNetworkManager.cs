@@ -91,7 +91,6 @@ namespace Midanix.Plus.Softap
             }
 
             this.publisher.Advertisement.LegacySettings.Ssid = name;
-            this.ssid = name;
         }
 
         public override string GetHostedNetworkKey()
@@ -115,7 +114,6 @@ namespace Midanix.Plus.Softap
             }
 
             this.publisher.Advertisement.LegacySettings.Passphrase.Password = key;
-            this.presharedKey = key;
         }
 
         public override string GetHostedNetworkAuthAlgorithm()
@@ -146,9 +144,9 @@ namespace Midanix.Plus.Softap
 
             if (this.publisher.Status == WiFiDirectAdvertisementPublisherStatus.Started)
             {
-                // The fields hold the values last passed to the setters; when they match what the
-                // advertisement holds, the running group already uses them and no restart is
-                // needed.
+                // The fields hold the values the publisher was last started with; when they match
+                // what the advertisement holds, the running group already uses them and no restart
+                // is needed.
                 if (this.ssid == curSSID && this.presharedKey == curPresharedKey)
                 {
                     return true;
@@ -167,10 +165,17 @@ namespace Midanix.Plus.Softap
 
             try
             {
+                this.ssid = curSSID;
+                this.presharedKey = curPresharedKey;
+                // A signal left by an earlier event is cleared so the wait ends on this Start's event.
+                this.signal.Reset();
                 this.publisher.Start();
                 // WaitOne has no timeout: this blocks until the StatusChanged handler signals, so
-                // a publisher that never raises the event hangs the caller.
-                this.signal.WaitOne();
+                // a publisher that never raises the event hangs the caller. A late Stopped event of
+                // an earlier Stop does not end the wait.
+                while (this.signal.WaitOne() && this.status == WiFiDirectAdvertisementPublisherStatus.Stopped)
+                {
+                }
             }
             catch
             {
