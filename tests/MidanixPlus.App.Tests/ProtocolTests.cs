@@ -80,9 +80,9 @@ namespace Midanix.Plus.App.Tests
         [Fact]
         public void MediaItemReadsItsFields()
         {
-            var read = "{\"id\":\"7\",\"fullpath\":\"/sdcard/a.jpg\",\"size\":\"3\",\"name\":\"a.jpg\"}".FromJson<MediaItem>();
+            var read = "{\"id\":\"7\",\"fullpath\":\"/sdcard/a.mp3\",\"size\":\"3\",\"name\":\"a.mp3\",\"album\":\"Trip\",\"duration\":5,\"artist\":\"Ann\"}".FromJson<AudioItem>();
 
-            Assert.Equal(new[] { "7", "/sdcard/a.jpg", "3", "a.jpg" }, new[] { read.ID, read.FullPath, read.Size, read.Name });
+            Assert.Equal(new object[] { "7", "/sdcard/a.mp3", "3", "a.mp3", "Trip", 5L, "Ann" }, new object[] { read.ID, read.FullPath, read.Size, read.Name, read.AlbumName, read.Duration, read.Artist });
         }
 
         [Fact]

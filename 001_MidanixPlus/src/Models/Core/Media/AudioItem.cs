@@ -9,12 +9,12 @@ namespace Midanix.Plus.Models.Core.Media
     public class AudioItem : MediaItem
     {
         [JsonProperty("album")]
-        public String AlbumName { get; }
+        public String AlbumName { get; private set; }
 
         [JsonProperty("duration")]
-        public long Duration { get; }
+        public long Duration { get; private set; }
 
         [JsonProperty("artist")]
-        public String Artist { get; }
+        public String Artist { get; private set; }
     }
 }

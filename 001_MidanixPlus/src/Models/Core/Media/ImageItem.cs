@@ -9,12 +9,12 @@ namespace Midanix.Plus.Models.Core.Media
     public class ImageItem : MediaItem
     {
         [JsonProperty("album")]
-        public String AlbumName { get; }
+        public String AlbumName { get; private set; }
 
         [JsonProperty("height")]
-        public String Height { get; }
+        public String Height { get; private set; }
 
         [JsonProperty("width")]
-        public String Width { get; }
+        public String Width { get; private set; }
     }
 }

@@ -9,12 +9,12 @@ namespace Midanix.Plus.Models.Core.Media
     public class VideoItem : MediaItem
     {
         [JsonProperty("album")]
-        public String AlbumName { get; }
+        public String AlbumName { get; private set; }
 
         [JsonProperty("duration")]
-        public long Duration { get; }
+        public long Duration { get; private set; }
 
         [JsonProperty("resolution")]
-        public String Resolution { get; }
+        public String Resolution { get; private set; }
     }
 }
