@@ -5,8 +5,11 @@ using Midanix.Plus.Models.Setting;
 using Midanix.Plus.Properties;
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace Midanix.Plus.App.Tests
@@ -19,6 +22,8 @@ namespace Midanix.Plus.App.Tests
     /// </summary>
     public class DiscoveryTests : IDisposable
     {
+        private readonly Configuration config;
+        private readonly LocalDevice local;
         private readonly LANDiscovery discovery;
         private readonly UdpClient peer = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
         private readonly BlockingCollection<string> seen = new BlockingCollection<string>();
@@ -26,7 +31,8 @@ namespace Midanix.Plus.App.Tests
         public DiscoveryTests()
         {
             Settings.Default.FirstRun = false;
-            var local = new LocalDevice(new Configuration());
+            config = new Configuration();
+            local = new LocalDevice(config);
             local._IpEndPointExs = new[] { new EndPointEx("2001:db8::1") };
             discovery = new LANDiscovery(local, new PeerMobileIDManager(null));
             // Only the test's own peer counts; the listener is bound to every interface.
@@ -42,9 +48,7 @@ namespace Midanix.Plus.App.Tests
 
         public void Dispose()
         {
-            discovery.StopPCBroadcasting();
-            discovery.StopPCListening();
-            discovery.CleanUp();
+            discovery.Dispose();
             peer.Close();
         }
 
@@ -57,14 +61,17 @@ namespace Midanix.Plus.App.Tests
             for (int round = 0; round < 50; round++)
             {
                 foreach (var message in messages)
-                {
-                    byte[] bytes = new GeneralPacket(message).ToBytes();
-                    peer.Send(bytes, bytes.Length, new IPEndPoint(IPAddress.Loopback, LANDiscovery.pcUdpBroadcastPort));
-                }
+                    Send(message);
                 if (seen.TryTake(out string change, 100))
                     return change;
             }
             return null;
+        }
+
+        private void Send(BroadcastMessage message)
+        {
+            byte[] bytes = new GeneralPacket(message).ToBytes();
+            peer.Send(bytes, bytes.Length, new IPEndPoint(IPAddress.Loopback, LANDiscovery.pcUdpBroadcastPort));
         }
 
         private static BroadcastMessage Peer(string id, string name, DeviceType type, DeviceState state)
@@ -93,6 +100,101 @@ namespace Midanix.Plus.App.Tests
             var ignored = Peer(id, name, (DeviceType)Enum.Parse(typeof(DeviceType), type), (DeviceState)Enum.Parse(typeof(DeviceState), state));
 
             Assert.Equal("pc-1:Online", SendUntilSeen(ignored, Peer("pc-1", "Desk", DeviceType.Desktop, DeviceState.Online)));
+        }
+
+        /// <summary>
+        /// The addresses go, and while the peers are dropped (its handler takes a moment) another
+        /// PC's broadcast arrives: it is added after the drop, not during it.
+        /// </summary>
+        [Fact]
+        public void ABroadcastArrivingWhilePeersAreDroppedIsAddedAfterwards()
+        {
+            Assert.Equal("pc-1:Online", SendUntilSeen(Peer("pc-1", "Desk", DeviceType.Desktop, DeviceState.Online)));
+            var addresses = local._IpEndPointExs;
+            discovery.DeviceStatusChanged += (device, state) =>
+            {
+                if (device.ID == "pc-1")
+                {
+                    local._IpEndPointExs = addresses;
+                    Send(Peer("pc-2", "Laptop", DeviceType.Desktop, DeviceState.Online));
+                    Thread.Sleep(500);
+                }
+            };
+            local._IpEndPointExs = new List<EndPointEx>();
+
+            // Off the test's thread, as address changes come: the restarted advertisers would
+            // otherwise count as the test's pending work.
+            Task.Run(() => config.TriggerOnUserInfoChanged()).Wait();
+
+            Assert.True(seen.TryTake(out string dropped, 1000));
+            Assert.Equal("pc-1:Offline", dropped);
+            Assert.True(seen.TryTake(out string added, 1000));
+            Assert.Equal("pc-2:Online", added);
+        }
+
+        /// <summary>
+        /// A handler that throws on the expiry of a silent peer (the first run is 30 s after start)
+        /// does not stop later broadcasts being handled.
+        /// </summary>
+        [Fact]
+        public void BroadcastsAreStillHandledAfterAHandlerThrowsOnExpiry()
+        {
+            discovery.DeviceStatusChanged += (device, state) =>
+            {
+                if (state == DeviceState.Online)
+                    device.LastSeen = DateTime.Now.AddMinutes(-1);
+                else
+                    throw new InvalidOperationException();
+            };
+            Assert.Equal("pc-1:Online", SendUntilSeen(Peer("pc-1", "Desk", DeviceType.Desktop, DeviceState.Online)));
+
+            Assert.True(seen.TryTake(out string expired, 35000));
+            Assert.Equal("pc-1:Offline", expired);
+            Assert.Equal("pc-2:Online", SendUntilSeen(Peer("pc-2", "Laptop", DeviceType.Desktop, DeviceState.Online)));
+        }
+    }
+
+    public class TransferRateTests
+    {
+        /// <summary>
+        /// A transfer starting while the rate timer goes through the running ones (here from a
+        /// rate handler, for a moment) does not cut that round short: the next one is rated in it.
+        /// </summary>
+        [Fact]
+        public void ATransferStartingWhileRatesAreTakenLeavesTheRoundWhole()
+        {
+            var first = new FileItem { State = ItemInfoState.Transfering };
+            var second = new FileItem { State = ItemInfoState.Transfering };
+            var third = new FileItem();
+            Task start = null;
+            first.PropertyChanged += (sender, args) =>
+            {
+                if (args.PropertyName == "TransferRate" && start == null)
+                {
+                    start = Task.Run(() => TransferRateHelper.StartCalculateTransferRate(third));
+                    start.Wait(300);
+                }
+            };
+            long firstRate = -1;
+            var rated = new ManualResetEventSlim();
+            second.PropertyChanged += (sender, args) =>
+            {
+                if (args.PropertyName == "TransferRate")
+                {
+                    firstRate = first.TransferRate;
+                    rated.Set();
+                }
+            };
+            TransferRateHelper.StartCalculateTransferRate(first);
+            TransferRateHelper.StartCalculateTransferRate(second);
+            first.TransferBytes = second.TransferBytes = 100;
+
+            Assert.True(rated.Wait(5000));
+            TransferRateHelper.StopCalculateTransferRate(first);
+            TransferRateHelper.StopCalculateTransferRate(second);
+            start.Wait();
+            TransferRateHelper.StopCalculateTransferRate(third);
+            Assert.Equal(100, firstRate);
         }
     }
 }

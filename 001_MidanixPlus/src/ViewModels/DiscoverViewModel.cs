@@ -211,8 +211,8 @@ namespace Midanix.Plus.ViewModels
         }
 
         /// <summary>
-        /// Elapsed runs on a thread pool thread, so the success path is marshalled to the UI
-        /// dispatcher before it touches the DispatcherTimer and sends the message.
+        /// Elapsed runs on a thread pool thread, so the no-adapter and success paths are marshalled
+        /// to the UI dispatcher before they touch the DispatcherTimer and send the message.
         /// </summary>
         private void OnCheckNetTimerElapsed(object sender, System.Timers.ElapsedEventArgs e)
         {
@@ -225,8 +225,8 @@ namespace Midanix.Plus.ViewModels
                 case NetworkManagerStatus.Success:
                     break;
                 case NetworkManagerStatus.NoAdapter:
-                    checkNetDialogTimer.Stop();
-                    {
+                    DispatcherHelper.CheckBeginInvokeOnUI(() => {
+                        checkNetDialogTimer.Stop();
                         var message = new NotificationMessageAction<bool>(this, null,
                             (result) => {
                                 if (result)
@@ -239,7 +239,7 @@ namespace Midanix.Plus.ViewModels
                                 }
                             });
                         MessengerInstance.Send(message, Tokens.NetCheckNoAdapter);
-                    }
+                    });
                     break;
                 case NetworkManagerStatus.HasConnection:
                 case NetworkManagerStatus.SoftAPSuccess:
@@ -318,8 +318,13 @@ namespace Midanix.Plus.ViewModels
         #region Cleanup
         public override void Cleanup()
         {
-            // Broadcast and listening stop before the network manager singleton is disposed and
-            // discovery is cleaned up.
+            // The checks and handlers end first. Broadcast and listening stop before the network
+            // manager singleton is disposed and discovery is cleaned up.
+            checkNetTimer.Stop();
+            checkNetDialogTimer.Stop();
+            timer?.Stop();
+            localDevice.DeviceInfoChanged -= OnLocalDeviceInfoChanged;
+            discovery.DeviceStatusChanged -= Discovery_DeviceStatusChanged;
             discovery.StopPCBroadcasting();
             discovery.StopMobileBroadcasting();
             discovery.StopMobileListening();

@@ -24,39 +24,48 @@ namespace Midanix.Plus.Models.Core
 
         public static void StartCalculateTransferRate(ItemInfoBase item)
         {
-            items.Add(item);
-            item.TransferRate = 0;
-            item.PreTransferBytes = item.TransferBytes;
-            if (!timer.Enabled)
+            lock (items)
             {
-                timer.Start();
+                items.Add(item);
+                item.TransferRate = 0;
+                item.PreTransferBytes = item.TransferBytes;
+                if (!timer.Enabled)
+                {
+                    timer.Start();
+                }
             }
         }
 
         public static void StopCalculateTransferRate(ItemInfoBase item)
         {
-            items.Remove(item);
-            if (items.Count == 0 && timer.Enabled)
+            lock (items)
             {
-                timer.Stop();
+                items.Remove(item);
+                if (items.Count == 0 && timer.Enabled)
+                {
+                    timer.Stop();
+                }
             }
         }
 
         private static void CalculateTransferRate()
         {
-            items.ForEach(item =>
+            lock (items)
             {
-                if (item.State == ItemInfoState.Transfering)
+                items.ForEach(item =>
                 {
-                    item.TransferRate = item.TransferBytes - item.PreTransferBytes.Value;
-                }
-                else
-                {
-                    item.TransferRate = 0;
-                }
+                    if (item.State == ItemInfoState.Transfering)
+                    {
+                        item.TransferRate = item.TransferBytes - item.PreTransferBytes.Value;
+                    }
+                    else
+                    {
+                        item.TransferRate = 0;
+                    }
 
-                item.PreTransferBytes = item.TransferBytes;
-            });
+                    item.PreTransferBytes = item.TransferBytes;
+                });
+            }
         }
     }
 }

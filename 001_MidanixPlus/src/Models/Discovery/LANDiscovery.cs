@@ -67,9 +67,10 @@ namespace Midanix.Plus.Models.Discovery {
         private readonly object pcAdvertiseLock = new object();
 
         /// <summary>
-        /// The mobile advertise lock
+        /// The mobile advertise lock. It is the PC one, as both advertisers set the local device's
+        /// shared address before each send.
         /// </summary>
-        private readonly object mobileAdvertiseLock = new object();
+        private readonly object mobileAdvertiseLock;
 
         /// <summary>
         /// The advertiser worker
@@ -157,18 +158,21 @@ namespace Midanix.Plus.Models.Discovery {
             this.peers = new Dictionary<string, Device>();
             this.localDevice = localDevice;
             this.trustDeviceCollection = trustDeviceCollection;
+            this.mobileAdvertiseLock = this.pcAdvertiseLock;
             this.localDevice.DeviceInfoChanged += delegate(object sender, EventArgs args) {
                 // && binds tighter than ||. Peers are dropped when neither wired nor wireless
                 // networking is connected, or when the local device has no endpoints.
                 if (!NetworkManager.Instance.HasEthernetNetworkConnected
                     && !NetworkManager.Instance.HasWirelessNetworkConnected
                     || localDevice.IpEndPointExs.Count() == 0) {
-                    if (this.peers.Count > 0) {
-                        foreach (var peer in this.peers.Values) {
-                            this.FireStatusChanged(peer, DeviceState.Offline);
-                        }
+                    lock (this.cleanerLock) {
+                        if (this.peers.Count > 0) {
+                            foreach (var peer in this.peers.Values) {
+                                this.FireStatusChanged(peer, DeviceState.Offline);
+                            }
 
-                        this.peers.Clear();
+                            this.peers.Clear();
+                        }
                     }
                 }
 
@@ -183,27 +187,29 @@ namespace Midanix.Plus.Models.Discovery {
             this.cleanerTimer.Elapsed += delegate(object sender, ElapsedEventArgs args) {
                 DateTime dateTimeNow = DateTime.Now;
                 Monitor.Enter(this.cleanerLock);
-                var offlineDevices = new List<Device>();
-                // Stale devices are gathered into a list first, because removing entries while
-                // enumerating Values would throw. Offline is fired before the entry is removed.
-                foreach (var device in (this.peers.Values.Where(delegate(Device device) {
-                    // A device counts as stale once more than 30 s have passed since it was last
-                    // seen. Because the check only runs every 30 s, a silent device can stay
-                    // listed for almost 60 s.
-                    return (dateTimeNow - device.LastSeen) > new TimeSpan(0, 0, 30);
-                }))) {
-                    offlineDevices.Add(device);
-                    this.FireStatusChanged(device, DeviceState.Offline);
-                }
-
-                foreach (var offlineDevice in (offlineDevices.Where(
-                    delegate(Device device) {
-                        return this.peers.ContainsKey(device.ID);
+                try {
+                    var offlineDevices = new List<Device>();
+                    // Stale devices are gathered into a list first, because removing entries while
+                    // enumerating Values would throw. Offline is fired before the entry is removed.
+                    foreach (var device in (this.peers.Values.Where(delegate(Device device) {
+                        // A device counts as stale once more than 30 s have passed since it was last
+                        // seen. Because the check only runs every 30 s, a silent device can stay
+                        // listed for almost 60 s.
+                        return (dateTimeNow - device.LastSeen) > new TimeSpan(0, 0, 30);
                     }))) {
-                    this.peers.Remove(offlineDevice.ID);
-                }
+                        offlineDevices.Add(device);
+                        this.FireStatusChanged(device, DeviceState.Offline);
+                    }
 
-                Monitor.Exit(this.cleanerLock);
+                    foreach (var offlineDevice in (offlineDevices.Where(
+                        delegate(Device device) {
+                            return this.peers.ContainsKey(device.ID);
+                        }))) {
+                        this.peers.Remove(offlineDevice.ID);
+                    }
+                } finally {
+                    Monitor.Exit(this.cleanerLock);
+                }
             };
 
             this.cleanerTimer.Start();
@@ -232,16 +238,17 @@ namespace Midanix.Plus.Models.Discovery {
             // send failure ends the loop for the remaining sockets.
             this.pcAdvertiseBroadcaster.CancelAsync();
             try {
+                lock (this.pcAdvertiseLock) {
+                    foreach (var udpClient in this.udpClients) {
+                        var localEndPoint = udpClient.Client.LocalEndPoint as IPEndPoint;
+                        if (localEndPoint != null) {
+                            this.localDevice.IPAddress = localEndPoint.Address.ToString();
+                        }
 
-                foreach (var udpClient in this.udpClients) {
-                    var localEndPoint = udpClient.Client.LocalEndPoint as IPEndPoint;
-                    if (localEndPoint != null) {
-                        this.localDevice.IPAddress = localEndPoint.Address.ToString();
+                        var message = new BroadcastMessage(this.localDevice, DeviceState.Offline, false);
+                        var packetBytes = new GeneralPacket(message).ToBytes();
+                        udpClient.Send(packetBytes, packetBytes.Length, this.pcBroadcastEndpoint);
                     }
-
-                    var message = new BroadcastMessage(this.localDevice, DeviceState.Offline, false);
-                    var packetBytes = new GeneralPacket(message).ToBytes();
-                    udpClient.Send(packetBytes, packetBytes.Length, this.pcBroadcastEndpoint);
                 }
             } catch {
                 // ignored
@@ -268,16 +275,17 @@ namespace Midanix.Plus.Models.Discovery {
             // broadcasts.
             this.mobileAdvertiseBroadcaster.CancelAsync();
             try {
+                lock (this.mobileAdvertiseLock) {
+                    foreach (var udpClient in this.udpClients) {
+                        var localEndPoint = udpClient.Client.LocalEndPoint as IPEndPoint;
+                        if (localEndPoint != null) {
+                            this.localDevice.IPAddress = localEndPoint.Address.ToString();
+                        }
 
-                foreach (var udpClient in this.udpClients) {
-                    var localEndPoint = udpClient.Client.LocalEndPoint as IPEndPoint;
-                    if (localEndPoint != null) {
-                        this.localDevice.IPAddress = localEndPoint.Address.ToString();
+                        var message = new BroadcastMessage(this.localDevice, DeviceState.Offline, false);
+                        var packetBytes = new GeneralPacket(message).ToBytes();
+                        udpClient.Send(packetBytes, packetBytes.Length, this.mobileBroadcastEndpoint);
                     }
-
-                    var message = new BroadcastMessage(this.localDevice, DeviceState.Offline, false);
-                    var packetBytes = new GeneralPacket(message).ToBytes();
-                    udpClient.Send(packetBytes, packetBytes.Length, this.mobileBroadcastEndpoint);
                 }
             } catch {
                 // ignored
@@ -372,7 +380,7 @@ namespace Midanix.Plus.Models.Discovery {
             // Closing the socket makes the blocking Receive throw. The loop swallows that and then
             // sees the cancellation flag, so without the Close the worker would wait for one more
             // datagram.
-            this.pcListenerClient.Close();
+            this.pcListenerClient?.Close();
         }
 
         public void StartMobileListen() {
@@ -434,7 +442,7 @@ namespace Midanix.Plus.Models.Discovery {
             this.mobileListening = false;
             this.mobileListenerWorker.CancelAsync();
             // This closes the socket to unblock the waiting Receive, as for the PC listener.
-            this.mobileListenerClient.Close();
+            this.mobileListenerClient?.Close();
         }
 
         public void Dispose() {
@@ -448,6 +456,15 @@ namespace Midanix.Plus.Models.Discovery {
         /// <param name="disposing">true to release both managed and unmanaged resources; false to release only unmanaged resources.</param>
         protected virtual void Dispose(bool disposing) {
             if (!this.disposed) {
+                if (disposing) {
+                    this.cleanerTimer.Dispose();
+                    this.StopPCBroadcasting();
+                    this.StopMobileBroadcasting();
+                    this.StopPCListening();
+                    this.StopMobileListening();
+                    this.CleanUp();
+                }
+
                 this.disposed = true;
             }
         }

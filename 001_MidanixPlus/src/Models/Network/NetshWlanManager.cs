@@ -54,7 +54,7 @@ namespace Midanix.Plus.Models.Network
             var exitCode = -1;
             try
             {
-                var process = new System.Diagnostics.Process
+                using (var process = new System.Diagnostics.Process
                 {
                     StartInfo =
                     {
@@ -63,11 +63,13 @@ namespace Midanix.Plus.Models.Network
                         Arguments = commands,
                         WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden,
                     }
-                };
-                process.Start();
-                // ExitCode can only be read after the process has exited.
-                process.WaitForExit();
-                exitCode = process.ExitCode;
+                })
+                {
+                    process.Start();
+                    // ExitCode can only be read after the process has exited.
+                    process.WaitForExit();
+                    exitCode = process.ExitCode;
+                }
             }
             // ReSharper disable once EmptyGeneralCatchClause
             catch
