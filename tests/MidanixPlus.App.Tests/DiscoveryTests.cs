@@ -9,7 +9,6 @@ using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
-using System.Threading.Tasks;
 using Xunit;
 
 namespace Midanix.Plus.App.Tests
@@ -124,7 +123,11 @@ namespace Midanix.Plus.App.Tests
 
             // Off the test's thread, as address changes come: the restarted advertisers would
             // otherwise count as the test's pending work.
-            Task.Run(() => config.TriggerOnUserInfoChanged()).Wait();
+            Exception error = null;
+            var change = new Thread(() => error = Record.Exception(() => config.TriggerOnUserInfoChanged()));
+            change.Start();
+            change.Join();
+            Assert.Null(error);
 
             Assert.True(seen.TryTake(out string dropped, 1000));
             Assert.Equal("pc-1:Offline", dropped);
@@ -166,13 +169,14 @@ namespace Midanix.Plus.App.Tests
             var first = new FileItem { State = ItemInfoState.Transfering };
             var second = new FileItem { State = ItemInfoState.Transfering };
             var third = new FileItem();
-            Task start = null;
+            Thread start = null;
             first.PropertyChanged += (sender, args) =>
             {
                 if (args.PropertyName == "TransferRate" && start == null)
                 {
-                    start = Task.Run(() => TransferRateHelper.StartCalculateTransferRate(third));
-                    start.Wait(300);
+                    start = new Thread(() => TransferRateHelper.StartCalculateTransferRate(third));
+                    start.Start();
+                    start.Join(300);
                 }
             };
             long firstRate = -1;
@@ -192,7 +196,7 @@ namespace Midanix.Plus.App.Tests
             Assert.True(rated.Wait(5000));
             TransferRateHelper.StopCalculateTransferRate(first);
             TransferRateHelper.StopCalculateTransferRate(second);
-            start.Wait();
+            start.Join();
             TransferRateHelper.StopCalculateTransferRate(third);
             Assert.Equal(100, firstRate);
         }
