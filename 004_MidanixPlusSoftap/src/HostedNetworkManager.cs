@@ -141,6 +141,7 @@ namespace Midanix.Plus.Softap
         {
             string curSSID = this.GetHostedNetworkName();
             string curPresharedKey = this.GetHostedNetworkKey();
+            bool stopIssued = false;
 
             if (this.publisher.Status == WiFiDirectAdvertisementPublisherStatus.Started)
             {
@@ -157,6 +158,7 @@ namespace Midanix.Plus.Softap
                     // A running publisher is stopped before Start so the new name and passphrase
                     // are picked up; a failed Stop still falls through to Start.
                     this.publisher.Stop();
+                    stopIssued = true;
                 }
                 catch
                 {
@@ -172,9 +174,10 @@ namespace Midanix.Plus.Softap
                 this.publisher.Start();
                 // WaitOne has no timeout: this blocks until the StatusChanged handler signals, so
                 // a publisher that never raises the event hangs the caller. A late Stopped event of
-                // an earlier Stop does not end the wait.
-                while (this.signal.WaitOne() && this.status == WiFiDirectAdvertisementPublisherStatus.Stopped)
+                // the Stop above does not end the wait.
+                while (this.signal.WaitOne() && stopIssued && this.status == WiFiDirectAdvertisementPublisherStatus.Stopped)
                 {
+                    stopIssued = false;
                 }
             }
             catch

@@ -83,9 +83,9 @@ namespace Midanix.Plus.Models.Protocol
         public override byte[] ToBytes()
         {
             // Order: int32 byte count of the UTF-16 id, then the id bytes, Token, PackageIndex,
-            // PackageTotalCount, Offset, Type as two bytes, TotalDataLength, Data.Length and Data.
+            // PackageTotalCount, Offset, Type as one byte, TotalDataLength, Data.Length and Data.
             // Integers use BitConverter's machine byte order. With a 36-char id, the header is 4 +
-            // 72 + 16 + 2 + 8 = 102 bytes, leaving 8082 for data.
+            // 72 + 16 + 1 + 8 = 101 bytes, leaving 8083 for data.
             byte[] buffer = new byte[8184];
             int startIndex = 0;
             //ContextId Length
@@ -97,7 +97,7 @@ namespace Midanix.Plus.Models.Protocol
             PacketBase.AppendBytes(BitConverter.GetBytes(PackageIndex), buffer, ref startIndex);
             PacketBase.AppendBytes(BitConverter.GetBytes(PackageTotalCount), buffer, ref startIndex);
             PacketBase.AppendBytes(BitConverter.GetBytes(Offset), buffer, ref startIndex);
-            PacketBase.AppendBytes(BitConverter.GetBytes((short)Type), buffer, ref startIndex);
+            PacketBase.AppendBytes(new[] { (byte)Type }, buffer, ref startIndex);
             PacketBase.AppendBytes(BitConverter.GetBytes(TotalDataLength), buffer, ref startIndex);
             PacketBase.AppendBytes(BitConverter.GetBytes(Data.Length), buffer, ref startIndex);
             PacketBase.AppendBytes(Data, buffer, ref startIndex);
@@ -123,8 +123,8 @@ namespace Midanix.Plus.Models.Protocol
             startIndex += 4;
             int offset = BitConverter.ToInt32(arrByte, startIndex);
             startIndex += 4;
-            short type = BitConverter.ToInt16(arrByte, startIndex);
-            startIndex += 2;
+            byte type = arrByte[startIndex];
+            startIndex += 1;
             int totalDataLength = BitConverter.ToInt32(arrByte, startIndex);
             startIndex += 4;
             // The data length is checked against the bytes left after its own prefix. Padding

@@ -44,7 +44,7 @@ namespace Midanix.Plus.Models.Protocol
             PacketBase.AppendBytes(BitConverter.GetBytes(mediaId.Length), byteBuffer, ref curIndex);
             PacketBase.AppendBytes(mediaId, byteBuffer, ref curIndex);
 
-            PacketBase.AppendBytes(BitConverter.GetBytes((short)Response), byteBuffer, ref curIndex);
+            PacketBase.AppendBytes(new[] { (byte)Response }, byteBuffer, ref curIndex);
             PacketBase.AppendBytes(BitConverter.GetBytes(Thumbnail.Length), byteBuffer, ref curIndex);
             PacketBase.AppendBytes(Thumbnail, byteBuffer, ref curIndex);
 
@@ -77,8 +77,8 @@ namespace Midanix.Plus.Models.Protocol
             string mediaId = System.Text.Encoding.Unicode.GetString(arrByte, curIndex, mediaIdLength);
             curIndex += mediaIdLength;
 
-            short response = BitConverter.ToInt16(arrByte, curIndex);
-            curIndex += sizeof(short);
+            byte response = arrByte[curIndex];
+            curIndex++;
 
             int thumbnailLength = BitConverter.ToInt32(arrByte, curIndex);
             curIndex += sizeof(int);
