@@ -22,8 +22,7 @@ namespace Midanix.Plus.RuntimeFilesCleaner
             if (args != null && args.Length != 0)
             {
                 // the argument to get redundance folder to remove
-                string text = args[0];
-                RemoveRedundanceFolder(text);
+                RemoveRedundanceFolder(args[0]);
                 return;
             }
 
@@ -46,11 +45,11 @@ namespace Midanix.Plus.RuntimeFilesCleaner
 				// A null or empty path does nothing.
 				if (!String.IsNullOrEmpty(path))
 				{
-					int num = 0;
+					int attempts = 0;
 					// Each pass waits 100 ms, so a folder that keeps reappearing is retried for at
 					// most 600 passes, about 60 seconds. A failed RemoveDirectory is retried on
 					// the next pass.
-					while (Directory.Exists(path) && num++ < 600)
+					while (Directory.Exists(path) && attempts++ < 600)
 					{
 						try
 						{
@@ -80,11 +79,11 @@ namespace Midanix.Plus.RuntimeFilesCleaner
             DirectoryInfo[] homeDirs = usersDirInfo.GetDirectories();
             foreach (var dir in homeDirs)
             {
-                DirectoryInfo homeDir = new DirectoryInfo(System.IO.Path.Combine(dir.FullName, "AppData\\Local\\Evritra"));
-                if (homeDir.Exists)
+                DirectoryInfo evritraDir = new DirectoryInfo(System.IO.Path.Combine(dir.FullName, "AppData\\Local\\Evritra"));
+                if (evritraDir.Exists)
                 {
-                    DirectoryInfo[] array = homeDir.GetDirectories("Midanix*");
-                    foreach (DirectoryInfo directoryInfo in array)
+                    DirectoryInfo[] midanixDirs = evritraDir.GetDirectories("Midanix*");
+                    foreach (DirectoryInfo directoryInfo in midanixDirs)
                     {
                         // Each folder has its own try, so one locked folder does not stop the
                         // rest.
@@ -97,7 +96,7 @@ namespace Midanix.Plus.RuntimeFilesCleaner
                         }
                     }
                     // Evritra is removed only if no other folders remain in it.
-                    RemoveEmptyFolder(homeDir.FullName);
+                    RemoveEmptyFolder(evritraDir.FullName);
                 }
             }
         }
@@ -112,11 +111,11 @@ namespace Midanix.Plus.RuntimeFilesCleaner
 
             foreach (var dir in homeDirs)
             {
-                DirectoryInfo homeDir = new DirectoryInfo(System.IO.Path.Combine(dir.FullName, "AppData\\Local\\Temp"));
-                if (homeDir.Exists)
+                DirectoryInfo tempDir = new DirectoryInfo(System.IO.Path.Combine(dir.FullName, "AppData\\Local\\Temp"));
+                if (tempDir.Exists)
                 {
-                    DirectoryInfo[] array = homeDir.GetDirectories("Midanix*");
-                    foreach (DirectoryInfo directoryInfo in array)
+                    DirectoryInfo[] midanixDirs = tempDir.GetDirectories("Midanix*");
+                    foreach (DirectoryInfo directoryInfo in midanixDirs)
                     {
                         try
                         {
@@ -124,7 +123,7 @@ namespace Midanix.Plus.RuntimeFilesCleaner
                         }
                         catch {}
                     }
-                    RemoveEmptyFolder(homeDir.FullName);
+                    RemoveEmptyFolder(tempDir.FullName);
                 }
             }
         }
@@ -156,25 +155,25 @@ namespace Midanix.Plus.RuntimeFilesCleaner
 		/// </summary>
 		private static void RemoveMidanixMetricsFolder()
 		{
-			string environmentVariable = Environment.GetEnvironmentVariable("ALLUSERSPROFILE");
+			string allUsersProfile = Environment.GetEnvironmentVariable("ALLUSERSPROFILE");
 			try
 			{
-				if (!String.IsNullOrEmpty(environmentVariable))
+				if (!String.IsNullOrEmpty(allUsersProfile))
 				{
-					DirectoryInfo directoryInfo = new DirectoryInfo(Path.Combine(environmentVariable, "Evritra\\Midanix"));
+					DirectoryInfo directoryInfo = new DirectoryInfo(Path.Combine(allUsersProfile, "Evritra\\Midanix"));
 					if (directoryInfo.Exists)
 					{
 						RemoveDirectory(directoryInfo.FullName);
 					}
 
-					directoryInfo = new DirectoryInfo(Path.Combine(environmentVariable, "Evritra\\Midanix+"));
+					directoryInfo = new DirectoryInfo(Path.Combine(allUsersProfile, "Evritra\\Midanix+"));
 					if (directoryInfo.Exists)
 					{
 						RemoveDirectory(directoryInfo.FullName);
 					}
 					// The shared Evritra folder is removed only once both Midanix folders are
 					// gone and nothing else is left.
-					RemoveEmptyFolder(Path.Combine(environmentVariable, "Evritra"));
+					RemoveEmptyFolder(Path.Combine(allUsersProfile, "Evritra"));
 				}
 			}
 			catch (Exception)
@@ -213,10 +212,7 @@ namespace Midanix.Plus.RuntimeFilesCleaner
 				{
 					// One try covers the whole loop, so a failed delete leaves the remaining
 					// credentials in place.
-					credentialSet.Load().ForEach(new Action<Credential>(delegate(Credential n)
-					{
-						n.Delete();
-					}));
+					credentialSet.Load().ForEach(credential => credential.Delete());
 				}
 			}
 			catch
@@ -235,8 +231,7 @@ namespace Midanix.Plus.RuntimeFilesCleaner
 				DirectoryInfo directoryInfo = new DirectoryInfo(path);
 				// Any file or subfolder left behind keeps the folder. If something appears before
 				// Delete, the non-recursive delete throws and the exception is ignored.
-				bool flag = directoryInfo.Exists && directoryInfo.GetFileSystemInfos().Length == 0;
-				if (flag)
+				if (directoryInfo.Exists && directoryInfo.GetFileSystemInfos().Length == 0)
 				{
 					directoryInfo.Delete();
 				}
@@ -253,12 +248,12 @@ namespace Midanix.Plus.RuntimeFilesCleaner
 		private static void RemoveDirectory(string fullName)
 		{
             string[] directories = Directory.GetDirectories(fullName);
-            foreach (string str in directories)
+            foreach (string subDirectory in directories)
 			{
 				// Subfolders are deleted depth-first before the recursive delete of this folder. A
 				// failed delete is retried once after yielding the thread; a second failure goes
 				// to the caller.
-				RemoveDirectory(str);
+				RemoveDirectory(subDirectory);
             }
             try
             {
