@@ -22,26 +22,18 @@ namespace Midanix.Plus.Service
 
         public HostedNetworkService()
         {
-            try
+            // Set current directory to app dir
+            string curDir = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
+            if (curDir != null)
             {
-                // Set current directory to app dir
-                string curDir = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
-                if (curDir != null)
-                {
-                    Environment.CurrentDirectory = curDir;
-                }
-                if (File.Exists("devcon.exe"))
-                {
-                    // Avoid the unable to start hotspot when change to another network
-                    Process.Start("devcon.exe", "rescan")?.WaitForExit();
-                }
-                hostedNetworkManager = new HostedNetworkManager();
+                Environment.CurrentDirectory = curDir;
             }
-            catch
+            if (File.Exists("devcon.exe"))
             {
-                // Without a manager every call would quietly do nothing, so the service fails to start.
-                throw;
+                // Avoid the unable to start hotspot when change to another network
+                Process.Start("devcon.exe", "rescan")?.WaitForExit();
             }
+            hostedNetworkManager = new HostedNetworkManager();
         }
 
         #region IDisposable
