@@ -31,7 +31,7 @@ namespace Midanix.Plus.Models.Protocol
         {
             get
             {
-                return 8184 - (36 + ((ID.Length + FileID.Length + RelativePath.Length + FileName.Length) * 2));
+                return PacketBase.PacketBodyLength - (36 + ((ID.Length + FileID.Length + RelativePath.Length + FileName.Length) * 2));
             }
         }
 
@@ -64,7 +64,7 @@ namespace Midanix.Plus.Models.Protocol
             // Each string is written as an int32 byte count plus its UTF-16 bytes, followed by
             // Offset (int64), BuffLength (int32), FileLength (int64) and Data. The buffer is
             // always 8184 bytes, so Data must fit within DataLength.
-            byte[] buffer = new byte[8184];
+            byte[] buffer = new byte[PacketBase.PacketBodyLength];
             int startIndex = 0;
 
             //TransferID Length
@@ -151,14 +151,13 @@ namespace Midanix.Plus.Models.Protocol
             byte[] data = new byte[dataLength];
 
             Array.Copy(arrByte, startIndex, data, 0, dataLength);
-            FileDataMessage dataMessage = new FileDataMessage(id, fileId, relativePath, fileName)
+            return new FileDataMessage(id, fileId, relativePath, fileName)
             {
                 Data = data,
                 BuffLength = dataLength,
                 Offset = offset,
                 FileLength = fileLength
             };
-            return dataMessage;
         }
 
         private static int CheckLength(byte[] arrByte, int startIndex, int length)

@@ -28,7 +28,7 @@ namespace Midanix.Plus.Models.Protocol
             // whatever version it holds.
             Header = new PacketHeader
             {
-                Version = 2,
+                Version = PacketHeader.PacketVersion,
                 PacketType = type,
                 BodyLength = bodyLength,
                 MsgType = msgtype

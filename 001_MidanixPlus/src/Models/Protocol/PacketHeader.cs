@@ -27,7 +27,7 @@ namespace Midanix.Plus.Models.Protocol
         /// </summary>
         internal byte[] ToBytes()
         {
-            var bytes = new byte[8];
+            var bytes = new byte[Length];
             bytes[0] = Magic;
             bytes[1] = Version;
             bytes[2] = (byte)PacketType;
@@ -75,7 +75,7 @@ namespace Midanix.Plus.Models.Protocol
             int bodyLength = BitConverter.ToInt32(bytes, 4);
 
             // 8184 is the largest body that fits beside the 8-byte header in 8192 bytes.
-            if (bodyLength > 8184)
+            if (bodyLength > PacketBase.PacketBodyLength)
             {
                 throw new ArgumentException("Invalid packet body length");
             }

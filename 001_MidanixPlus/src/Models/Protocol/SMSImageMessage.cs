@@ -86,7 +86,7 @@ namespace Midanix.Plus.Models.Protocol
             // PackageTotalCount, Offset, Type as one byte, TotalDataLength, Data.Length and Data.
             // Integers use BitConverter's machine byte order. With a 36-char id, the header is 4 +
             // 72 + 16 + 1 + 8 = 101 bytes, leaving 8083 for data.
-            byte[] buffer = new byte[8184];
+            byte[] buffer = new byte[PacketBase.PacketBodyLength];
             int startIndex = 0;
             //ContextId Length
             byte[] contextIdBytes = Encoding.Unicode.GetBytes(ID);
@@ -109,10 +109,10 @@ namespace Midanix.Plus.Models.Protocol
             // Reads fields in sequence. BitConverter throws if a fixed-size field would run past
             // the end, and the two length prefixes go through CheckLength.
             int startIndex = 0;
-            //Command
+            //ContextId
             int length = CheckLength(arrByte, startIndex + 4, BitConverter.ToInt32(arrByte, startIndex));
             startIndex += 4;
-            string cmdContent = Encoding.Unicode.GetString(arrByte, startIndex, length);
+            string contextId = Encoding.Unicode.GetString(arrByte, startIndex, length);
             startIndex += length;
 
             int token = BitConverter.ToInt32(arrByte, startIndex);
@@ -134,7 +134,7 @@ namespace Midanix.Plus.Models.Protocol
             //真图片数据
             byte[] data = new byte[length];
             Array.Copy(arrByte, startIndex, data, 0, length);
-            return new SMSImageMessage(contextId: cmdContent, token: token, type: (SMSImageMessageType)type, packageIndex: packageIndex, packageTotalCount: packageTotalCount, offset: offset, totalDataLength: totalDataLength, data: data);
+            return new SMSImageMessage(contextId: contextId, token: token, type: (SMSImageMessageType)type, packageIndex: packageIndex, packageTotalCount: packageTotalCount, offset: offset, totalDataLength: totalDataLength, data: data);
         }
 
         /// <summary>

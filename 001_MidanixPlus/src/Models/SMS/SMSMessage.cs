@@ -126,25 +126,25 @@ namespace Midanix.Plus.Models.SMS
         }
 
         /// <summary>
-        /// Copies msgB into msgA through the setters, so bound views get change notifications.
-        /// Assigning StrDate also recomputes msgA.Date.
+        /// Copies source into target through the setters, so bound views get change notifications.
+        /// Assigning StrDate also recomputes target.Date.
         /// </summary>
-        public static void Copy(SMSMessage msgA, SMSMessage msgB)
+        public static void Copy(SMSMessage target, SMSMessage source)
         {
-            msgA.ID = msgB.ID;
-            msgA.DialogueID = msgB.DialogueID;
-            msgA.FromContactID = msgB.FromContactID;
-            msgA.ToContactID = msgB.ToContactID;
-            msgA.FromContact = msgB.FromContact;
-            msgA.ToContact = msgB.ToContact;
-            msgA.LongDate = msgB.LongDate;
-            msgA.StrDate = msgB.StrDate;
-            msgA.Protocol = msgB.Protocol;
-            msgA.ReadStatus = msgB.ReadStatus;
-            msgA.Status = msgB.Status;
-            msgA.Type = msgB.Type;
-            msgA.Body = msgB.Body;
-            msgA.IsOldest = msgB.IsOldest;
+            target.ID = source.ID;
+            target.DialogueID = source.DialogueID;
+            target.FromContactID = source.FromContactID;
+            target.ToContactID = source.ToContactID;
+            target.FromContact = source.FromContact;
+            target.ToContact = source.ToContact;
+            target.LongDate = source.LongDate;
+            target.StrDate = source.StrDate;
+            target.Protocol = source.Protocol;
+            target.ReadStatus = source.ReadStatus;
+            target.Status = source.Status;
+            target.Type = source.Type;
+            target.Body = source.Body;
+            target.IsOldest = source.IsOldest;
         }
 
         public SMSContact Contact

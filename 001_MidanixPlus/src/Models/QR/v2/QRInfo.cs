@@ -56,7 +56,7 @@ namespace Midanix.Plus.Models.QR.v2
                 builder.Append(String.Format("s1:{0}", Convert.ToBase64String(Encoding.GetEncoding("ISO-8859-1").GetBytes(seed1)))).Append('\n');
             }
             builder.Append(String.Format("s2:{0}", Convert.ToBase64String(Encoding.GetEncoding("ISO-8859-1").GetBytes(seed2)))).Append('\n');
-            return new string(builder.ToString().Select(c => { return (char)(c ^ 43); }).ToArray());
+            return new string(builder.ToString().Select(c => (char)(c ^ 43)).ToArray());
         }
     }
 }
