@@ -49,10 +49,10 @@ namespace Midanix.Plus.Models.Channel
 
         internal void PasswordCheckRequireHandle(string json)
         {
-            var obj = json.FromJson<PasswordCheckNeedMessage>();
-            if (obj != null)
+            var message = json.FromJson<PasswordCheckNeedMessage>();
+            if (message != null)
                 this.PasswordCheckStateChanged?.
-                    Invoke(PasswordCheckState.PwdRequired, obj.Name);
+                    Invoke(PasswordCheckState.PwdRequired, message.Name);
         }
 
         internal void PasswordCheckCancelHandle(string json)
@@ -73,19 +73,19 @@ namespace Midanix.Plus.Models.Channel
 
         internal void PasswordCheckContentHandle(string json)
         {
-            var obj = json.FromJson<PasswordCheckContentMessage>();
-            if (obj == null)
+            var message = json.FromJson<PasswordCheckContentMessage>();
+            if (message == null)
                 return;
             try
             {
-                PayloadState state = obj.PayloadState;
+                PayloadState state = message.PayloadState;
                 switch (state)
                 {
                     case PayloadState.Round1:
                         jpakeMger = new JPAKEManager(_LocalUserName, _Password);
                         _currentPayload = jpakeMger.GetFirstPayload();
 
-                        byte[] nextPayload = jpakeMger.GetNextPayload(obj.Payload);
+                        byte[] nextPayload = jpakeMger.GetNextPayload(message.Payload);
                         if (nextPayload == null)
                         {
                             ReportError();
@@ -98,7 +98,7 @@ namespace Midanix.Plus.Models.Channel
                         _currentPayload = nextPayload;
                         break;
                     case PayloadState.Round2:
-                        nextPayload = jpakeMger.GetNextPayload(obj.Payload);
+                        nextPayload = jpakeMger.GetNextPayload(message.Payload);
                         if (nextPayload == null)
                         {
                             ReportError();
@@ -108,7 +108,7 @@ namespace Midanix.Plus.Models.Channel
                             new PasswordCheckContentMessage(nextPayload, PayloadState.Round3));
                         break;
                     case PayloadState.Round3:
-                        byte[] nextPayload1 = jpakeMger.GetNextPayload(obj.Payload);
+                        byte[] nextPayload1 = jpakeMger.GetNextPayload(message.Payload);
                         if (nextPayload1 == null)
                         {
                             ReportError();
@@ -119,7 +119,7 @@ namespace Midanix.Plus.Models.Channel
                         _currentPayload = nextPayload1;
                         break;
                     case PayloadState.Round4:
-                        byte[] nextPayload2 = jpakeMger.GetNextPayload(obj.Payload);
+                        byte[] nextPayload2 = jpakeMger.GetNextPayload(message.Payload);
                         if (nextPayload2 == null)
                         {
                             ReportError();
@@ -129,7 +129,7 @@ namespace Midanix.Plus.Models.Channel
                             new PasswordCheckContentMessage(nextPayload2, PayloadState.RoundFinished));
                         break;
                     case PayloadState.RoundFinished:
-                        byte[] payload = jpakeMger.GetNextPayload(obj.Payload);
+                        byte[] payload = jpakeMger.GetNextPayload(message.Payload);
                         if (payload != null)
                         {
                             ReportError();

@@ -326,7 +326,7 @@ namespace Midanix.Plus.Models.Channel
 
                 try
                 {
-                    var bytes = Receive(8192);
+                    var bytes = Receive(PacketBase.PacketMaxLength);
                     if (FirstPacketArrived != null &&
                         bytes != null && firstPacket)
                     {
@@ -476,13 +476,13 @@ namespace Midanix.Plus.Models.Channel
             if (tmpBytes == null)
                 return;
             PacketHeader header = PacketHeader.Parse(tmpBytes);
-            if ((byte)header.PacketType == 0)
+            if (header.PacketType == PacketType.HeartBeat)
                 return;
             if (header.PacketType == PacketType.Data)
             {
-                var bodyData = new byte[8192 - PacketHeader.Length];
+                var bodyData = new byte[PacketBase.PacketMaxLength - PacketHeader.Length];
                 Array.Copy(tmpBytes, PacketHeader.Length,
-                    bodyData, 0, 8192 - PacketHeader.Length);
+                    bodyData, 0, PacketBase.PacketMaxLength - PacketHeader.Length);
 
                 var dataPacket = DataPacket.FromBytes(header, bodyData);
                 while (!this._ReceivedQueue.Enqueue(dataPacket))

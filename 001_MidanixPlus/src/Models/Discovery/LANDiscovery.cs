@@ -332,13 +332,13 @@ namespace Midanix.Plus.Models.Discovery {
                         // port, and the stored device endpoint carries that port too.
                         remoteEndPoint.Port = pcUdpBroadcastPort;
                         var header = PacketHeader.Parse(packetBytes);
-                        if (header.Version != 2) {
+                        if (header.Version != PacketHeader.PacketVersion) {
                             continue;
                         }
 
                         // The JSON payload starts after an 8-byte header, which must report
                         // version 2. For example, a 108-byte datagram yields 100 bytes of JSON.
-                        var jsonText = Encoding.UTF8.GetString(packetBytes, 8, packetBytes.Length - 8);
+                        var jsonText = Encoding.UTF8.GetString(packetBytes, PacketHeader.Length, packetBytes.Length - PacketHeader.Length);
                         var message = Convertor.FromJson<BroadcastMessage>(jsonText);
                         if (message != null && message.MsgType == MessageType.Broadcast) {
                             var device = Device.FromMessage(message, remoteEndPoint);
@@ -412,11 +412,11 @@ namespace Midanix.Plus.Models.Discovery {
                         }
 
                         var header = PacketHeader.Parse(packetBytes);
-                        if (header.Version != 2) {
+                        if (header.Version != PacketHeader.PacketVersion) {
                             continue;
                         }
 
-                        var jsonText = Encoding.UTF8.GetString(packetBytes, 8, packetBytes.Length - 8);
+                        var jsonText = Encoding.UTF8.GetString(packetBytes, PacketHeader.Length, packetBytes.Length - PacketHeader.Length);
                         var message = Convertor.FromJson<BroadcastMessage>(jsonText);
                         if (message != null && message.MsgType == MessageType.Broadcast) {
                             Device.FromMessage(message, remoteEndPoint);

@@ -21,7 +21,7 @@ namespace Midanix.Plus.Models.Interface
             {
                 // Valid only when at least one kind flag and a non-zero action are set; zero in
                 // either means there is nothing to sync.
-                return (int)this.Kinds != 0 && this.Action != 0;
+                return this.Kinds != AutoSyncKindType.None && this.Action != AutoSyncActionType.None;
             }
         }
     }

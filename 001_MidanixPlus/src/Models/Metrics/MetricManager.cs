@@ -397,10 +397,10 @@ namespace Midanix.Plus.Models.Metrics
             {
                 var evt = new MetricsEvent(MetricsEventType.Immediate, MetricsEventName.CloseApp);
                 // The run time is truncated to whole seconds. A start 125.7 s ago gives "125s".
-                string s = (int)(DateTime.Now - startTime).TotalSeconds + "s";
+                string duration = (int)(DateTime.Now - startTime).TotalSeconds + "s";
                 evt.Parameters = new Dictionary<string, string>
                 {
-                    {"Duration", s }
+                    {"Duration", duration }
                 };
                 // The close event goes through the waited method, not the plain one used
                 // everywhere else.

@@ -612,12 +612,12 @@ namespace Midanix.Plus.Models.Setting
                 doc.XmlResolver = null;
                 // The path is passed as a file URI.
                 doc.Load("file://" + oldConfigurationFile);
-                XmlNode node1 = doc.SelectSingleNode("/Configuration/UserName");
-                if (node1 != null)
+                XmlNode userNameNode = doc.SelectSingleNode("/Configuration/UserName");
+                if (userNameNode != null)
                 {
                     // Surrounding whitespace is trimmed. If there is no UserName node, the old
                     // file is still saved past and deleted.
-                    Settings.Default.Name = node1.InnerText.Trim();
+                    Settings.Default.Name = userNameNode.InnerText.Trim();
                 }
 
                 // Saved before the delete, so the migrated name is already on disk when the old
@@ -657,14 +657,12 @@ namespace Midanix.Plus.Models.Setting
                         }
                     }
 
-                    // This local hides the class constant of the same name. Inside this block
-                    // midanixFolder is the DirectoryInfo, not the "Midanix+" string.
-                    var midanixFolder = new System.IO.DirectoryInfo(System.IO.Path.Combine(folder.FullName, @"AppData\Local\Evritra\Midanix"));
-                    if (midanixFolder.Exists)
+                    var midanixDataFolder = new System.IO.DirectoryInfo(System.IO.Path.Combine(folder.FullName, @"AppData\Local\Evritra\Midanix"));
+                    if (midanixDataFolder.Exists)
                     {
                         try
                         {
-                            RemoveDirectory(midanixFolder.FullName);
+                            RemoveDirectory(midanixDataFolder.FullName);
                         }
                         catch
                         {
@@ -683,9 +681,9 @@ namespace Midanix.Plus.Models.Setting
         {
             // Children are removed depth-first, each with its own retry, before the parent is
             // deleted.
-            foreach (var subDlrctory in System.IO.Directory.GetDirectories(fullName))
+            foreach (var subDirectory in System.IO.Directory.GetDirectories(fullName))
             {
-                RemoveDirectory(subDlrctory);
+                RemoveDirectory(subDirectory);
             }
 
             try
