@@ -310,9 +310,9 @@ namespace Midanix.Plus.Models.Channel
             context.SocketChannel.RegisterHandler(MessageType.TransferComplete, context.TransferCompleteMessageHandler);
             context.SocketChannel.RegisterHandler(MessageType.BrowseCountResult, context.BrowseCountResultHandler);
             context.SocketChannel.RegisterHandler(MessageType.BrowseItemsResult, context.BrowseItemsResultHandler);
-            context.SocketChannel.RegisterHandler(MessageType.Thumbnail, context.ThumbnailMessagetHandler);
+            context.SocketChannel.RegisterHandler(MessageType.Thumbnail, context.ThumbnailMessageHandler);
             context.SocketChannel.RegisterHandler(MessageType.SMSImage,
-                context.SMSImageMessagetHandler);
+                context.SMSImageMessageHandler);
             context.SocketChannel.RegisterHandler(MessageType.Unpair,
                 context.UnpairMessageHandler);
             context.SocketChannel.RegisterHandler(MessageType.PhoneInfo, context.PhoneInfoMessageHandler);
@@ -350,13 +350,13 @@ namespace Midanix.Plus.Models.Channel
             _DataQueue = new Queue<PacketBase>();
         }
 
-        readonly object l=new object();
+        readonly object syncRoot=new object();
 
         public bool IsMessageQueueAvailable
         {
             get
             {
-                lock (l)
+                lock (syncRoot)
                 {
                     // True while either queue still holds a packet.
                     return _CommandQueue.Count + _DataQueue.Count > 0;
@@ -366,11 +366,10 @@ namespace Midanix.Plus.Models.Channel
 
         public bool Enqueue(PacketBase packet)
         {
-            lock (l)
+            lock (syncRoot)
             {
-                // A packet type whose numeric value is 0 is queued as a command, just as General
-                // is.
-                if (packet.Header.PacketType == PacketType.General || ((int)packet.Header.PacketType) == 0)
+                // A HeartBeat packet is queued as a command, just as General is.
+                if (packet.Header.PacketType == PacketType.General || packet.Header.PacketType == PacketType.HeartBeat)
                 {
                     // When a queue is full the packet is refused rather than waited on, and the
                     // caller gets false. There is room for 32 commands and 5000 data packets.
@@ -392,7 +391,7 @@ namespace Midanix.Plus.Models.Channel
                     return true;
                 }
 
-                // Any packet type other than General, Data or 0 is rejected.
+                // Any packet type other than General, Data or HeartBeat is rejected.
                 throw new ArgumentException();
             }
         }
@@ -405,7 +404,7 @@ namespace Midanix.Plus.Models.Channel
         /// <returns>True if a packet has been found; False if the queue is found to be empty.</returns>
         public bool TryDequeue(out PacketBase packet)
         {
-            lock (l)
+            lock (syncRoot)
             {
                 // Commands are always served before data, so a long file transfer cannot hold up
                 // control messages such as Cancel or Disconnect.
@@ -427,7 +426,7 @@ namespace Midanix.Plus.Models.Channel
 
         public void Clear()
         {
-            lock (l)
+            lock (syncRoot)
             {
                 _DataQueue.Clear();
                 _CommandQueue.Clear();

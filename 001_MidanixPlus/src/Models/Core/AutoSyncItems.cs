@@ -232,16 +232,16 @@ namespace Midanix.Plus.Models.Core
         /// Sums the buckets' Length, which grows by each added file's Length. The result is a size
         /// total, not a number of items, and it includes unselected buckets.
         /// </summary>
-        public long GetgrandchildrenCount()
+        public long GetGrandChildrenLength()
         {
-            long count = 0;
+            long length = 0;
 
             foreach (var childItem in this.Children)
             {
-                count += childItem.Length;
+                length += childItem.Length;
             }
 
-            return count;
+            return length;
         }
 
         /// <summary>

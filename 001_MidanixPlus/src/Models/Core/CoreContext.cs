@@ -52,7 +52,7 @@ namespace Midanix.Plus.Models.Core
 
 		static readonly NLog.Logger Logger = NLog.LogManager.GetCurrentClassLogger();
 		
-		IDictionary<string, PhoneItemInfo> phoneItemInfoDir = new Dictionary<string ,PhoneItemInfo>();
+		IDictionary<string, PhoneItemInfo> phoneItemInfoDic = new Dictionary<string ,PhoneItemInfo>();
 
 		List<SMSContact> sessionContactList = new List<SMSContact>();
 
@@ -84,7 +84,7 @@ namespace Midanix.Plus.Models.Core
 
 		}
 
-		object l = new object();
+		object syncRoot = new object();
 
 		public List<ItemInfoBase> SendFileList { get; } = new List<ItemInfoBase>();
 
@@ -190,7 +190,7 @@ namespace Midanix.Plus.Models.Core
 
 		IDictionary<long, SMSMessage> sentNewMessageCacheDic = new Dictionary<long, SMSMessage>();
 
-		Dictionary<int, SMSImageMessageTracker> sMSImageMessageMonitorList = new Dictionary<int, SMSImageMessageTracker>();
+		Dictionary<int, SMSImageMessageTracker> smsImageMessageTrackers = new Dictionary<int, SMSImageMessageTracker>();
 
 		IAutoSyncCollection AutoSyncMgr = ServiceLocator.Current.GetInstance<IAutoSyncCollection>();
 
@@ -375,15 +375,15 @@ namespace Midanix.Plus.Models.Core
 			ThreadPool.QueueUserWorkItem(state => {
 				IList<ItemInfoBase> ResumeSendItem = null;
 
-				lock(l) {
-					var allSendFiles = this.ReceiveFileList;
-					allSendFiles.ForEach(o => {
+				lock(syncRoot) {
+					var receiveFiles = this.ReceiveFileList;
+					receiveFiles.ForEach(o => {
 						if(o.State == ItemInfoState.SocketError) {
 							o.State = ItemInfoState.Pending;
 						}
 					});
 					this.UpdateTransferState();
-					ResumeSendItem = allSendFiles.Where(o => o.State == ItemInfoState.Pending || o.State == ItemInfoState.Transfering || o.State == ItemInfoState.SocketError).Select(o => {
+					ResumeSendItem = receiveFiles.Where(o => o.State == ItemInfoState.Pending || o.State == ItemInfoState.Transfering || o.State == ItemInfoState.SocketError).Select(o => {
 						ItemInfoBase newItem = null;
 						if(o.Type == ItemInfoType.File) {
 							newItem = new FileItem(new FileInfo(o.FullName), o.FileId);
@@ -422,7 +422,7 @@ namespace Midanix.Plus.Models.Core
 
 		public void Pull(IEnumerable<ItemInfoBase> items, BrowseType type, string path) {
 			ThreadPool.QueueUserWorkItem(state => {
-				lock(l) {
+				lock(syncRoot) {
 					this.ReceiveFileList.AddRange(items.Select(o => {
 						o.IsReceived = true;
 						o.RemoteFullName = o.FullName;
@@ -459,9 +459,9 @@ namespace Midanix.Plus.Models.Core
 						SyncItem itemGroup = (SyncItem)item;
 						item.State = ItemInfoState.Cancel;
 						List<ItemInfoBase> items = new List<ItemInfoBase>();
-						foreach(var temp in itemGroup.Children) {
-							if(temp.State == ItemInfoState.Pending || temp.State == ItemInfoState.Transfering) {
-								items.Add(temp);
+						foreach(var child in itemGroup.Children) {
+							if(child.State == ItemInfoState.Pending || child.State == ItemInfoState.Transfering) {
+								items.Add(child);
 							}
 						}
 
@@ -475,13 +475,13 @@ namespace Midanix.Plus.Models.Core
 					} else {
 						item.State = ItemInfoState.Cancel;
 						CancelTransferMessage cancelMessage = new CancelTransferMessage(item.FileId, LocalDevice.ID);
-						var temp = this.GetSendItem(item.FileId);
-						if(temp != null) {
-							temp.State = ItemInfoState.Cancel;
+						var listedItem = this.GetSendItem(item.FileId);
+						if(listedItem != null) {
+							listedItem.State = ItemInfoState.Cancel;
 							if(!item.IsReceived) {
-								sendManager.Cancel(temp);
+								sendManager.Cancel(listedItem);
 							} else {
-								receiveManager.Cancel(temp);
+								receiveManager.Cancel(listedItem);
 							}
 							SocketChannel.SendCommand(cancelMessage);
 							this.UpdateTransferState();
@@ -696,7 +696,7 @@ namespace Midanix.Plus.Models.Core
 			}
 
 			if(this.ContextID == context.ContextID) {
-				lock(context.l) {
+				lock(context.syncRoot) {
 					this.ReceiveFileList.AddRange(context.ReceiveFileList);
 					this.SendFileList.AddRange(context.SendFileList);
 					context.ReceiveFileList.Clear();
@@ -710,7 +710,7 @@ namespace Midanix.Plus.Models.Core
 
 		public ItemInfoBase GetReceiveItems(string fileId) {
 			ItemInfoBase item = null;
-			lock(l) {
+			lock(syncRoot) {
 				if(_isAutoSyncOngoing && _CurrentAutoSyncItem != null) {
 					item = _CurrentAutoSyncItem.GetItemByID(fileId);
 				}
@@ -722,11 +722,11 @@ namespace Midanix.Plus.Models.Core
 		}
 
 		public void CancelAllOngoingTransferItems() {
-			lock(l) {
+			lock(syncRoot) {
 				if(_isAutoSyncOngoing && _CurrentAutoSyncItem != null) {
-					var receiveItems = _CurrentAutoSyncItem.Children;
-					if(receiveItems != null) {
-						receiveItems.Where(o => o.State == ItemInfoState.Transfering
+					var syncItems = _CurrentAutoSyncItem.Children;
+					if(syncItems != null) {
+						syncItems.Where(o => o.State == ItemInfoState.Transfering
 											|| o.State == ItemInfoState.SocketError
 											|| o.State == ItemInfoState.FileIOError)
 									.ToList()
@@ -748,11 +748,11 @@ namespace Midanix.Plus.Models.Core
 							 });
 				}
 
-				var receiveItems2 = ReceiveFileList;
-				if(receiveItems2 == null) {
+				var receiveItems = ReceiveFileList;
+				if(receiveItems == null) {
 					return;
 				}
-				receiveItems2.Where(o => o.State == ItemInfoState.Transfering
+				receiveItems.Where(o => o.State == ItemInfoState.Transfering
 									|| o.State == ItemInfoState.SocketError
 									|| o.State == ItemInfoState.FileIOError)
 						 .ToList()
@@ -764,13 +764,13 @@ namespace Midanix.Plus.Models.Core
 		}
 
 		public void UpdateAutoSyncState() {
-			lock(l) {
+			lock(syncRoot) {
 				if(this._isAutoSyncOngoing && _CurrentAutoSyncItem != null) {
 					this._isAutoSyncOngoing = _CurrentAutoSyncItem.GetGrandChildren().Any(o => o.State == ItemInfoState.Transfering || o.State == ItemInfoState.Pending);
 					if(!this._isAutoSyncOngoing) {
 						this._CurrentAutoSyncItem.SyncFinishedTime = DateTime.Now;
-						AutoSyncRecord syncDB = this._CurrentAutoSyncItem.GetCurrentStatus(AutoSyncResult.success);
-						AutoSyncDataBase.Default.AddRecord(syncDB);
+						AutoSyncRecord syncRecord = this._CurrentAutoSyncItem.GetCurrentStatus(AutoSyncResult.success);
+						AutoSyncDataBase.Default.AddRecord(syncRecord);
 						foreach(ItemInfoBase item in _CurrentAutoSyncItem.GetSyncingChildren()) {
 							if(item.State != ItemInfoState.Cancel) {
 								item.State = ItemInfoState.Completed;
@@ -786,7 +786,7 @@ namespace Midanix.Plus.Models.Core
 		}
 
 		public void ExcuetAutoSyncMoveAction(ItemInfoBase item) {
-			lock(l) {
+			lock(syncRoot) {
 				var fileItem = item as FileItem;
 				if(fileItem != null && fileItem.IsSyncItem && this.AutoSyncProperty.Action == AutoSyncActionType.Move) {
 					RemoveMessage RemoveMsg = new RemoveMessage(item.RemoteFullName);
@@ -826,20 +826,20 @@ namespace Midanix.Plus.Models.Core
 		}
 
 		private void AddSendItems(IEnumerable<ItemInfoBase> items) {
-			lock(l) {
+			lock(syncRoot) {
 				SendFileList.AddRange(items);
 			}
 		}
 
 		private ItemInfoBase GetSendItem(string id) {
 			ItemInfoBase item = null;
-			lock(l) {
+			lock(syncRoot) {
 				item = SendFileList.FirstOrDefault(o => o.FileId == id);
 			}
 			if(item != null) {
 				return item;
 			}
-			lock(l) {
+			lock(syncRoot) {
 				item = ReceiveFileList.FirstOrDefault(o => o.FileId == id);
 			}
 			return item;
@@ -872,8 +872,8 @@ namespace Midanix.Plus.Models.Core
 			if(msg == null || msg.ID != this.ContextID) {
 				throw new ArgumentException();
 			}
-			var tmpList = msg.Contents;
-			if(tmpList != null) {
+			var contents = msg.Contents;
+			if(contents != null) {
 				if(SessionFileList.Count() == 0) {
 					currentDateTime = DateTime.Now;
 				}
@@ -881,15 +881,15 @@ namespace Midanix.Plus.Models.Core
 												   && (file.TransferBytes == file.Length))).ToList().ForEach(item => {
 													   item.State = ItemInfoState.Completed;
 												   });
-				foreach(var item in tmpList) {
-					ItemInfoBase tempItem = null;
-					lock(l) {
-						tempItem = this.SendFileList.FirstOrDefault(o => o.FileId == item.FileId);
+				foreach(var item in contents) {
+					ItemInfoBase sendItem = null;
+					lock(syncRoot) {
+						sendItem = this.SendFileList.FirstOrDefault(o => o.FileId == item.FileId);
 					}
 
-					if(tempItem != null) {
-						tempItem.State = ItemInfoState.Pending;
-						tempItem.TransferBytes = item.TransferBytes;
+					if(sendItem != null) {
+						sendItem.State = ItemInfoState.Pending;
+						sendItem.TransferBytes = item.TransferBytes;
 					}
 					SessionFileList.Add(item);
 				}
@@ -924,7 +924,7 @@ namespace Midanix.Plus.Models.Core
 					}
 
 					if(goSecureSetup) {
-						this._LocalMessenger?.Send<CoreContext>(this, "PeerRequested");
+						this._LocalMessenger?.Send<CoreContext>(this, CoreMessageTokens.PeerRequestedToken);
 					}
 				}
 			} else if(this.TargetDevice.Type == Models.Core.DeviceType.Desktop) {
@@ -1185,15 +1185,15 @@ namespace Midanix.Plus.Models.Core
 				throw new ArgumentException();
 			}
 
-			var tmpList = msg.Contents;
-			if(tmpList != null) {
+			var contents = msg.Contents;
+			if(contents != null) {
 				//If the file list is received is more than one time, subsequen transfer list message's 
 				// time stamp should be the same as the first one.
 				if(SessionFileList.Any() == false) {
 					currentDateTime = DateTime.Now;
 				}
 
-				List<ItemInfoBase> list = tmpList.Select(o => {
+				List<ItemInfoBase> list = contents.Select(o => {
 					var storedFullName = System.IO.Path.Combine(config.DefaultDir, System.IO.Path.GetFileName(o.FullName));
 					if(o.Type == ItemInfoType.File) {
 						return (ItemInfoBase)new FileItem(new FileInfo(storedFullName), o.FileId) {
@@ -1226,9 +1226,9 @@ namespace Midanix.Plus.Models.Core
 				if(msg.IsForAutoSync) {
 					List<ItemInfoBase> AutoSyncFileList = new List<ItemInfoBase>();
 					foreach(ItemInfoBase item in list) {
-						FileItem temp = (FileItem)item;
-						if(IsSyncMediaItemExist(temp)) {
-							lock(l) {
+						FileItem fileItem = (FileItem)item;
+						if(IsSyncMediaItemExist(fileItem)) {
+							lock(syncRoot) {
 								if(_isAutoSyncOngoing && this.AutoSyncProperty.Action == AutoSyncActionType.Move) {
 									//Need to delete file associated with the phone if the action is move
 									RemoveMessage removeMsg = new RemoveMessage(item.RemoteFullName);
@@ -1237,8 +1237,8 @@ namespace Midanix.Plus.Models.Core
 							}
 
 						} else {
-							temp.IsSyncItem = true;
-							AutoSyncFileList.Add(temp);
+							fileItem.IsSyncItem = true;
+							AutoSyncFileList.Add(fileItem);
 						}
 					}
 					this.needAutoSyncFileCount += list.Count;
@@ -1255,11 +1255,11 @@ namespace Midanix.Plus.Models.Core
 						});
 						this.UpdateTransferState();
 					}
-					if(needAutoSyncFileCount == msg.TotalFileCounts && _CurrentAutoSyncItem.GetgrandchildrenCount() == 0) {
+					if(needAutoSyncFileCount == msg.TotalFileCounts && _CurrentAutoSyncItem.GetGrandChildrenLength() == 0) {
 						this._isAutoSyncOngoing = false;
 						this._CurrentAutoSyncItem.SyncFinishedTime = DateTime.Now;
-						AutoSyncRecord syncDB = this._CurrentAutoSyncItem.GetCurrentStatus(AutoSyncResult.success);
-						AutoSyncDataBase.Default.AddRecord(syncDB);
+						AutoSyncRecord syncRecord = this._CurrentAutoSyncItem.GetCurrentStatus(AutoSyncResult.success);
+						AutoSyncDataBase.Default.AddRecord(syncRecord);
 						foreach(ItemInfoBase item in _CurrentAutoSyncItem.GetSyncingChildren()) {
 							item.State = ItemInfoState.Completed;
 							item.Progress = 100;
@@ -1270,7 +1270,7 @@ namespace Midanix.Plus.Models.Core
 					}
 
 				} else {
-					lock(l) {
+					lock(syncRoot) {
 						this.ReceiveFileList.AddRange(list);
 						this.UpdateTransferState();
 					}
@@ -1293,7 +1293,7 @@ namespace Midanix.Plus.Models.Core
 			}
 
 			ItemInfoBase item = null;
-			lock(l) {
+			lock(syncRoot) {
 				item = ReceiveFileList.FirstOrDefault(o => o.FileId == folderMsg.FolderID);
 			}
 			if(item != null) {
@@ -1343,7 +1343,7 @@ namespace Midanix.Plus.Models.Core
 				this.UpdateTransferState();
 				this.UpdateAutoSyncState();
 			} else {
-				lock(l) {
+				lock(syncRoot) {
 					item = SendFileList.FirstOrDefault(o => o.FileId == cancelMsg.ItemId);
 				}
 				if(item != null) {
@@ -1353,8 +1353,8 @@ namespace Midanix.Plus.Models.Core
 				}
 			}
 
-			var acceptMsg = new PhoneInfoMessage { ID = this.LocalDevice.ID };
-			this.SocketChannel.SendCommand(acceptMsg);
+			var phoneInfoMsg = new PhoneInfoMessage { ID = this.LocalDevice.ID };
+			this.SocketChannel.SendCommand(phoneInfoMsg);
 		}
 
 		internal void TransferErrorMessageHandler(string json) {
@@ -1368,7 +1368,7 @@ namespace Midanix.Plus.Models.Core
 				this.UpdateTransferState();
 				this.UpdateAutoSyncState();
 			} else {
-				lock(l) {
+				lock(syncRoot) {
 					item = SendFileList.FirstOrDefault(o => o.FileId == transferErrorMsg.ItemId);
 				}
 				if(item != null) {
@@ -1377,8 +1377,8 @@ namespace Midanix.Plus.Models.Core
 				}
 			}
 
-			var acceptMsg = new PhoneInfoMessage { ID = this.LocalDevice.ID };
-			this.SocketChannel.SendCommand(acceptMsg);
+			var phoneInfoMsg = new PhoneInfoMessage { ID = this.LocalDevice.ID };
+			this.SocketChannel.SendCommand(phoneInfoMsg);
 		}
 
 		internal void PhoneInfoMessageHandler(string json) {
@@ -1396,7 +1396,7 @@ namespace Midanix.Plus.Models.Core
 				throw new ArgumentException();
 			}
 			ItemInfoBase item = null;
-			lock(l) {
+			lock(syncRoot) {
 				item = SendFileList.FirstOrDefault(o => o.FileId == transferCompleteMsg.ItemId);
 			}
 			if(item != null) {
@@ -1406,13 +1406,13 @@ namespace Midanix.Plus.Models.Core
 				this.UpdateTransferState();
 			}
 
-			var acceptMsg = new PhoneInfoMessage { ID = this.LocalDevice.ID };
-			this.SocketChannel.SendCommand(acceptMsg);
+			var phoneInfoMsg = new PhoneInfoMessage { ID = this.LocalDevice.ID };
+			this.SocketChannel.SendCommand(phoneInfoMsg);
 		}
 
 		private void NotifyItemTransferChanged(string id, int length) {
 			ItemInfoBase item = null;
-			lock(l) {
+			lock(syncRoot) {
 				item = SendFileList.FirstOrDefault(o => o.FileId == id);
 			}
 			if(item != null && item.State == ItemInfoState.Transfering) {
@@ -1425,7 +1425,7 @@ namespace Midanix.Plus.Models.Core
 
 		private bool PreCheckItemState(String id) {
 			ItemInfoBase item = null;
-			lock(l) {
+			lock(syncRoot) {
 				item = SendFileList.FirstOrDefault(o => (o.FileId == id));
 			}
 			if(item != null && item.State == ItemInfoState.Transfering) {
@@ -1435,11 +1435,11 @@ namespace Midanix.Plus.Models.Core
 			}
 		}
 
-		private void OnPasswordCheckStateChanged(PasswordCheckState state, object arg2) {
+		private void OnPasswordCheckStateChanged(PasswordCheckState state, object stateData) {
 			switch(state) {
 				case PasswordCheckState.PwdRequired:
-					this.TargetDevice = new Device() { UserName = (string)arg2, Type = DeviceType.Desktop };
-					this._LocalMessenger?.Send<CoreContext>(this, "PeerRequested");
+					this.TargetDevice = new Device() { UserName = (string)stateData, Type = DeviceType.Desktop };
+					this._LocalMessenger?.Send<CoreContext>(this, CoreMessageTokens.PeerRequestedToken);
 					break;
 				case PasswordCheckState.StartPwdCheck:
 					this.State = ContextState.SecureConnecting;
@@ -1449,7 +1449,7 @@ namespace Midanix.Plus.Models.Core
 					this.State = ContextState.SecuredVerifyFailed;
 					break;
 				case PasswordCheckState.VerifyOK:
-					this.SocketChannel.AesSic = (AesSic)arg2;
+					this.SocketChannel.AesSic = (AesSic)stateData;
 					this.State = ContextState.SecuredConnected;
 
 					if(this.IsConnectionInitiator) {
@@ -1514,7 +1514,7 @@ namespace Midanix.Plus.Models.Core
 						var newPhoneItem = new PhoneItemInfo(ff, message.Type);
 						if(!newPhoneItem.HasThumbnail()) {
 							listIDs.Add(ff.MediaStoreId);
-							phoneItemInfoDir[ff.MediaStoreId] = newPhoneItem;
+							phoneItemInfoDic[ff.MediaStoreId] = newPhoneItem;
 						}
 						itemInfos.Add(newPhoneItem);
 					}
@@ -1527,30 +1527,30 @@ namespace Midanix.Plus.Models.Core
 			this.PhoneItemsReceived?.Invoke(message.Type, message.Path, message.Index, itemInfos);
 		}
 
-		public void SMSImageMessagetHandler(DataMessage msg) {
-			SMSImageMessage amsg = (SMSImageMessage)msg;
-			if (amsg == null) {
+		public void SMSImageMessageHandler(DataMessage msg) {
+			SMSImageMessage imageMsg = (SMSImageMessage)msg;
+			if (imageMsg == null) {
 				throw new ArgumentException();
 			}
-			if(amsg != null && amsg.ID != this.ContextID) {
+			if(imageMsg != null && imageMsg.ID != this.ContextID) {
 				throw new ArgumentException();
 			}
-			if(amsg.Type == 0) {
+			if(imageMsg.Type == 0) {
 				SMSImageMessageTracker tracker = null;
-				if(this.sMSImageMessageMonitorList.ContainsKey(amsg.Token)) {
-					tracker = this.sMSImageMessageMonitorList[amsg.Token];
-					tracker.PackageMonitorList[amsg.PackageIndex] = 1;
-					System.Array.Copy(amsg.Data, 0, tracker.Content, amsg.Offset, amsg.Data.Length);
+				if(this.smsImageMessageTrackers.ContainsKey(imageMsg.Token)) {
+					tracker = this.smsImageMessageTrackers[imageMsg.Token];
+					tracker.PackageMonitorList[imageMsg.PackageIndex] = 1;
+					System.Array.Copy(imageMsg.Data, 0, tracker.Content, imageMsg.Offset, imageMsg.Data.Length);
 				} else {
 					tracker = new SMSImageMessageTracker();
-					tracker.PackageMonitorList = new List<int>(amsg.PackageTotalCount);
-					for(int i = 0; i < amsg.PackageTotalCount; i++) {
+					tracker.PackageMonitorList = new List<int>(imageMsg.PackageTotalCount);
+					for(int i = 0; i < imageMsg.PackageTotalCount; i++) {
 						tracker.PackageMonitorList.Add(0);
 					}
-					tracker.PackageMonitorList[amsg.PackageIndex] = 1;
-					tracker.Content = new Byte[amsg.TotalDataLength];
-					System.Array.Copy(amsg.Data, 0, tracker.Content, amsg.Offset, amsg.Data.Length);
-					this.sMSImageMessageMonitorList.Add(amsg.Token, tracker);
+					tracker.PackageMonitorList[imageMsg.PackageIndex] = 1;
+					tracker.Content = new Byte[imageMsg.TotalDataLength];
+					System.Array.Copy(imageMsg.Data, 0, tracker.Content, imageMsg.Offset, imageMsg.Data.Length);
+					this.smsImageMessageTrackers.Add(imageMsg.Token, tracker);
 				}
 				if(tracker != null) {
 					bool complete = true;
@@ -1566,7 +1566,7 @@ namespace Midanix.Plus.Models.Core
 							// The stream is not disposed: GDI+ reads it for the bitmap's life, up to the queued crop.
 							var map = new System.Drawing.Bitmap(new MemoryStream(tracker.Content));
 							foreach(var contact in this.CurrentContactList) {
-								if(contact.PhotoId == amsg.Token) {
+								if(contact.PhotoId == imageMsg.Token) {
 									DispatcherHelper.CheckBeginInvokeOnUI(() => {
 										var newmap = map.ToMaxSquareInMap();
 										if(newmap != null) {
@@ -1576,34 +1576,34 @@ namespace Midanix.Plus.Models.Core
 									});
 								}
 							}
-							this.sMSImageMessageMonitorList.Remove(amsg.Token);
+							this.smsImageMessageTrackers.Remove(imageMsg.Token);
 						}
 					}
 				}
 			}
 		}
 
-		public void ThumbnailMessagetHandler(DataMessage msg) {
-			ThumbnailMessage amsg = (ThumbnailMessage)msg;
-			if (amsg == null) {
+		public void ThumbnailMessageHandler(DataMessage msg) {
+			ThumbnailMessage thumbnailMsg = (ThumbnailMessage)msg;
+			if (thumbnailMsg == null) {
 				throw new ArgumentException();
 			}
-			if(amsg != null && amsg.ID != this.ContextID) {
+			if(thumbnailMsg != null && thumbnailMsg.ID != this.ContextID) {
 				throw new ArgumentException();
 			}
-			if(this.phoneItemInfoDir.ContainsKey(amsg.MediaId)) {
-				var item = this.phoneItemInfoDir[amsg.MediaId];
+			if(this.phoneItemInfoDic.ContainsKey(thumbnailMsg.MediaId)) {
+				var item = this.phoneItemInfoDic[thumbnailMsg.MediaId];
 				if(item == null || string.IsNullOrEmpty(item.DefaultThumbnail)) {
 					return;
 				}
 				if(File.Exists(item.DefaultThumbnail)) {
 					File.Delete(item.DefaultThumbnail);
 				}
-				using(FileStream fs = new FileStream(item.DefaultThumbnail, FileMode.CreateNew, FileAccess.Write, FileShare.Read, amsg.Thumbnail.Length, FileOptions.WriteThrough | FileOptions.Asynchronous)) {
-					fs.Write(amsg.Thumbnail, 0, amsg.Thumbnail.Length);
+				using(FileStream fs = new FileStream(item.DefaultThumbnail, FileMode.CreateNew, FileAccess.Write, FileShare.Read, thumbnailMsg.Thumbnail.Length, FileOptions.WriteThrough | FileOptions.Asynchronous)) {
+					fs.Write(thumbnailMsg.Thumbnail, 0, thumbnailMsg.Thumbnail.Length);
 				}
 				item.UpdateThumbnail();
-				this.phoneItemInfoDir.Remove(amsg.MediaId);
+				this.phoneItemInfoDic.Remove(thumbnailMsg.MediaId);
 			}
 		}
 
@@ -1619,7 +1619,7 @@ namespace Midanix.Plus.Models.Core
 
 		private void OnSocketFaulted() {
 			this.State = ContextState.Failed;
-			lock(l) {
+			lock(syncRoot) {
 				this.SendFileList.ForEach(o => {
 					if(o.State == ItemInfoState.Pending
 						|| o.State == ItemInfoState.Transfering) {

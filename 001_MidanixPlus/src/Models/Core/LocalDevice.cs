@@ -225,7 +225,7 @@ namespace Midanix.Plus.Models.Core
         /// <summary>
         /// Null while the hotspot is off.
         /// </summary>
-        public string HotspotName => IsHotspotOn ? $"{"CTHS"}_{DeviceNameHelper.DeviceDefaultName}" : null;
+        public string HotspotName => IsHotspotOn ? $"CTHS_{DeviceNameHelper.DeviceDefaultName}" : null;
 
         public event EventHandler DeviceInfoChanged;
 

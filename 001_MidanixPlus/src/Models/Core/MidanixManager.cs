@@ -129,8 +129,8 @@ namespace Midanix.Plus.Models.Core
             //password ready, waiting for user agree or reject
             if (context.State == ContextState.SecuredConnected)
             {
-                var cc = new CancelMessage { ID = localDevice.ID };
-                context.SocketChannel?.SendCommand(cc);
+                var cancelMessage = new CancelMessage { ID = localDevice.ID };
+                context.SocketChannel?.SendCommand(cancelMessage);
                 context.State = ContextState.Canceled;
             }
         }
@@ -283,11 +283,11 @@ namespace Midanix.Plus.Models.Core
 
         private void RegisterMessages()
         {
-            _LocalMessenage.Register<CoreContext>(this, "PeerRequested", OnPeerRequested);
+            _LocalMessenage.Register<CoreContext>(this, CoreMessageTokens.PeerRequestedToken, OnPeerRequested);
         }
         private void UnregisterMessages()
         {
-            _LocalMessenage.Unregister<CoreContext>(this, "PeerRequested", OnPeerRequested);
+            _LocalMessenage.Unregister<CoreContext>(this, CoreMessageTokens.PeerRequestedToken, OnPeerRequested);
         }
 
         private void OnPeerRequested(CoreContext context)

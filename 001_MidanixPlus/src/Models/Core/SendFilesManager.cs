@@ -355,8 +355,7 @@ namespace Midanix.Plus.Models.Core
             if (item.State == ItemInfoState.Completed)
             {
                 var children = item.Root.Type == ItemInfoType.Directory ? ((DirectoryItem)item.Root).Children : ((SyncItem)item.Root).Children;
-                var isCompleted = children.All(c => { return c.State == ItemInfoState.Completed; });
-                if (isCompleted)
+                if (children.All(c => c.State == ItemInfoState.Completed))
                 {
                     item.Root.State = ItemInfoState.Completed;
                 }
