@@ -5,6 +5,7 @@ using Midanix.Plus.Models.SMS;
 using Strings = Midanix.Plus.Resources.Strings;
 using Midanix.Plus.Security;
 using Midanix.Plus.Util;
+using Midanix.Plus.Views;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.CommandWpf;
 using GalaSoft.MvvmLight.Messaging;
@@ -203,7 +204,7 @@ namespace Midanix.Plus.ViewModels
                                     sharable.CancelConnect(current);
                                 }
                             });
-                        MessengerInstance.Send(action, "ConnectingToken");
+                        MessengerInstance.Send(action, Tokens.Connecting);
                     }
                 }, connectDevice);
         }
@@ -379,11 +380,11 @@ namespace Midanix.Plus.ViewModels
                     {
                         if (current != null)
                         {
-                            var tmp = autoSyncCollection.Get(current.TargetDevice.ID);
-                            if (tmp != null)
+                            var syncSetting = autoSyncCollection.Get(current.TargetDevice.ID);
+                            if (syncSetting != null)
                             {
-                                Action = tmp.Action;
-                                Kinds = tmp.Kinds;
+                                Action = syncSetting.Action;
+                                Kinds = syncSetting.Kinds;
                             }
                         }
                     }));
@@ -421,7 +422,7 @@ namespace Midanix.Plus.ViewModels
                                 }
                             }
                         });
-                        MessengerInstance.Send(action, "DisconnectedToken");
+                        MessengerInstance.Send(action, Tokens.Disconnected);
                     }));
             }
         }
@@ -460,7 +461,7 @@ namespace Midanix.Plus.ViewModels
                                 }
                             }
                         });
-                        MessengerInstance.Send(action, "DisconnectedToken");
+                        MessengerInstance.Send(action, Tokens.Disconnected);
                     }));
             }
         }
@@ -566,7 +567,7 @@ namespace Midanix.Plus.ViewModels
                             {
                                 string firstDisk = ServiceLocator.Current.GetInstance<Configuration>().DefaultDir.Substring(0, 1).ToUpper();
                                 firstDisk = Strings.Dialog.LocalDisk + " " + firstDisk;
-                                MessengerInstance.Send(firstDisk, "NoEnoughFreeSpace");
+                                MessengerInstance.Send(firstDisk, Tokens.NoEnoughFreeSpace);
                                 return;
                             }
 
@@ -663,7 +664,7 @@ namespace Midanix.Plus.ViewModels
                         // changes.
                         if (!configuration.IsNotPromptDialog)
                         {
-                            MessengerInstance.Send(action, "DeleteSMSMessageToken");
+                            MessengerInstance.Send(action, Tokens.DeleteSMSMessage);
                         }
                         else
                         {
@@ -773,7 +774,7 @@ namespace Midanix.Plus.ViewModels
                         Messages.View?.MoveCurrentTo(message);
                         Dialogs.View?.Refresh();
 
-                        MessengerInstance.Send<string>("successed", "SendSMSFinished");
+                        MessengerInstance.Send<string>("successed", Tokens.SendSMSFinished);
                     },
                     () =>
                     {
@@ -826,11 +827,11 @@ namespace Midanix.Plus.ViewModels
                                     // the phone's region and must match exactly. A dialog whose Id
                                     // fails to parse counts as no match. Any failure with the
                                     // contact's own number leaves sender null.
-                                    PhoneNumber num = instance.Parse(contact.PhoneNumber, current.TargetDevice.Region);
+                                    PhoneNumber contactNumber = instance.Parse(contact.PhoneNumber, current.TargetDevice.Region);
                                     sender = DialogsSource.FirstOrDefault(d => {
                                         try
                                         {
-                                            return !string.IsNullOrEmpty(d.Id) && PhoneNumberUtil.IsViablePhoneNumber(d.Id) && instance.IsNumberMatch(instance.Parse(d.Id, current.TargetDevice.Region), num) == PhoneNumberUtil.MatchType.EXACT_MATCH;
+                                            return !string.IsNullOrEmpty(d.Id) && PhoneNumberUtil.IsViablePhoneNumber(d.Id) && instance.IsNumberMatch(instance.Parse(d.Id, current.TargetDevice.Region), contactNumber) == PhoneNumberUtil.MatchType.EXACT_MATCH;
                                         }
                                         catch
                                         {
@@ -873,7 +874,7 @@ namespace Midanix.Plus.ViewModels
             // list and share one SessionTime, so one send forms one group.
             foreach (string path in paths)
             {
-                ItemInfoBase item = new FileItem(new FileInfo(path.ToString()), null);
+                ItemInfoBase item = new FileItem(new FileInfo(path), null);
                 if (item.Exists)
                 {
                     item.Length = item.ActualLength;
@@ -883,7 +884,7 @@ namespace Midanix.Plus.ViewModels
                 }
                 else
                 {
-                    item = new DirectoryItem(path.ToString());
+                    item = new DirectoryItem(path);
                     if (item.Exists)
                     {
                         item.Length = item.ActualLength;
@@ -908,7 +909,7 @@ namespace Midanix.Plus.ViewModels
                 long filesLength = files.Sum(f => f.Length);
                 if (filesLength >= current.TargetDevice.MemoryAvailableSize)
                 {
-                    MessengerInstance.Send(current.TargetDevice.UserName, "NoEnoughFreeSpace");
+                    MessengerInstance.Send(current.TargetDevice.UserName, Tokens.NoEnoughFreeSpace);
                     return;
                 }
             }
@@ -955,7 +956,7 @@ namespace Midanix.Plus.ViewModels
                                 Current = null;
                             }
                         });
-                    MessengerInstance.Send(action, "ConnectingRequestToken");
+                    MessengerInstance.Send(action, Tokens.ConnectingRequest);
                 }
                 else if (current?.TargetDevice?.Type == DeviceType.Mobile)
                 {
@@ -967,13 +968,13 @@ namespace Midanix.Plus.ViewModels
                         Version remoteVersion = new Version(current?.TargetDevice.AppVersion.ToString(3));
                         if (!localVersion.Equals(remoteVersion))
                         {
-                            MessengerInstance.Send(remoteVersion > localVersion, "DifferentVersionAcceptedToken");
+                            MessengerInstance.Send(remoteVersion > localVersion, Tokens.DifferentVersionAccepted);
                         }
                     }
                     catch
                     {
                         // something funny version
-                        MessengerInstance.Send(false, "DifferentVersionAcceptedToken");
+                        MessengerInstance.Send(false, Tokens.DifferentVersionAccepted);
                     }
                 }
             }
@@ -1414,7 +1415,7 @@ namespace Midanix.Plus.ViewModels
                             sharable.CancelConnect(current);
                             Current = null;
                             ConnectDevice = null;
-                            MessengerInstance.Send<string>(null, "CancelConnectToken");
+                            MessengerInstance.Send<string>(null, Tokens.CancelConnect);
                         }
                     }
                     break;
@@ -1423,7 +1424,7 @@ namespace Midanix.Plus.ViewModels
                     // show a notify to notify that it was canceled
                     if (!context.IsConnectionInitiator)
                     {
-                        MessengerInstance.Send<string>(null, "CancelConnectRequestToken");
+                        MessengerInstance.Send<string>(null, Tokens.CancelConnectRequest);
                     }
 
                     Current = null;
@@ -1442,7 +1443,7 @@ namespace Midanix.Plus.ViewModels
                                 ConnectDevice = null;
                             });
                         });
-                        MessengerInstance.Send(action, "RejectedToken");
+                        MessengerInstance.Send(action, Tokens.Rejected);
                     }
                     break;
                 case ContextState.Connected:
@@ -1502,7 +1503,7 @@ namespace Midanix.Plus.ViewModels
         {
             if (type == Models.Protocol.ErrorType.PermissionDenied)
             {
-                MessengerInstance.Send(cause, "PermissionDenied");
+                MessengerInstance.Send(cause, Tokens.PermissionDenied);
             }
         }
 

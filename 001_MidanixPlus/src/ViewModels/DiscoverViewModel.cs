@@ -170,8 +170,8 @@ namespace Midanix.Plus.ViewModels
             // Null counts as not started. The hotspot is tried once, but the flag is set only when
             // a wireless adapter exists, so without one each call reports the metric again. The
             // --nohotspot switch skips it.
-            bool? isHotstart = NetworkManager.Instance.IsHotspotStarted;
-            if (isHotstart != true && !alreadyDoStartHotspot && !((Application.Current as App)?.Options.NoHotspot ?? false))
+            bool? isHotspotStarted = NetworkManager.Instance.IsHotspotStarted;
+            if (isHotspotStarted != true && !alreadyDoStartHotspot && !((Application.Current as App)?.Options.NoHotspot ?? false))
             {
                 StartSoftAP();
             }

@@ -301,8 +301,8 @@ namespace Midanix.Plus.ViewModels
                     Device targetDevice = connection.Current?.TargetDevice;
                     // The Desktop default is always overwritten: no target device means Mobile.
                     DeviceType deviceType = Midanix.Plus.Models.Core.DeviceType.Desktop;
-                    DeviceType? d = connection.Current?.TargetDevice?.Type;
-                    deviceType = d.HasValue ? (DeviceType)d : DeviceType.Mobile;
+                    DeviceType? targetDeviceType = connection.Current?.TargetDevice?.Type;
+                    deviceType = targetDeviceType.HasValue ? (DeviceType)targetDeviceType : DeviceType.Mobile;
                     // && binds tighter than ||, so this reads as (Current exists and is connected)
                     // or waiting for reconnection. Example: Current null and waiting true gives
                     // true with type Mobile, so ToPhone opens the phone transfer page.
