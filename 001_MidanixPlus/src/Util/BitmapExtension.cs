@@ -12,12 +12,12 @@ namespace Midanix.Plus.Util
         /// </summary>
         public static BitmapSource ToBitmapSource(this System.Drawing.Bitmap bitmap)
         {
-            IntPtr ptr = bitmap.GetHbitmap();
+            IntPtr hBitmap = bitmap.GetHbitmap();
             BitmapSource source = null;
 
             try
             {
-                source = System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(ptr,
+                source = System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(hBitmap,
                     IntPtr.Zero, System.Windows.Int32Rect.Empty,
                     System.Windows.Media.Imaging.BitmapSizeOptions.FromEmptyOptions());
             }
@@ -26,7 +26,7 @@ namespace Midanix.Plus.Util
             }
             finally
             {
-                NativeMethods.DeleteObject(ptr);
+                NativeMethods.DeleteObject(hBitmap);
             }
 
             return source;
@@ -55,8 +55,7 @@ namespace Midanix.Plus.Util
                 rect.X = 0;
                 rect.Y = (height - rect.Height) / 2;
             }
-            var result = bitmap.Clone(rect, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
-            return result;
+            return bitmap.Clone(rect, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
         }
     }
 }

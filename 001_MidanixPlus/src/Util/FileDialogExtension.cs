@@ -46,7 +46,7 @@ namespace Midanix.Plus.Util
         {
             // Stays false on cancel, on rejection and on any exception. Items is cleared first, so
             // results from an earlier call never remain.
-            bool flag = false;
+            bool selected = false;
             try
             {
                 this._Items.Clear();
@@ -60,8 +60,8 @@ namespace Midanix.Plus.Util
                 {
                     // Every selected path is read into the same 256-character buffer.
                     StringBuilder buffer = new StringBuilder(256);
-                    bool b = FileDialogExtension.GetFirstSelected(buffer, 256);
-                    while (b)
+                    bool hasPath = FileDialogExtension.GetFirstSelected(buffer, 256);
+                    while (hasPath)
                     {
                         // Each path is tried as a file first, then as a directory. Paths that are
                         // neither are skipped.
@@ -88,11 +88,11 @@ namespace Midanix.Plus.Util
                                 this._Items.Add(directory);
                             }
                         }
-                        b = FileDialogExtension.GetNextSelected(buffer, 256);
+                        hasPath = FileDialogExtension.GetNextSelected(buffer, 256);
                     }
                     // True even when none of the selected paths still exists, so Items can be
                     // empty.
-                    flag = true;
+                    selected = true;
                 }
                 else if (result == -1)
                 {
@@ -103,9 +103,9 @@ namespace Midanix.Plus.Util
             }
             catch
             {
-                flag = false;
+                selected = false;
             }
-            return flag;
+            return selected;
         }
 
         public IEnumerable<ItemInfoBase> Items

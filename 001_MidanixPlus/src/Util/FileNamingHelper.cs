@@ -211,11 +211,11 @@ namespace Midanix.Plus.Util
             { return true; }
 
             folderPath = folderPath.TrimEnd('\\');
-            int pI = folderPath.LastIndexOf(@"\");
+            int lastSeparator = folderPath.LastIndexOf(@"\");
             //并不存在的父文件夹: 递归父路径
-            if (pI > 0
+            if (lastSeparator > 0
                 //已经强行创建新的父目录位置
-                && CreateHierarchicalDir(folderPath.Substring(0, pI)))
+                && CreateHierarchicalDir(folderPath.Substring(0, lastSeparator)))
             {
                 Directory.CreateDirectory(folderPath);
                 return true;
@@ -230,11 +230,11 @@ namespace Midanix.Plus.Util
             // if the file already exists.
             if (File.Exists(filerPath))
                 return true;
-            int pI = filerPath.LastIndexOf(@"\");
+            int lastSeparator = filerPath.LastIndexOf(@"\");
             //并不存在的父文件夹: 递归父路径
-            if (pI > 0
+            if (lastSeparator > 0
                 //已经强行创建新的父目录位置
-                && CreateHierarchicalDir(filerPath.Substring(0, pI)))
+                && CreateHierarchicalDir(filerPath.Substring(0, lastSeparator)))
             {
                 return true;
             }

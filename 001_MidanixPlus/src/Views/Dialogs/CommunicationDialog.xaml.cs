@@ -70,8 +70,7 @@ namespace Midanix.Plus.Views.Dialogs
         {
             // Starting a URL goes through the shell, which opens it in the default handler for
             // that address.
-            ProcessStartInfo ps = new ProcessStartInfo(string.Format(Midanix.Plus.Properties.Settings.Default.HelpURL));
-            Process.Start(ps);
+            Process.Start(new ProcessStartInfo(string.Format(Midanix.Plus.Properties.Settings.Default.HelpURL)));
         }
         /// <summary>
         /// Handles the Click event of the Button control.

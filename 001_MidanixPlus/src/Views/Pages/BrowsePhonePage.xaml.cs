@@ -24,14 +24,14 @@ namespace Midanix.Plus.Views.Pages
         /// </summary>
         private void BrowsePhonePage_Unloaded(object sender, RoutedEventArgs e)
         {
-            Messenger.Default.Unregister<string>(this, "NoEnoughFreeSpace");
+            Messenger.Default.Unregister<string>(this, Tokens.NoEnoughFreeSpace);
         }
 
         private void BrowsePhonePage_Loaded(object sender, RoutedEventArgs e)
         {
             // Each visit starts with nothing selected.
             PhoneItems.SelectedItems.Clear();
-            Messenger.Default.Register<string>(this, "NoEnoughFreeSpace", (diskName) =>
+            Messenger.Default.Register<string>(this, Tokens.NoEnoughFreeSpace, (diskName) =>
             {
                 // The message can arrive on any thread, so the dialog is built on the UI thread.
                 DispatcherHelper.CheckBeginInvokeOnUI(() =>

@@ -35,9 +35,9 @@ namespace Midanix.Plus.Views.Pages
 
         private void ConfigureChannelPage_Unloaded(object sender, RoutedEventArgs e)
         {
-            Messenger.Default.Unregister<NotificationMessageAction<bool>>(this, "NetCheckSuccessed", HandlerNetCheckSuccessed);
-            Messenger.Default.Unregister<NotificationMessageAction<bool>>(this, "NetCheckFailed", HandlerNetCheckFailed);
-            Messenger.Default.Unregister<NotificationMessageAction<bool>>(this, "NetCheckNoAdapter", HandlerNetCheckNoAdapter);
+            Messenger.Default.Unregister<NotificationMessageAction<bool>>(this, Tokens.NetCheckSuccessed, HandlerNetCheckSuccessed);
+            Messenger.Default.Unregister<NotificationMessageAction<bool>>(this, Tokens.NetCheckFailed, HandlerNetCheckFailed);
+            Messenger.Default.Unregister<NotificationMessageAction<bool>>(this, Tokens.NetCheckNoAdapter, HandlerNetCheckNoAdapter);
         }
 
         /// <summary>
@@ -51,9 +51,9 @@ namespace Midanix.Plus.Views.Pages
 
         private void Register()
         {
-            Messenger.Default.Register<NotificationMessageAction<bool>>(this, "NetCheckSuccessed", HandlerNetCheckSuccessed);
-            Messenger.Default.Register<NotificationMessageAction<bool>>(this, "NetCheckFailed", HandlerNetCheckFailed);
-            Messenger.Default.Register<NotificationMessageAction<bool>>(this, "NetCheckNoAdapter", HandlerNetCheckNoAdapter);
+            Messenger.Default.Register<NotificationMessageAction<bool>>(this, Tokens.NetCheckSuccessed, HandlerNetCheckSuccessed);
+            Messenger.Default.Register<NotificationMessageAction<bool>>(this, Tokens.NetCheckFailed, HandlerNetCheckFailed);
+            Messenger.Default.Register<NotificationMessageAction<bool>>(this, Tokens.NetCheckNoAdapter, HandlerNetCheckNoAdapter);
         }
 
         private void HandlerNetCheckSuccessed(NotificationMessageAction<bool> message)
@@ -70,7 +70,7 @@ namespace Midanix.Plus.Views.Pages
                 }
 
                 // Goes Home first, then confirms the message with true.
-                NavigationHelper.Navigate(UriBase.GetPage("Home"));
+                NavigationHelper.Navigate(UriBase.Home);
                 message.Execute(true);
             });
         }

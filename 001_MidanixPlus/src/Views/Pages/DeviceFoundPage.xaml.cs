@@ -21,14 +21,14 @@ namespace Midanix.Plus.Views.Pages
 
         private void DeviceFoundPage_Unloaded(object sender, RoutedEventArgs e)
         {
-            Messenger.Default.Unregister<NotificationMessageAction<bool>>(this, "ConnectingToken", HandlerConnecting);
-            Messenger.Default.Unregister<NotificationMessageAction<bool>>(this, "RejectedToken", HandlerRejected);
+            Messenger.Default.Unregister<NotificationMessageAction<bool>>(this, Tokens.Connecting, HandlerConnecting);
+            Messenger.Default.Unregister<NotificationMessageAction<bool>>(this, Tokens.Rejected, HandlerRejected);
         }
 
         private void DeviceFoundPage_Loaded(object sender, RoutedEventArgs e)
         {
-            Messenger.Default.Register<NotificationMessageAction<bool>>(this, "ConnectingToken", HandlerConnecting);
-            Messenger.Default.Register<NotificationMessageAction<bool>>(this, "RejectedToken", HandlerRejected);
+            Messenger.Default.Register<NotificationMessageAction<bool>>(this, Tokens.Connecting, HandlerConnecting);
+            Messenger.Default.Register<NotificationMessageAction<bool>>(this, Tokens.Rejected, HandlerRejected);
         }
 
         /// <summary>

@@ -15,12 +15,12 @@ namespace Midanix.Plus.Views.Pages
         public PhoneTransferPage()
         {
             InitializeComponent();
-            this.Loaded += (s, e) => Messenger.Default.Register<string>(this, "NoEnoughFreeSpace", phoneName =>
+            this.Loaded += (s, e) => Messenger.Default.Register<string>(this, Tokens.NoEnoughFreeSpace, phoneName =>
                 DispatcherHelper.CheckBeginInvokeOnUI(() => new CommonMessageDialog(string.Format(Strings.Dialog.NoEnoughSpace, phoneName), null)
                 {
                     Owner = Window.GetWindow(this)
                 }.ShowDialog()));
-            this.Unloaded += (s, e) => Messenger.Default.Unregister<string>(this, "NoEnoughFreeSpace");
+            this.Unloaded += (s, e) => Messenger.Default.Unregister<string>(this, Tokens.NoEnoughFreeSpace);
         }
     }
 }

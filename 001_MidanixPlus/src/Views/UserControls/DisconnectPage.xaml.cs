@@ -72,7 +72,7 @@ namespace Midanix.Plus.Views.UserControls
 
         public object DisconnectBackCommandParameter
         {
-            get { return (object)GetValue(DisconnectBackCommandParameterProperty); }
+            get { return GetValue(DisconnectBackCommandParameterProperty); }
             set { SetValue(DisconnectBackCommandParameterProperty, value); }
         }
 

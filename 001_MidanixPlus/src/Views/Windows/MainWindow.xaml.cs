@@ -57,19 +57,19 @@ namespace Midanix.Plus.Views.Windows
         {
             IMessenger messenger = Messenger.Default;
 
-            messenger.Register<string>(this, "GoHomeToken", str =>
+            messenger.Register<string>(this, Tokens.GoHome, str =>
             {
                 // Messages may arrive off the UI thread, so every handler marshals onto the
                 // dispatcher before touching controls or opening dialogs.
                 DispatcherHelper.CheckBeginInvokeOnUI(() => { this.home.IsChecked = true; });
             });
 
-            messenger.Register<string>(this, "SignInToolTipsToken", str =>
+            messenger.Register<string>(this, Tokens.SignInToolTipsToken, toolTip =>
             {
-                DispatcherHelper.CheckBeginInvokeOnUI(() => { this.EvritraIDBtn.ToolTip = str; });
+                DispatcherHelper.CheckBeginInvokeOnUI(() => { this.EvritraIDBtn.ToolTip = toolTip; });
             });
 
-            messenger.Register<string>(this, "PermissionDenied", cause =>
+            messenger.Register<string>(this, Tokens.PermissionDenied, cause =>
             {
                 DispatcherHelper.CheckBeginInvokeOnUI(() =>
                 {
@@ -80,7 +80,7 @@ namespace Midanix.Plus.Views.Windows
                 });
             });
 
-            messenger.Register<NotificationMessageAction<bool>>(this, "ConnectingRequestToken", message =>
+            messenger.Register<NotificationMessageAction<bool>>(this, Tokens.ConnectingRequest, message =>
             {
                 DispatcherHelper.CheckBeginInvokeOnUI(() =>
                 {
@@ -94,7 +94,7 @@ namespace Midanix.Plus.Views.Windows
                 });
             });
 
-            messenger.Register<NotificationMessageAction<bool>>(this, "DisconnectedToken", message =>
+            messenger.Register<NotificationMessageAction<bool>>(this, Tokens.Disconnected, message =>
             {
                 DispatcherHelper.CheckBeginInvokeOnUI(() =>
                 {
@@ -108,7 +108,7 @@ namespace Midanix.Plus.Views.Windows
                 });
             });
 
-            messenger.Register<bool>(this, "DifferentVersionAcceptedToken", newer =>
+            messenger.Register<bool>(this, Tokens.DifferentVersionAccepted, newer =>
             {
                 DispatcherHelper.CheckBeginInvokeOnUI(() =>
                 {
@@ -119,7 +119,7 @@ namespace Midanix.Plus.Views.Windows
                 });
             });
 
-            messenger.Register<NotificationMessageAction>(this, "OpenEvritraIDToken", messenge =>
+            messenger.Register<NotificationMessageAction>(this, Tokens.OpenEvritraID, message =>
             {
                 DispatcherHelper.CheckBeginInvokeOnUI(() =>
                 {
@@ -131,7 +131,7 @@ namespace Midanix.Plus.Views.Windows
                         {
                             Owner = this
                         }.ShowDialog();
-                        messenge.Execute();
+                        message.Execute();
                     }
                     catch (Exception e)
                     {

@@ -590,7 +590,7 @@ namespace Midanix.Plus.Views.CustomControls.EmojiTextBox
 
             int index = 0;
             int count = 0;
-            string strnotemoji = null;
+            string plainText = null;
             foreach (Match item in matches)
             {
                 // Text before each match goes in as plain text. Each insert moves CaretPosition,
@@ -599,8 +599,8 @@ namespace Midanix.Plus.Views.CustomControls.EmojiTextBox
                 count = item.Index - index;
                 if (count > 0)
                 {
-                    strnotemoji = text.Substring(index, count);
-                    this.InsertText(strnotemoji, this.CaretPosition);
+                    plainText = text.Substring(index, count);
+                    this.InsertText(plainText, this.CaretPosition);
                 }
 
                 this.InsertEmojiByCode(item.Value, this.CaretPosition);
@@ -610,8 +610,8 @@ namespace Midanix.Plus.Views.CustomControls.EmojiTextBox
 
             if (index < text.Length)
             {
-                strnotemoji = text.Substring(index);
-                this.InsertText(strnotemoji, this.CaretPosition);
+                plainText = text.Substring(index);
+                this.InsertText(plainText, this.CaretPosition);
             }
 
         }
